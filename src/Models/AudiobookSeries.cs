@@ -5,7 +5,6 @@ using System.Linq;
 using SQLite;
 using SQLiteNetExtensions.Attributes;
 using Babel.Android.Models;
-using static Android.Content.ClipData;
 using Android.Graphics.Drawables;
 
 namespace Babel.Android.Models

@@ -12,7 +12,7 @@ namespace Babel.Android.Utils
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-        public static bool Exists(string path)
+        public static bool Exists(this string path)
         {
             return Directory.Exists(path);
         }
@@ -26,12 +26,12 @@ namespace Babel.Android.Utils
             return directory;
         }
 
-        public static void DeleteDirectory(string path)
+        public static void DeleteDirectory(this string path)
         {
             DeleteDirectory(new Java.IO.File(path));
         }
 
-        public static string[] GetFiles(string path)
+        public static string[] GetFiles(this string path)
         {
             return GetFiles(new Java.IO.File(path)).Select(f => f.AbsolutePath).ToArray();
         }

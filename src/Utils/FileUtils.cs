@@ -13,12 +13,12 @@ namespace Babel.Android.Utils
             return System.IO.File.Exists(path);
         }
 
-        public static void Delete(string path)
+        public static void Delete(this string path)
         {
             new Java.IO.File(path).Delete();
         }
 
-        public static bool DeleteIfExists(string path)
+        public static bool DeleteIfExists(this string path)
         {
             var file = new Java.IO.File(path);
 
@@ -40,7 +40,7 @@ namespace Babel.Android.Utils
             }
         }
 
-        public static void Copy(string sourceFileName, string targetFileName)
+        public static void Copy(this string sourceFileName, string targetFileName)
         {
             if (global::Android.OS.Build.VERSION.SdkInt >= global::Android.OS.BuildVersionCodes.O)
             {

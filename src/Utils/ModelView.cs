@@ -1,7 +1,7 @@
 using Babel.Android.Models;
 using System;
 using System.Collections.Generic;
-using Babel.Android.Data;
+using Babel.Android.Views.Adapters;
 
 namespace Babel.Android.Utils
 {
@@ -26,6 +26,9 @@ namespace Babel.Android.Utils
         public TimeSpan? TotalProgress { get; set; }
         public TimeSpan? TotalDuration { get; set; }
         public int? Progress { get; set; }
+        public string Path => Audiobook.GetDirectory(Files);
+
+        bool ILibraryItem.AreContentsTheSame(ILibraryItem item) => AreContentsTheSame(item as AudiobookView);
 
         public bool AreContentsTheSame(AudiobookView view)
         {
@@ -56,6 +59,8 @@ namespace Babel.Android.Utils
         public DateTime Date { get; set; }
         public string AudiobooksBuffer { get; set; }
         public List<AudiobookView> Audiobooks { get; set; }
+
+        bool ILibraryItem.AreContentsTheSame(ILibraryItem item) => AreContentsTheSame(item as AudiobookSeriesView);
 
         public bool AreContentsTheSame(AudiobookSeriesView view)
         {

@@ -36,7 +36,7 @@ namespace Babel.Android.Activities.Fragments
             SortingOptionsDialog.SelectedOption = App.PreferencesManager.AuthorBooksSorting;
             SortingOptionsDialog.Options = new[] { ViewModels.LibrarySorting.Year, ViewModels.LibrarySorting.Title, ViewModels.LibrarySorting.Path };
 
-            authorOptionsMenu = new MenuBottomSheet(Resource.Menu.fragment_author_options_menu, new[]
+            authorOptionsMenu = new MenuBottomSheet(Resource.Layout.fragment_author_options_menu, new[]
             {
                 Resource.Id.actionMarkAllAsListened, Resource.Id.actionShare, Resource.Id.actionSwitchView, Resource.Id.actionSwitchViewMode, Resource.Id.actionSortOptions
             });

@@ -113,6 +113,7 @@ namespace Babel.Android.Activities.Fragments
             Adapter = new LibraryShelfAdapter(ViewLifecycleOwner, LibraryViewModel?.OnDevice)
             {
                 ViewMode = LibraryViewMode.List,
+                ShowActions = true,
                 PlaybackState = BackgroundAudioService.PlaybackState
             };
             Adapter.Click += ShelfAdapterOnClick;
@@ -142,7 +143,7 @@ namespace Babel.Android.Activities.Fragments
             MarkAsDialog = new MarkAsDialog();
 
             AudiobookOptionsMenu = new MenuBottomSheet(
-                Resource.Menu.menu_library_item_options,
+                Resource.Layout.menu_library_item_options,
                 Resource.Id.metadata,
                 Resource.Id.split,
                 Resource.Id.merge,
@@ -151,14 +152,17 @@ namespace Babel.Android.Activities.Fragments
                 Resource.Id.delete_files,
                 Resource.Id.series,
                 Resource.Id.verify_files,
-                Resource.Id.mark_as);
+                Resource.Id.mark_as,
+                Resource.Id.remove_from_series);
 
             // Verify files is never offered from this menu.
             AudiobookOptionsMenu.SetVisible(Resource.Id.verify_files, false);
+            // Remove from series is turned on by SeriesFragment only.
+            AudiobookOptionsMenu.SetVisible(Resource.Id.remove_from_series, false);
             AudiobookOptionsMenu.Click += AudiobookOptionsMenuOnClick;
             
             seriesOptionsMenu = new MenuBottomSheet(
-                Resource.Menu.menu_library_shelf_series_item,
+                Resource.Layout.menu_library_shelf_series_item,
                 Resource.Id.metadata,
                 Resource.Id.delete,
                 Resource.Id.play,
@@ -434,7 +438,7 @@ namespace Babel.Android.Activities.Fragments
                 await Task.Run(() => AudiobookStorageManager.Instance.Delete(selectedAudiobook));
                 if (Activity == null) return;
                 Toast.MakeText(Activity, Resource.String.file_delete_done_prompt, ToastLength.Short)?.Show();
-                Activity.NotifyFilesDeleted(selectedAudiobook.ID.ToString());
+                Activity.NotifyFilesDeleted(new[] { selectedAudiobook.ID.ToString() });
             }
             catch (System.Exception e)
             {

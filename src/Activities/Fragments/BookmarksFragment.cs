@@ -43,7 +43,7 @@ namespace Babel.Android.Activities.Fragments
         {
             var view = inflater.Inflate(Resource.Layout.bookmarks_list, container, false);
 
-            menuListBottomSheet = new MenuBottomSheet(Resource.Menu.book_selected_menu, Resource.Id.action_selected_book_edit, Resource.Id.action_selected_book_delete);
+            menuListBottomSheet = new MenuBottomSheet(Resource.Layout.book_selected_menu, Resource.Id.action_selected_book_edit, Resource.Id.action_selected_book_delete);
             menuListBottomSheet.Click += MenuListBottomSheetOnClick;
 
             adapter = new BookmarkAdapter();

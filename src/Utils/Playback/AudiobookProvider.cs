@@ -10,7 +10,6 @@ using Android.Runtime;
 using Android.Support.V4.Media;
 using Android.Support.V4.Media.Session;
 using Babel.Android.Models;
-using Babel.Android.Utils.Infrastructure;
 using Babel.Android.Utils.Storage;
 using Babel.Android.Utils.Torrents;
 using Babel.Android.ViewModels;

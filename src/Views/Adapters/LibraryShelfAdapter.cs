@@ -353,7 +353,7 @@ namespace Babel.Android.Views.Adapters
 		}
 	}
 
-	public class ShelfViewHolder : RecyclerView.ViewHolder, IObserver
+	public class ShelfViewHolder : RecyclerView.ViewHolder, IObserver, Utils.ISectionHeaderViewHolder
 	{
 		/// <summary>
 		/// Progress is scaled to 0..200. For example, a book 37% done gives 74.
@@ -362,6 +362,7 @@ namespace Babel.Android.Views.Adapters
 
 		public Guid AudiobookID { get; set; }
 		public bool IsFinished { get; set; }
+		public string Header { get; set; }
 
 		public ImageView Art        { get; }
 		public TextView Title       { get; }

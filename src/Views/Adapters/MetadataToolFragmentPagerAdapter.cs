@@ -1,3 +1,4 @@
+using System;
 using Babel.Android.Activities.Fragments;
 using FragmentManager = AndroidX.Fragment.App.FragmentManager;
 using FragmentPagerAdapter = AndroidX.Fragment.App.FragmentPagerAdapter;

@@ -1,3 +1,4 @@
+using System;
 using Babel.Android.Models;
 using Babel.Android.Utils;
 using Babel.Android.Views.Adapters.Selection;

@@ -1,3 +1,5 @@
+using Android.App;
+
 namespace Babel.Android.Views.Adapters;
 
 /// <summary>

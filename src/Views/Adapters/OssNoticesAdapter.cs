@@ -1,3 +1,5 @@
+using System;
+
 namespace Babel.Android.Views.Adapters;
 
 /// <summary>

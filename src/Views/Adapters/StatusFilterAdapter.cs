@@ -1,3 +1,4 @@
+using System;
 using Babel.Android.ViewModels;
 using MaterialButtonToggleGroup = Google.Android.Material.Button.MaterialButtonToggleGroup;
 

@@ -1,3 +1,4 @@
+using System;
 using Babel.Android.Services;
 using Babel.Android.Utils;
 using NLog;

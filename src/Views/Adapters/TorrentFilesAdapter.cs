@@ -1,3 +1,4 @@
+using System;
 using Babel.Android.Utils;
 using AppCompatCheckBox = AndroidX.AppCompat.Widget.AppCompatCheckBox;
 

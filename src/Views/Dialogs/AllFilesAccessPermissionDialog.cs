@@ -21,6 +21,7 @@ namespace Babel.Android.Views.Dialogs
     /// </summary>
     public class AllFilesAccessPermissionDialog : BaseDialogFragment
     {
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         private AppCompatCheckBox neverAskAgainCheckBox;
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState)

@@ -15,6 +15,7 @@ namespace Babel.Android.Views.Dialogs
     /// </summary>
     public class AudiobookOptionsDialog : BaseBottomSheetDialogFragment
     {
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Each id must exist in the layout: ToDictionary throws on a duplicate, and a missing view
         /// fails when its visibility is set.

@@ -35,6 +35,7 @@ namespace Babel.Android.Views.Dialogs
     /// </summary>
     public class AudiobookShareDialog : BaseDialogFragment, IRequestListener
     {
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         public const string AUDIOBOOK_ID_KEY = "AUDIOBOOK_ID_KEY";
 
         private View shareView;

@@ -23,7 +23,7 @@ namespace Babel.Android.Views.Dialogs {
         /// </summary>
         public MenuBottomSheet() { }
 
-        public MenuBottomSheet(int viewId, int[] itemIds) {
+        public MenuBottomSheet(int viewId, params int[] itemIds) {
             ViewId = viewId;
             ItemIds = itemIds;
         }

@@ -17,6 +17,7 @@ namespace Babel.Android.Views.Dialogs
 {
     public class MetadataEditTrackDialogFragment : BaseDialogFragment
     {
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         public AudiobookFile AudiobookFile { get; set; }
 
         private TextInputEditText title;

@@ -19,6 +19,7 @@ namespace Babel.Android.Views.Equalizer
 {
     public class EqualizerFragment : BaseBottomSheetDialogFragment
     {
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Reference ranges that each device band is matched to. Column i of every presetGains row
         /// is the gain for range i, so every row needs six entries.

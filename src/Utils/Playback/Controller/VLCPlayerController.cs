@@ -107,7 +107,7 @@ namespace Babel.Android.Utils.Playback.Controller
                 }
 
 
-                if (VLCManager.AudioSessionId != 0 && App.PreferencesManager.AudioOutput == AudioOutput.OpenSL)
+                if (VLCManager.AudioSessionId != 0 && App.PreferencesManager.AudioOutput == AudioOutput.OpenSLES)
                     EqualizerManager.Instance.Bind(VLCManager.AudioSessionId);
                 else
                     EqualizerManager.Instance.Unbind();

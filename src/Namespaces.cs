@@ -1,0 +1,6 @@
+// Namespaces that first-commit files import although none of the types they use live there.
+namespace Babel.Android.Events { }
+
+namespace Babel.Android.Exceptions { }
+
+namespace Babel.Android.Utils.Extensions { }

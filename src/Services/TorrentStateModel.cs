@@ -1,0 +1,10 @@
+namespace Babel.Android.Services
+{
+    public enum TorrentStateModel
+    {
+        CheckingFiles,
+        DownloadingMetadata,
+        Downloading,
+        Finished
+    }
+}

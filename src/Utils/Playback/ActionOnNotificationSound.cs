@@ -1,0 +1,9 @@
+namespace Babel.Android.Utils.Playback
+{
+    public enum ActionOnNotificationSound
+    {
+        Nothing,
+        Pause,
+        VolumeDown
+    }
+}

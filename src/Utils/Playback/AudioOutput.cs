@@ -1,0 +1,8 @@
+namespace Babel.Android.Utils.Playback
+{
+    public enum AudioOutput
+    {
+        AudioTrack,
+        OpenSLES
+    }
+}

@@ -1,0 +1,8 @@
+namespace Babel.Android.Utils.Playback
+{
+    public enum MediaPlayerOptions
+    {
+        Exo,
+        Vlc
+    }
+}

@@ -1,0 +1,10 @@
+namespace Babel.Android.Utils.Playback
+{
+    public enum SleepTimerMode
+    {
+        OnPlay,
+        MotionTracking,
+        SleepTracking,
+        PlaybackEnded
+    }
+}

@@ -1,0 +1,10 @@
+namespace Babel.Android.ViewModels
+{
+    public enum AudiobookStatusFilter
+    {
+        None,
+        NotStarted,
+        InProgress,
+        Finished
+    }
+}

@@ -1,0 +1,11 @@
+namespace Babel.Android.ViewModels
+{
+    public enum LibrarySorting
+    {
+        Recent,
+        Author,
+        Title,
+        Path,
+        Year
+    }
+}

@@ -1,0 +1,8 @@
+namespace Babel.Android.Views.Adapters
+{
+    public enum LibraryViewMode
+    {
+        List,
+        GridX3
+    }
+}

@@ -1,0 +1,9 @@
+namespace Babel.Android.Views.Dialogs.Tools
+{
+    public enum GestureControlStates
+    {
+        None,
+        Scroll,
+        ScrollHorizontal
+    }
+}

@@ -1,0 +1,35 @@
+using System.Diagnostics;
+
+namespace Babel.Android.Tests;
+
+/// <summary>
+/// Runs the start (stubs/Host) in its own process on a data folder, as the README's start command
+/// does, feeds it commands and returns the screen printed after the start and after each command.
+/// Each run has the app's statics (database, preferences, services) to itself.
+/// </summary>
+public sealed class HostRun
+{
+    public string Data { get; } = Directory.CreateTempSubdirectory("babel-test-").FullName;
+
+    public List<string> Run(params string[] commands)
+    {
+        var host = Path.Combine(AppContext.BaseDirectory, "Babel.Host.dll");
+        var info = new ProcessStartInfo("dotnet", $"\"{host}\" --data \"{Data}\"")
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        using var process = Process.Start(info)!;
+        var error = process.StandardError.ReadToEndAsync();
+        foreach (var command in commands)
+            process.StandardInput.WriteLine(command);
+        process.StandardInput.WriteLine("quit");
+        var output = process.StandardOutput.ReadToEnd();
+        if (!process.WaitForExit(120_000))
+            process.Kill();
+        var screens = output.Split("\n> ").ToList();
+        Assert.True(screens.Count == commands.Length + 1, $"host output:\n{output}\nerrors:\n{error.Result}");
+        return screens;
+    }
+}
