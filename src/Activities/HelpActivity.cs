@@ -105,7 +105,7 @@ namespace Babel.Android.Activities
             {
                 var uri = MailTo.Parse(url);
                 var intent = new Intent(Intent.ActionSendto);
-                intent.PutExtra(Intent.ExtraEmail, uri.To);
+                intent.PutExtra(Intent.ExtraEmail, new[] { uri.To });
                 // ACTION_SENDTO with a mailto data URI resolves only to apps that send mail;
                 // ExtraEmail adds the parsed recipients.
                 intent.SetData(global::Android.Net.Uri.Parse(url));

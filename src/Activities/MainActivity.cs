@@ -12,8 +12,10 @@ using Babel.Android.Activities.Fragments;
 using Babel.Android.Models;
 using Babel.Android.Services;
 using Babel.Android.Utils;
+using Babel.Android.Utils.Billing;
 using Babel.Android.Utils.Permissions;
 using Babel.Android.Utils.Player;
+using Babel.Android.Utils.Review;
 using Babel.Android.ViewModels;
 using Babel.Android.Views.Main.Library;
 using Google.Android.Material.BottomSheet;
@@ -38,6 +40,7 @@ public class MainActivity : AppCompatActivity, IHolderActivity, IPlayerContextHo
     private CustomBottomSheetCallback playerSheetCallback;
     private AudiobookPlayerFragment playerFragment;
     private LibraryViewModel libraryViewModel;
+    private BillingManager billingManager;
 
     public Guid? AudiobookId => playerFragment?.AudiobookId;
     public string SelectedMediaItemId => playerFragment?.SelectedMediaItemId;
@@ -83,10 +86,19 @@ public class MainActivity : AppCompatActivity, IHolderActivity, IPlayerContextHo
         playerFragment.MetadataChanged += PlayerOnMetadataChanged;
 
         this.RequestNotificationsPermissionIfNeeded();
+
+        // A cached purchase that fails its check is dropped, then the cache is synced with Play.
+        billingManager = new BillingManager();
+        billingManager.ValidateCache();
+        _ = billingManager.Start(true);
+
+        RateAppManager.Instance.Initialize();
+        _ = RateAppManager.Instance.ShowRateDialogIfNeeded(this);
     }
 
     protected override void OnDestroy()
     {
+        billingManager.Stop();
         playerSheetCallback.StateChanged -= PlayerSheetOnStateChanged;
         playerFragment.MetadataChanged -= PlayerOnMetadataChanged;
         base.OnDestroy();

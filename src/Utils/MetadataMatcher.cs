@@ -82,7 +82,7 @@ namespace Babel.Android.Utils
 
             var originalDirectory = DataUtils.GetDirectory(audiobookFiles.Select(f => f.Uri).ToArray());
 
-            var relativePaths = audiobookFiles.ToDictionary(f => f.ID, f => f.Uri.Replace(originalDirectory, ""));
+            var relativePaths = audiobookFiles.ToDictionary(f => f.ID, f => f.Uri.Substring(originalDirectory.Length));
 
             var sampleFile = audiobookFiles.OrderByDescending(f => f.Album + f.Artist + f.AlbumArtist).First();
 

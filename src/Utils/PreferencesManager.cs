@@ -88,6 +88,11 @@ namespace Babel.Android.Utils
             set => Edit(e => e.PutBoolean(nameof(DownloadToSdCard), value));
         }
 
+        /// <summary>
+        /// Address of the web image and book search service.
+        /// </summary>
+        public string SearchServiceUrl => Preferences.GetString(nameof(SearchServiceUrl), "http://localhost:8737/");
+
         #endregion
 
         #region Playback

@@ -12,6 +12,8 @@ using Android.App;
 using Android.Content;
 using Android.Content.Res;
 using Android.OS;
+using Android.Support.V4.Media;
+using Android.Support.V4.Media.Session;
 using Android.Views;
 using Android.Widget;
 using AndroidX.Fragment.App;
@@ -36,8 +38,14 @@ namespace Babel.Host
         {
             Directory.CreateDirectory(dataDirectory);
             Application.DataDirectory = dataDirectory;
+            Application.RemovableStorageDirectory = Path.Combine(dataDirectory, "sdcard");
             ResourceTable.App = typeof(Babel.Android.App).Assembly;
+            // The phone's motion sensors; the `sensor` command feeds their values.
+            global::Android.Hardware.SensorManager.Available.UnionWith(new[] { global::Android.Hardware.SensorType.Accelerometer, global::Android.Hardware.SensorType.LinearAcceleration });
             Looper.PrepareMainLooper();
+            // Android keeps the runtime permissions granted across starts.
+            if (File.Exists(PermissionsFile))
+                global::Android.Content.PM.PackageManager.GrantedPermissions.UnionWith(File.ReadAllLines(PermissionsFile));
 
             app = new Babel.Android.App(IntPtr.Zero, global::Android.Runtime.JniHandleOwnership.DoNotTransfer);
             app.OnCreate();
@@ -49,8 +57,11 @@ namespace Babel.Host
             return Screen();
         }
 
+        private string PermissionsFile => Path.Combine(dataDirectory, "granted_permissions");
+
         public void Stop()
         {
+            File.WriteAllLines(PermissionsFile, global::Android.Content.PM.PackageManager.GrantedPermissions);
             while (ActivityStack.Current != null)
             {
                 ActivityStack.Current.Finish();
@@ -90,6 +101,8 @@ namespace Babel.Host
                     case "type": Type(rest); break;
                     case "seek": Seek(rest); break;
                     case "swipe": Swipe(rest); break;
+                    case "drag": Drag(rest); break;
+                    case "touch": Touch(rest); break;
                     case "menu": Menu(rest); break;
                     case "back": Back(); break;
                     case "pick": ActivityStack.AnswerExternal(Result.Ok, new Intent().SetData(global::Android.Net.Uri.FromFile(new Java.IO.File(Path.GetFullPath(rest))))); break;
@@ -99,6 +112,9 @@ namespace Babel.Host
                     case "notification": NotificationAction(rest); break;
                     case "sensor": Sensor(rest); break;
                     case "open": Open(rest); break;
+                    case "browse": Browse(rest); break;
+                    case "media": Media(rest); break;
+                    case "widget": AddWidget(); break;
                     case "wait": Wait(int.Parse(rest)); break;
                     case "screen": break;
                     default: return $"unknown command: {command}";
@@ -197,6 +213,31 @@ namespace Babel.Host
                 throw new ArgumentException($"{parts[0]} is no pager");
         }
 
+        /// <summary>"ID[#N] POSITION": touches a drag handle, then moves its row to the position.</summary>
+        private void Drag(string rest)
+        {
+            var parts = rest.Split(' ');
+            var now = global::Android.OS.SystemClock.UptimeMillis();
+            Find(parts[0]).DispatchTouchEvent(MotionEvent.Obtain(now, now, MotionEventActions.Down, 0, 0, 0));
+            var helper = ItemTouchHelper.Dragging ?? throw new ArgumentException($"{parts[0]} starts no drag");
+            helper.DragTo(int.Parse(parts[1]));
+        }
+
+        /// <summary>"ID[#N] ACTION X Y [ACTION X Y]...": touch events (down, move, up) on a view, X and Y
+        /// as fractions of its size; e.g. a double tap is "down X Y up X Y down X Y up X Y".</summary>
+        private void Touch(string rest)
+        {
+            var parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var view = Find(parts[0]);
+            for (int i = 1; i + 2 < parts.Length; i += 3)
+            {
+                var now = global::Android.OS.SystemClock.UptimeMillis();
+                var action = Enum.Parse<MotionEventActions>(parts[i], true);
+                view.DispatchTouchEvent(MotionEvent.Obtain(now, now, action,
+                    float.Parse(parts[i + 1]) * view.Width, float.Parse(parts[i + 2]) * view.Height, 0));
+            }
+        }
+
         private void Menu(string id)
         {
             var itemId = ResourceTable.IdOf("id", id);
@@ -237,8 +278,11 @@ namespace Babel.Host
         {
             var parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             var type = Enum.Parse<global::Android.Hardware.SensorType>(parts[0], true);
-            var values = parts.Skip(1).Select(float.Parse).Concat(new[] { 0f, 0f, 0f }).ToArray();
-            global::Android.Hardware.SensorManager.Feed(type, values[0], values[1], values[2]);
+            var values = parts.Skip(1).Select(float.Parse).ToArray();
+            float At(int i) => i < values.Length ? values[i] : 0f;
+            // Each X Y Z triple is one reading, fed in order.
+            for (int i = 0; i == 0 || i < values.Length; i += 3)
+                global::Android.Hardware.SensorManager.Feed(type, At(i), At(i + 1), At(i + 2));
         }
 
         private void Open(string path)
@@ -246,6 +290,88 @@ namespace Babel.Host
             var intent = new Intent(Intent.ActionView);
             intent.SetData(global::Android.Net.Uri.FromFile(new Java.IO.File(Path.GetFullPath(path))));
             ActivityStack.Start(app, intent, -1);
+        }
+
+        #endregion
+
+        #region Outside media client
+
+        // An outside media client the app lets browse (Android Auto's package, another app's uid).
+        private MediaBrowserCompat client;
+        private readonly List<string> clientLines = new List<string>();
+
+        private MediaBrowserCompat Client()
+        {
+            if (client?.IsConnected == true)
+                return client;
+            var service = typeof(Babel.Android.App).Assembly.GetTypes()
+                .First(t => !t.IsAbstract && typeof(AndroidX.Media.MediaBrowserServiceCompat).IsAssignableFrom(t));
+            var connection = new ClientConnection();
+            client = new MediaBrowserCompat(app, new ComponentName(app, Java.Lang.Class.FromType(service)), connection, null)
+            {
+                ClientPackageName = "com.google.android.projection.gearhead",
+                ClientUid = 10200
+            };
+            client.Connect();
+            PumpUntil(() => connection.Answered);
+            return client.IsConnected ? client : throw new InvalidOperationException("the media service refused the client");
+        }
+
+        private void PumpUntil(Func<bool> done)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!done() && DateTime.UtcNow < end)
+                Looper.MainLooper.RunPending(20);
+        }
+
+        /// <summary>Lists the children of a node (the root when no id is given).</summary>
+        private void Browse(string id)
+        {
+            var browser = Client();
+            var parent = id.Length > 0 ? id : browser.Root;
+            var children = new ClientChildren();
+            browser.Subscribe(parent, children);
+            PumpUntil(() => children.Items != null);
+            browser.Unsubscribe(parent, children);
+            clientLines.Add($"browse {parent}:");
+            foreach (var item in children.Items ?? new List<MediaBrowserCompat.MediaItem>())
+                clientLines.Add($"  {item.MediaId} | {item.Description.Title} | {item.Description.Subtitle} [{(item.IsBrowsable ? "browsable" : "playable")}]");
+        }
+
+        /// <summary>A transport command by name (play, skip-to-next, seek-to MS, play-from-search TEXT...).</summary>
+        private void Media(string rest)
+        {
+            var parts = rest.Split(' ', 2);
+            var arg = parts.Length > 1 ? parts[1] : "";
+            var controls = new MediaControllerCompat(app, Client().SessionToken).GetTransportControls();
+            var method = controls.GetType().GetMethods().FirstOrDefault(m => string.Equals(m.Name, parts[0].Replace("-", ""), StringComparison.OrdinalIgnoreCase)
+                && m.GetParameters().FirstOrDefault()?.ParameterType != typeof(PlaybackStateCompat.CustomAction))
+                ?? throw new ArgumentException($"no media command {parts[0]}");
+            var parameters = method.GetParameters();
+            method.Invoke(controls, parameters.Length == 0 ? null
+                : parameters[0].ParameterType == typeof(long) ? new object[] { long.Parse(arg) }
+                : new object[] { arg, null });
+        }
+
+        /// <summary>The user puts the app's widget on the home screen.</summary>
+        private void AddWidget()
+        {
+            var provider = typeof(Babel.Android.App).Assembly.GetTypes().First(t => typeof(global::Android.Appwidget.AppWidgetProvider).IsAssignableFrom(t));
+            global::Android.Appwidget.AppWidgetManager.AddWidget(new ComponentName(app, Java.Lang.Class.FromType(provider)));
+        }
+
+        private sealed class ClientConnection : MediaBrowserCompat.ConnectionCallback
+        {
+            public bool Answered { get; private set; }
+            public override void OnConnected() => Answered = true;
+            public override void OnConnectionFailed() => Answered = true;
+        }
+
+        private sealed class ClientChildren : MediaBrowserCompat.SubscriptionCallback
+        {
+            public IList<MediaBrowserCompat.MediaItem> Items { get; private set; }
+            public override void OnChildrenLoaded(string parentId, IList<MediaBrowserCompat.MediaItem> children) => Items = children;
+            public override void OnError(string parentId) => Items = new List<MediaBrowserCompat.MediaItem>();
         }
 
         #endregion
@@ -272,6 +398,8 @@ namespace Babel.Host
                 if (dialog.ContentView != null)
                     Print(dialog.ContentView, sb, "  ");
             }
+            if (!string.IsNullOrEmpty(ActionMode.Current?.Title))
+                sb.AppendLine($"action mode: {ActionMode.Current.Title}");
             foreach (var menu in MenuHost.VisibleItems().GroupBy(m => m.Source))
                 sb.AppendLine($"{menu.Key} menu: {string.Join(", ", menu.Select(m => $"{ResourceTable.NameOf(m.Item.ItemId) ?? AndroidIdName(m.Item.ItemId)} ({m.Item.TitleFormatted})"))}");
             foreach (var external in ActivityStack.PendingExternal)
@@ -281,12 +409,17 @@ namespace Babel.Host
             foreach (var toast in Toast.Shown)
                 sb.AppendLine($"toast: {toast}");
             Toast.Shown.Clear();
+            foreach (var line in clientLines)
+                sb.AppendLine(line);
+            clientLines.Clear();
             foreach (var posted in NotificationManager.Posted)
             {
                 var n = posted.Value;
                 var actions = n.Actions?.Any() == true ? $" [{string.Join(", ", n.Actions.Select(a => a.Title))}]" : "";
                 sb.AppendLine($"notification {posted.Key}: {n.Title} | {n.Text}{actions}");
             }
+            foreach (var widget in global::Android.Appwidget.AppWidgetManager.Shown())
+                sb.AppendLine($"widget {widget.Key}: " + string.Join(" | ", widget.Value.Values.Select(v => v.Value is int id ? ResourceTable.NameOf(id) : v.Value)));
             return sb.ToString().TrimEnd();
         }
 
@@ -304,7 +437,7 @@ namespace Babel.Host
         private static string Value(object value) => value switch
         {
             Intent i => "(" + Describe(i) + ")",
-            System.Collections.IEnumerable e when !(value is string) => "[" + string.Join(", ", e.Cast<object>().Select(Value)) + "]",
+            System.Collections.IEnumerable e when !(value is string || value is Java.Lang.ICharSequence) => "[" + string.Join(", ", e.Cast<object>().Select(Value)) + "]",
             _ => $"{value}"
         };
 
@@ -316,19 +449,39 @@ namespace Babel.Host
                 sb.AppendLine(indent + line);
             if (view is RecyclerView list)
             {
+                var drawn = DecorationTexts(list);
                 for (int i = 0; i < list.ChildCount; i++)
                 {
+                    if (drawn.TryGetValue(i, out var header))
+                        sb.AppendLine($"{indent}  -- {header} --");
                     var row = new StringBuilder();
                     Print(list.GetChildAt(i), row, "");
                     var text = string.Join(" | ", row.ToString().Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0));
                     if (text.Length > 0)
-                        sb.AppendLine($"{indent}  #{i} {text}");
+                        sb.AppendLine($"{indent}  #{i} {text}{(list.GetChildAt(i).Activated ? " [selected]" : "")}");
                 }
                 return;
             }
             if (view is ViewGroup group)
                 for (int i = 0; i < group.ChildCount; i++)
                     Print(group.GetChildAt(i), sb, indent);
+        }
+
+        /// <summary>Texts the list's item decorations draw above rows (section headers), by row: the
+        /// rows they make room above take the drawn texts in order.</summary>
+        private static Dictionary<int, string> DecorationTexts(RecyclerView list)
+        {
+            var rows = Enumerable.Range(0, list.ChildCount).Where(i => Enumerable.Range(0, list.ItemDecorationCount).Any(d =>
+            {
+                var offsets = new global::Android.Graphics.Rect();
+                list.GetItemDecorationAt(d).GetItemOffsets(offsets, list.GetChildAt(i), list, list.CurrentState());
+                return offsets.Top > 0;
+            })).ToList();
+            if (rows.Count == 0) return new Dictionary<int, string>();
+            var canvas = new global::Android.Graphics.Canvas(global::Android.Graphics.Bitmap.CreateBitmap(1, 1, global::Android.Graphics.Bitmap.Config.Argb8888));
+            for (int d = 0; d < list.ItemDecorationCount; d++)
+                list.GetItemDecorationAt(d).OnDraw(canvas, list, list.CurrentState());
+            return rows.Zip(canvas.DrawnTexts).ToDictionary(p => p.First, p => p.Second);
         }
 
         private static string Line(View view)
@@ -352,6 +505,10 @@ namespace Babel.Host
                 case ProgressBar progress:
                     if (!progress.Indeterminate) state.Add($"{progress.Progress}/{progress.Max}");
                     break;
+                case ImageView image:
+                    var bitmap = image.ImageBitmap ?? (image.Drawable as global::Android.Graphics.Drawables.BitmapDrawable)?.Bitmap;
+                    if (bitmap != null) state.Add($"image {bitmap.Width}x{bitmap.Height}");
+                    break;
                 case RecyclerView recycler:
                     state.Add($"{recycler.ChildCount} rows");
                     break;
@@ -360,7 +517,7 @@ namespace Babel.Host
                     break;
             }
             if (!view.Enabled) state.Add("disabled");
-            if (view.Activated) state.Add("selected");
+            if (view.Activated || view.Selected) state.Add("selected");
             if (id == null && string.IsNullOrEmpty(text)) return null;
             if (id != null && string.IsNullOrEmpty(text) && state.Count == 0 && !(view is ImageView || view is Button || view.Clickable)) return null;
             var s = id ?? view.GetType().Name;

@@ -142,8 +142,8 @@ namespace Com.Google.Android.Exoplayer2
         private SimpleExoPlayer(Context context)
         {
             handler = new Handler(Looper.MyLooper() ?? Looper.MainLooper);
-            var audioManager = context.GetSystemService(Context.AudioService) as global::Android.Media.AudioManager;
-            AudioSessionId = audioManager?.GenerateAudioSessionId() ?? 0;
+            // The player's own session, which the equalizer stand-in keys its settings on.
+            AudioSessionId = System.Threading.Interlocked.Increment(ref lastSessionId);
             vlc = new MediaPlayer(Vlc.Value);
             vlc.Paused += (s, e) => FromVlc(OnVlcPaused);
             vlc.EndReached += (s, e) => FromVlc(OnVlcEnded);
@@ -152,6 +152,7 @@ namespace Com.Google.Android.Exoplayer2
             vlc.TimeChanged += (s, e) => { if (!positionFromVlc) FromVlc(() => positionFromVlc = true); };
         }
 
+        private static int lastSessionId;
         public int AudioSessionId { get; }
         public int PlaybackState => state;
         public bool PlayWhenReady { get => playWhenReady; set => SetPlayWhenReady(value); }

@@ -327,6 +327,9 @@ namespace FrostWire.Libtorrent
         public void AddListener(IAlertListener listener) { lock (listeners) listeners.Add(listener); }
         public void RemoveListener(IAlertListener listener) { lock (listeners) listeners.Remove(listener); }
 
+        // No network: a magnet link never yields its metadata.
+        public byte[] FetchMagnet(string uri, int timeout, Java.IO.File tempDir) => null;
+
         public TorrentHandle Find(Sha1Hash infoHash)
         {
             lock (torrents) return torrents.GetValueOrDefault(infoHash);

@@ -1,5 +1,8 @@
 using System.Diagnostics;
 
+// Host runs play in real time: one at a time keeps their timing.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Babel.Android.Tests;
 
 /// <summary>
@@ -10,6 +13,9 @@ namespace Babel.Android.Tests;
 public sealed class HostRun
 {
     public string Data { get; } = Directory.CreateTempSubdirectory("babel-test-").FullName;
+
+    /// <summary>The app log (standard error) of the last run.</summary>
+    public string Log { get; private set; } = "";
 
     public List<string> Run(params string[] commands)
     {
@@ -28,6 +34,7 @@ public sealed class HostRun
         var output = process.StandardOutput.ReadToEnd();
         if (!process.WaitForExit(120_000))
             process.Kill();
+        Log = error.Result;
         var screens = output.Split("\n> ").ToList();
         Assert.True(screens.Count == commands.Length + 1, $"host output:\n{output}\nerrors:\n{error.Result}");
         return screens;

@@ -568,7 +568,7 @@ namespace Babel.Android.Activities.Fragments
 
         private async void PlayerMenuDialogOnItemSelected(object sender, int id)
 		{
-            if (id == Resource.Id.equalizer)
+            if (id == Resource.Id.menu_equalizer)
             {
                 // The tag lookup keeps a second equalizer from opening on repeated selection.
                 if (IsAdded && ParentFragmentManager.FindFragmentByTag("EqualizerFragment") == null)
@@ -576,7 +576,7 @@ namespace Babel.Android.Activities.Fragments
                     new EqualizerFragment().Show(ParentFragmentManager, "EqualizerFragment");
                 }
             }
-            else if (id == Resource.Id.tips)
+            else if (id == Resource.Id.menu_tips)
             {
                 if (!playerTipsDialog.IsAdded && IsAdded) // avoid crash with transactions at the same time (caused by double-click)
                 {
@@ -591,7 +591,7 @@ namespace Babel.Android.Activities.Fragments
                         ToggleChapters();
                 }
             }
-            else if (id == Resource.Id.add_bookmark)
+            else if (id == Resource.Id.menu_add_bookmark)
             {
                 await AddBookmark();
             }
@@ -1127,7 +1127,8 @@ namespace Babel.Android.Activities.Fragments
 			try
 			{
                 // ToggleChapters flips the list, so it closes here only if it was open.
-                ToggleChapters();
+                if (CanHideChaptersList)
+                    ToggleChapters();
 				MediaControllerCompat.GetMediaController(Activity)
 					.GetTransportControls()
 					.SkipToQueueItem(position);
@@ -1143,7 +1144,8 @@ namespace Babel.Android.Activities.Fragments
             try
             {
                 // ToggleChapters flips the list, so it closes here only if it was open.
-                ToggleChapters();
+                if (CanHideChaptersList)
+                    ToggleChapters();
                 // The extra keys must match, by name, those read by the handler of
                 // ActionPlayTrack.
                 var extras = new Bundle();

@@ -181,7 +181,7 @@ namespace Babel.Android.Activities.Fragments
                 int index = chapterAdapter.FindSelectedIndex();
                 // The selected chapter is placed a third of the list height from the top, so a
                 // 900-pixel list puts it 300 pixels down.
-                chaptersLayoutManager.ScrollToPositionWithOffset(Math.Abs(index), recyclerView.Height / 3);
+                chaptersLayoutManager.ScrollToPositionWithOffset(Math.Max(index, 0), recyclerView.Height / 3);
             }
             catch (Exception e)
             {

@@ -18,5 +18,7 @@ namespace Babel.Android.Services.Binding
         public List<TorrentModel> GetTorrents() => Service.Torrents.ToList();
 
         public TorrentModel GetTorrent(string infoHash) => Service.Torrents.FirstOrDefault(t => t.InfoHash == infoHash);
+
+        public void SetPriorities(string infoHash, Dictionary<int, int> priorities) => Service.SetPriorities(infoHash, priorities);
     }
 }

@@ -93,7 +93,7 @@ namespace Babel.Android.Utils.Player
                     // Decided once per gesture, from its first scroll step. Distances of 1 and 3
                     // give a ratio of 3, which means ScrollHorizontal. Float division by zero
                     // gives infinity, or NaN when both are 0, and NaN compares false.
-                    ControlState = Math.Abs(distanceY / distanceX) > 2 ? GestureControlStates.ScrollHorizontal : GestureControlStates.Scroll;
+                    ControlState = Math.Abs(distanceX / distanceY) > 2 ? GestureControlStates.ScrollHorizontal : GestureControlStates.Scroll;
 
                     if (ControlState == GestureControlStates.ScrollHorizontal)
                         ScrollHorizontalStart?.Invoke(this, EventArgs.Empty);

@@ -29,8 +29,8 @@ namespace Babel.Android.Views.Adapters
 				try
 				{
 					var mediaItem = MediaItems[position];
-					var previous = position == 0 ? MediaItems[MediaItems.Count - 1] : MediaItems[position - 1];
-					var isNewHeader = ShowHeaders && mediaItem.Subtitle != previous.Subtitle;
+					var previous = position == 0 ? null : MediaItems[position - 1];
+					var isNewHeader = ShowHeaders && (previous == null || mediaItem.Subtitle != previous.Subtitle);
 					var isSelected = SelectedItemId == mediaItem.MediaId;
 					viewHolder.Header = isNewHeader ? mediaItem.Subtitle : null;
 					viewHolder.Title.Text = mediaItem.Title;

@@ -93,7 +93,7 @@ namespace Babel.Android.Views.Dialogs
             // Only shown from API 30 (R), where the all-files access settings page exists.
             if (Build.VERSION.SdkInt >= BuildVersionCodes.R) 
             {
-                new AllFilesAccessPermissionDialog().Show(fragmentManager, nameof(DeleteAudiobookDialogFragment));
+                new AllFilesAccessPermissionDialog().Show(fragmentManager, nameof(AllFilesAccessPermissionDialog));
             }
         }
     }

@@ -105,6 +105,7 @@ namespace Babel.Android.Views.Dialogs
                 var uri = await Task.Run(() => AudiobookStorageManager.Instance.GetUriIfExists(AudiobookFile));
                 if (uri != null)
                 {
+                    DisposePlayer();
                     CreatePLayer(uri);
                 }
 

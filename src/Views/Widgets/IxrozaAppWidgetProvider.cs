@@ -2,6 +2,7 @@ using Android.App;
 using Android.Appwidget;
 using Android.Content;
 using Android.Media;
+using Android.Widget;
 using Babel.Android.Services;
 using Babel.Android.Services.Receivers;
 using NLog;
@@ -10,7 +11,7 @@ namespace Babel.Android.Views.Widgets
 {
     /// <summary>
     /// The player widget. The playback service sends it the book shown and whether it plays; the
-    /// last values are kept here for the widget to draw.
+    /// last values are kept here and drawn on every widget.
     /// </summary>
     [BroadcastReceiver(Label = "@string/app_name", Exported = true)]
     [IntentFilter(new[] { AppWidgetManager.ActionAppwidgetUpdate })]
@@ -31,9 +32,11 @@ namespace Babel.Android.Views.Widgets
 
         public static bool IsWidgetEnabled(Context context)
         {
-            var component = new ComponentName(context, Java.Lang.Class.FromType(typeof(IxrozaAppWidgetProvider)).Name);
-            return AppWidgetManager.GetInstance(context)?.GetAppWidgetIds(component)?.Length > 0;
+            return AppWidgetManager.GetInstance(context)?.GetAppWidgetIds(Component(context))?.Length > 0;
         }
+
+        private static ComponentName Component(Context context) =>
+            new ComponentName(context, Java.Lang.Class.FromType(typeof(IxrozaAppWidgetProvider)).Name);
 
         public override void OnReceive(Context context, Intent intent)
         {
@@ -60,6 +63,17 @@ namespace Babel.Android.Views.Widgets
             }
 
             Logger.Debug($"[OnReceive] {intent.Action} Title={Title} Subtitle={Subtitle} {TrackNumber}/{NumTracks} IsPlaying={IsPlaying}");
+            Draw(context, AppWidgetManager.GetInstance(context));
+        }
+
+        private static void Draw(Context context, AppWidgetManager manager)
+        {
+            var views = new RemoteViews(context.PackageName, Resource.Layout.widget_player);
+            views.SetTextViewText(Resource.Id.widget_title, Title);
+            views.SetTextViewText(Resource.Id.widget_subtitle, Subtitle);
+            views.SetTextViewText(Resource.Id.widget_chapter, NumTracks > 0 ? $"{TrackNumber}∕{NumTracks}" : null);
+            views.SetImageViewResource(Resource.Id.widget_play, IsPlaying ? Resource.Drawable.ic_pause : Resource.Drawable.ic_play_arrow);
+            manager.UpdateAppWidget(manager.GetAppWidgetIds(Component(context)), views);
         }
 
         /// <summary>
@@ -67,6 +81,7 @@ namespace Babel.Android.Views.Widgets
         /// </summary>
         public override void OnUpdate(Context context, AppWidgetManager appWidgetManager, int[] appWidgetIds)
         {
+            Draw(context, appWidgetManager);
             context.SendBroadcast(new Intent(PlayerReceiver.UPDATE_WIDGET).SetPackage(context.PackageName));
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in for the Android framework (Mono.Android): Android.Graphics and Android.Graphics.Drawables.
 // Bitmaps are SkiaSharp bitmaps, so decoding, drawing on a Canvas and PNG/JPEG output are real.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using SkiaSharp;
 
@@ -438,8 +439,12 @@ namespace Android.Graphics
             Sk.DrawRoundRect(rect.ToSk(), rx, ry, p);
         }
 
+        /// <summary>The texts drawn so far, in order (for the host's screen).</summary>
+        public List<string> DrawnTexts { get; } = new List<string>();
+
         public void DrawText(string text, float x, float y, Paint paint)
         {
+            DrawnTexts.Add(text);
             using var p = paint.ToSk();
             using var font = paint.Font();
             Sk.DrawText(text ?? "", x, y, paint.TextAlign.Sk, font, p);

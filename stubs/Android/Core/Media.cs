@@ -66,7 +66,6 @@ namespace Android.Media
         private static readonly object Sync = new object();
         private static IOnAudioFocusChangeListener holder;
         private static Handler holderHandler;
-        private static int lastSessionId;
 
         internal static AudioManager Instance { get; } = new AudioManager();
 
@@ -109,11 +108,8 @@ namespace Android.Media
 
         public AudioFocusRequest AbandonAudioFocusRequest(AudioFocusRequestClass focusRequest) => AbandonAudioFocus(focusRequest.Listener);
 
-        public int GenerateAudioSessionId()
-        {
-            lock (Sync)
-                return ++lastSessionId;
-        }
+        /// <summary>This host has no audio device to open a session on: AudioManager.ERROR (-1), as Android answers then.</summary>
+        public int GenerateAudioSessionId() => -1;
 
         /// <summary>Host side: another app took or gave back the focus. The holder's listener hears it
         /// on its handler (or the main looper); a permanent loss ends its hold. False with no holder.</summary>

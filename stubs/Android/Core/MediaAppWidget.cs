@@ -1,9 +1,11 @@
-// Stand-in for the Android framework (Mono.Android): Android.Appwidget. The home screen has no
-// widget until the host adds one (AppWidgetManager.AddWidget), which then tells its provider.
+// Stand-in for the Android framework (Mono.Android): Android.Appwidget and RemoteViews. The home
+// screen has no widget until the host adds one (AppWidgetManager.AddWidget), which then tells its
+// provider; the views a provider sends are kept for the host to print.
 using System.Collections.Generic;
 using System.Linq;
 using Android.App;
 using Android.Content;
+using Android.Widget;
 
 namespace Android.Appwidget
 {
@@ -15,6 +17,7 @@ namespace Android.Appwidget
 
         private static readonly AppWidgetManager Instance = new AppWidgetManager();
         private static readonly Dictionary<int, ComponentName> Widgets = new Dictionary<int, ComponentName>();
+        private static readonly SortedDictionary<int, RemoteViews> Views = new SortedDictionary<int, RemoteViews>();
         private static int lastId;
 
         private AppWidgetManager() { }
@@ -43,6 +46,20 @@ namespace Android.Appwidget
             lock (Widgets)
                 return Widgets.Where(w => w.Value.Equals(provider)).Select(w => w.Key).ToArray();
         }
+
+        public void UpdateAppWidget(int[] appWidgetIds, RemoteViews views)
+        {
+            lock (Widgets)
+                foreach (var id in appWidgetIds ?? new int[0])
+                    Views[id] = views;
+        }
+
+        /// <summary>Host side: what each widget on the home screen shows.</summary>
+        public static List<KeyValuePair<int, RemoteViews>> Shown()
+        {
+            lock (Widgets)
+                return Views.ToList();
+        }
     }
 
     public partial class AppWidgetProvider : BroadcastReceiver
@@ -64,5 +81,25 @@ namespace Android.Appwidget
 
         public virtual void OnUpdate(Context context, AppWidgetManager appWidgetManager, int[] appWidgetIds) { }
         public virtual void OnEnabled(Context context) { }
+    }
+}
+
+namespace Android.Widget
+{
+    public partial class RemoteViews : Java.Lang.Object
+    {
+        public RemoteViews(string packageName, int layoutId) { }
+
+        /// <summary>Host side: the text or drawable id set on each view, in the order set.</summary>
+        public List<KeyValuePair<int, object>> Values { get; } = new List<KeyValuePair<int, object>>();
+
+        public void SetTextViewText(int viewId, string text) => Set(viewId, text);
+        public void SetImageViewResource(int viewId, int srcId) => Set(viewId, srcId);
+
+        private void Set(int viewId, object value)
+        {
+            Values.RemoveAll(v => v.Key == viewId);
+            Values.Add(new KeyValuePair<int, object>(viewId, value));
+        }
     }
 }

@@ -33,7 +33,6 @@ namespace Android.Views
             public static MeasureSpecMode GetMode(int measureSpec) => (MeasureSpecMode)(measureSpec & unchecked((int)0xc0000000));
         }
 
-        public virtual void Draw(Android.Graphics.Canvas canvas) { }
         public bool ClipToOutline { get; set; }
     }
 

@@ -126,6 +126,7 @@ namespace Android.App
             Name ??= GetType().Name;
             Showing.Add(this);
             OnStart();
+            Window?.DecorView?.LayOutOnScreen();
             ShowEvent?.Invoke(this, EventArgs.Empty);
             showListener?.OnShow(this);
         }

@@ -820,6 +820,7 @@ namespace AndroidX.Fragment.App
             {
                 dialog.SetOnDismissListener(null);
                 dialog.Dismiss();
+                OnDismiss(dialog);
             }
             viewDestroyed = true;
             var manager = Manager;

@@ -206,6 +206,7 @@ namespace Android.Views
             if ((a = Attr(e, "longClickable")) != null) view.LongClickable = Bool(a) ?? false;
             if ((a = Attr(e, "tag")) != null) view.Tag = new Java.Lang.String(Text(a));
             view.ApplyXmlAttributes(name => Attr(e, name));
+            view.ApplyDrawingAttributes(name => Attr(e, name));
         }
 
         #endregion

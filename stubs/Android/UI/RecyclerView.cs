@@ -35,6 +35,8 @@ namespace AndroidX.RecyclerView.Widget
         public int ScrollState { get; private set; }
         public int ItemDecorationCount => decorations.Count;
         public Adapter GetAdapter() => adapter;
+        /// <summary>For the host: the layout state item decorations are given.</summary>
+        public State CurrentState() => new State { Count = adapter?.ItemCount ?? 0 };
         public LayoutManager GetLayoutManager() => layout;
         public RecycledViewPool GetRecycledViewPool() => pool;
         public void SetRecycledViewPool(RecycledViewPool pool) => this.pool = pool ?? new RecycledViewPool();

@@ -87,25 +87,13 @@ namespace Android.Views
         public virtual float Elevation { get; set; }
         public virtual bool LongClickable { get; set; }
 
-        // No layout pass: a view is as large as its layout parameters say, else the screen.
-        public int Width => LayoutParameters?.Width > 0 ? LayoutParameters.Width : 1080;
-        public int Height => LayoutParameters?.Height > 0 ? LayoutParameters.Height : 1920;
-        public int MeasuredWidth => Width;
-        public int MeasuredHeight => Height;
-        public int Left => 0;
-        public int Top => 0;
-        public int Right => Width;
-        public int Bottom => Height;
         public int PaddingLeft { get; private set; }
         public int PaddingTop { get; private set; }
         public int PaddingRight { get; private set; }
         public int PaddingBottom { get; private set; }
         public virtual void SetPadding(int left, int top, int right, int bottom) { PaddingLeft = left; PaddingTop = top; PaddingRight = right; PaddingBottom = bottom; }
-        public void Measure(int widthMeasureSpec, int heightMeasureSpec) { }
-        public void Layout(int l, int t, int r, int b) { }
         public virtual void RequestLayout() { }
         public virtual bool CanScrollHorizontally(int direction) => false;
-        public virtual void SetBackgroundColor(Android.Graphics.Color color) { }
         public virtual void ClearFocus() { }
 
         #region Events and listeners

@@ -46,7 +46,7 @@ namespace Babel.Android.Utils.Playback.Controller
 
         public int Volume
         {
-            set => player.Volume = value;
+            set => player.Volume = value / 100f;
         }
 
         public float Rate

@@ -5,6 +5,7 @@ using Android.OS;
 using Android.Views;
 using Babel.Android.Activities;
 using Babel.Android.Activities.Fragments;
+using Babel.Android.Utils;
 using Babel.Android.ViewModels;
 using Babel.Android.Views.Adapters;
 using NLog;
@@ -63,10 +64,12 @@ public class LibraryFragment : HomeListFragment
             }
             else
             {
+                // Shortcuts only for the folders that hold books; their parents are keys too.
+                var folders = result.ByDirectory.Keys.Where(k => result.ByDirectory[k].Count > 0).NaturalOrderBy(k => k).ToList();
                 items = new List<object>();
-                if (result.ByDirectory.Count > 0)
+                if (folders.Count > 0)
                     items.Add(new HeaderView { Title = GetString(Resource.String.library_storage) });
-                items.AddRange(result.ByDirectory.Keys.OrderBy(k => k).Select(path => new DirectoryView
+                items.AddRange(folders.Select(path => new DirectoryView
                 {
                     Icon = Resource.Drawable.ic_folder,
                     Name = System.IO.Path.GetFileName(path),

@@ -1,0 +1,143 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace Babel.Android.Tests;
+
+/// <summary>Playback (J13-J15): the service, both players, the player sheet and outside control.</summary>
+public class PlaybackTests
+{
+    private static readonly string[] Scan =
+    {
+        "tap permission_give", "allow", "tap home_empty_scan_button", "tap permission_give", "allow", "back",
+        "tap home_empty_scan_button", "wait 1500"
+    };
+
+    /// <summary>A host whose scan list holds the given books of two chapters each; player is Exo or Vlc.</summary>
+    private static HostRun Library(string player, params (string Album, string Artist, int Seconds)[] books)
+    {
+        var host = new HostRun();
+        var folder = Path.Combine(host.Data, "books");
+        foreach (var book in books)
+            Books.Book(folder, book.Album, book.Artist, 2, book.Seconds);
+        var prefs = new Dictionary<string, string[]>
+        {
+            ["ScanOnStartup"] = new[] { "string", JsonSerializer.Serialize(new[] { folder }) },
+            ["DefaultPLayer"] = new[] { "string", player }
+        };
+        Directory.CreateDirectory(Path.Combine(host.Data, "shared_prefs"));
+        File.WriteAllText(Path.Combine(host.Data, "shared_prefs", "com.babel.android.PreferencesManager.SHARED_PREFERENCES_FILE_KEY.json"), JsonSerializer.Serialize(prefs));
+        return host;
+    }
+
+    /// <summary>Scans, then runs the commands; screen i is the one after command i.</summary>
+    private static List<string> AfterScan(HostRun host, params string[] commands) =>
+        host.Run(Scan.Concat(commands).ToArray()).Skip(Scan.Length + 1).ToList();
+
+    /// <summary>The player sheet's position in the chapter, in seconds.</summary>
+    private static int Position(string screen)
+    {
+        var m = Regex.Match(screen, @"progressStart: (\d+):(\d+)");
+        Assert.True(m.Success, screen);
+        return int.Parse(m.Groups[1].Value) * 60 + int.Parse(m.Groups[2].Value);
+    }
+
+    [Theory]
+    [InlineData("Exo")]
+    [InlineData("Vlc")]
+    public void PlayFromTheListDrivesTheSheetAndIsPreparedAgainAfterARestartUntilTheEnd(string player)
+    {
+        var host = Library(player, ("Moby Dick", "Herman Melville", 40));
+        var s = AfterScan(host, "tap mediaButton", "wait 2000", "swipe player_container up", "tap mediaButtonPrime", "wait 1500",
+            "tap mediaButtonForward", "tap mediaButtonReplay", "swipe chapterPager left", "seek appCompatSeekBar 30",
+            "swipe chapterPager right", "seek appCompatSeekBar 12", "tap mediaButtonPrime");
+
+        Assert.InRange(Position(s[1]), 1, 3);
+        Assert.Contains("title: Moby Dick", s[2]);
+        Assert.Contains("author: Herman Melville", s[2]);
+        Assert.Contains("chapterNumber: 1∕2", s[2]);
+        Assert.Contains("progressEnd: -00:", s[2]);
+        var paused = Position(s[3]);
+        Assert.Equal(paused, Position(s[4]));
+        Assert.Equal(paused + 30, Position(s[5]));
+        Assert.Equal(paused + 20, Position(s[6]));
+        Assert.Contains("chapterNumber: 2∕2", s[7]);
+        Assert.Equal(30, Position(s[8]));
+        Assert.Contains("chapterNumber: 1∕2", s[9]);
+        Assert.Contains("[Replay, Play, Forward, Stop]", s[11]);
+
+        // A new start prepares the book where it was paused; played to the end, it is finished.
+        s = host.Run("swipe chapterPager left", "seek appCompatSeekBar 38", "wait 4000", "tap btnFinished");
+        Assert.Contains("chapterNumber: 1∕2", s[0]);
+        Assert.Equal(12, Position(s[0]));
+        Assert.Matches(@"title: Moby Dick .*progressBar \[3[01]/200\]", s[0]);
+        Assert.Contains("chapterNumber: 1∕2", s[3]);
+        Assert.Equal(0, Position(s[3]));
+        Assert.Matches(@"#\d+ art \| title: Moby Dick", s[4]);
+    }
+
+    [Fact]
+    public void NotificationButtonsUnpluggingSearchBrowseAndTheWidgetFollowThePlayer()
+    {
+        var host = Library("Exo", ("Moby Dick", "Herman Melville", 40), ("Emma", "Jane Austen", 40));
+        var s = AfterScan(host, "widget", "tap mediaButton", "wait 1000", "notification 1 pause", "wait 1000", "notification 1 forward",
+            "notification 1 replay", "notification 1 play", "wait 1500", "broadcast android.media.AUDIO_BECOMING_NOISY", "wait 1000",
+            "media play-from-search austen", "wait 1000", "browse", "notification 1 stop");
+
+        Assert.Matches(@"notification 1: (.+) \| \1 1 \[Replay, Pause, Forward, Stop\]", s[1]);
+        Assert.Contains("[Replay, Play, Forward, Stop]", s[3]);
+        var paused = Position(s[3]);
+        Assert.Equal(paused, Position(s[4]));
+        Assert.Equal(paused + 30, Position(s[5]));
+        Assert.Equal(paused + 20, Position(s[6]));
+        Assert.Contains("[Replay, Pause, Forward, Stop]", s[7]);
+        Assert.True(Position(s[8]) > paused + 20, s[8]);
+        Assert.Contains("[Replay, Play, Forward, Stop]", s[9]);
+        Assert.Matches(@"widget 1: (.+) \| \1 1 \| 1∕2 \| ic_play_arrow", s[9]);
+        Assert.Equal(Position(s[9]), Position(s[10]));
+        Assert.Contains("notification 1: Emma | Emma 1 [Replay, Pause, Forward, Stop]", s[12]);
+        Assert.Contains("widget 1: Emma | Emma 1 | 1∕2 | ic_pause", s[12]);
+        Assert.Contains("browse //__ROOT__:\n  //__ROOT__/recent | Recent |  [browsable]\n  //__ROOT__/authors | Authors |  [browsable]\n  //__ROOT__/storage | Storage |  [browsable]", s[13]);
+        Assert.DoesNotContain("notification 1:", s[14]);
+    }
+
+    [Fact]
+    public void ReadingSpeedPlaysFasterAndIsKeptPerBookAlsoWhenPlayedFromDetails()
+    {
+        var host = Library("Exo", ("Moby Dick", "Herman Melville", 40), ("Emma", "Jane Austen", 40));
+        var s = AfterScan(host, "tap mediaButton", "seek appCompatSeekBar 0", "wait 4000", "swipe player_container up", "tap speedButton",
+            "tap book_speed_value_3", "back", "seek appCompatSeekBar 0", "wait 4000", "tap mediaButtonPrime", "swipe player_container down",
+            "tap mediaButton#1", "wait 500", "tap title#1", "tap action_play", "wait 500");
+
+        var normal = Position(s[2]);
+        Assert.Contains("speed_value: 1.00×", s[4]);
+        Assert.Contains("speedButton: 1.5×", s[5]);
+        var fast = Position(s[8]);
+        Assert.True(fast >= normal + 1, $"{normal} s at 1.0, {fast} s at 1.5");
+        var book = Regex.Match(s[9], @"notification 1: (.+?) \|").Groups[1].Value;
+        Assert.DoesNotContain($"notification 1: {book} |", s[12]);
+        Assert.Contains("speedButton: 1×", s[12]);
+        Assert.Contains($"notification 1: {book} |", s[15]);
+        Assert.Contains("speedButton: 1.5×", s[15]);
+    }
+
+    [Fact]
+    public void AudioFocusLostForAWhilePausesAndItsReturnResumes()
+    {
+        // In process: another app taking the focus is the stand-in's part.
+        var session = new Babel.Host.HostSession(Library("Exo", ("Moby Dick", "Herman Melville", 40)).Data);
+        session.Start();
+        foreach (var command in Scan.Append("tap mediaButton").Append("wait 1000"))
+            session.Execute(command);
+
+        Assert.True(global::Android.Media.AudioManager.SimulateFocusChange(global::Android.Media.AudioFocus.LossTransient));
+        var lost = session.Execute("wait 1000");
+        var still = session.Execute("wait 1000");
+        global::Android.Media.AudioManager.SimulateFocusChange(global::Android.Media.AudioFocus.Gain);
+        var back = session.Execute("wait 1000");
+        session.Stop();
+
+        Assert.Contains("[Replay, Play, Forward, Stop]", lost);
+        Assert.Equal(Position(lost), Position(still));
+        Assert.Contains("[Replay, Pause, Forward, Stop]", back);
+    }
+}
