@@ -111,6 +111,7 @@ namespace Babel.Host
                     case "broadcast": Broadcast(rest); break;
                     case "notification": NotificationAction(rest); break;
                     case "sensor": Sensor(rest); break;
+                    case "focus": if (!global::Android.Media.AudioManager.SimulateFocusChange(Enum.Parse<global::Android.Media.AudioFocus>(rest, true))) throw new InvalidOperationException("no app holds the audio focus"); break;
                     case "open": Open(rest); break;
                     case "browse": Browse(rest); break;
                     case "media": Media(rest); break;

@@ -26,11 +26,12 @@ public class EqualizerTests
     /// the test stands in for a purchase verified during the session: after the start it writes the
     /// cache entry that the billing flow writes. That needs the app in this process.
     /// </summary>
-    [Fact(Skip = "Issue 9: the paid path is not finished yet")]
+    [Fact]
     public void PaidABandLevelAndAPresetAreAppliedSavedForTheBookAndComeBackWhenItIsPlayedAgain()
     {
         var host = PlayerLibrary.Host(30, "Alpha", "Beta");
         var s = new List<string>();
+        var start = "";
         Exception error = null;
         // The app's background work runs on this process's thread pool, which the other tests keep busy.
         ThreadPool.GetMinThreads(out var workers, out var ports);
@@ -41,7 +42,14 @@ public class EqualizerTests
             {
                 var session = new HostSession(host.Data);
                 session.Start();
-                var startAll = PlayerLibrary.ScanAndPlay.Select(session.Execute).ToList(); var start = startAll.Last(); s.AddRange(startAll);
+                // In this process the app starts slower than in the host's: wait for the rows, then the player.
+                string Until(string shown) => Enumerable.Range(0, 40).Select(_ => session.Execute("wait 250")).First(screen => screen.Contains(shown));
+                foreach (var command in PlayerLibrary.Scan)
+                    session.Execute(command);
+                Until("| mediaButton");
+                session.Execute("tap mediaButton");
+                Until("progressStart");
+                start = session.Execute("swipe player_container up");
                 global::Android.App.Application.Context
                     .GetSharedPreferences("com.babel.android.BillingCache.SHARED_PREFERENCES_FILE_KEY", FileCreationMode.Private).Edit()
                     .PutString("purchase_cache.ad_free_version", "{\"originalJson\":\"{\\\"productId\\\":\\\"ad_free_version\\\"}\",\"signature\":\"test\"}")
@@ -62,8 +70,8 @@ public class EqualizerTests
         });
         thread.Start();
         thread.Join();
-        File.WriteAllText("/tmp/player-eq2.txt", string.Join("\n>>>\n", s) + error);
         Assert.Null(error);
+        Assert.Contains("playerMenu", start);
 
         Assert.Contains("equalizer_enabled: Equalizer [off]", s[1]);
         Assert.DoesNotContain("equalizerPremiumHint", s[1]);

@@ -53,7 +53,7 @@ public class MetadataTests
             "tap moreButton", "tap metadata", "type title New Title", "type author New Author",
             "tap date", "type input 1999-05-04", "tap button1", "tap uploadCover", $"pick {cover}", "menu metadata_save",
             "tap title",
-            "back", "tap moreButton", "tap metadata", "tap searchCoverGoogleBooks", "tap result", "tap searchCover", "tap result",
+            "back", "tap moreButton", "tap metadata", "tap searchCoverGoogleBooks", "wait 3000", "tap result", "tap searchCover", "wait 3000", "tap result",
             "swipe pager left", "drag viewHandle#0 1", "tap txtTitle#0", "type title#1 Second First", "tap button1",
             "menu metadata_save", "tap mediaButton", "wait 500");
 
@@ -64,13 +64,13 @@ public class MetadataTests
         Assert.Contains("author: New Author", screens[n + 11]);
         Assert.Contains("1999", screens[n + 11]);
         Assert.Contains("art [image 20x20]", screens[n + 11]);
-        Assert.Contains("#0 result | image | title: New Title | subtitle: Web Author, 2005-06-07", screens[n + 15]);
-        Assert.Contains("lyrics: From the web.", screens[n + 16]);
-        Assert.Contains("#0 result | image [image 40x30] | title: new-title-front.png", screens[n + 17]);
-        Assert.DoesNotContain("other.png", screens[n + 17]);
-        Assert.Contains("art [image 40x30]", screens[n + 18]);
-        Assert.Contains("#0 txtTitle: Alpha 2", screens[n + 20]);
-        Assert.Contains("art [image 40x30] | title: New Title | author: Web Author | info: 2005", screens[n + 24]);
+        Assert.Contains("#0 result | image | title: New Title | subtitle: Web Author, 2005-06-07", screens[n + 16]);
+        Assert.Contains("lyrics: From the web.", screens[n + 17]);
+        Assert.Contains("#0 result | image [image 40x30] | title: new-title-front.png", screens[n + 19]);
+        Assert.DoesNotContain("other.png", screens[n + 19]);
+        Assert.Contains("art [image 40x30]", screens[n + 20]);
+        Assert.Contains("#0 txtTitle: Alpha 2", screens[n + 22]);
+        Assert.Contains("art [image 40x30] | title: New Title | author: Web Author | info: 2005", screens[n + 26]);
         Assert.Contains("chapterNumber: 1∕2", screens[^1]);
         Assert.Contains("#0 Title: Second First", screens[^1]);
     }

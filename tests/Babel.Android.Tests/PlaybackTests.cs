@@ -123,21 +123,11 @@ public class PlaybackTests
     [Fact]
     public void AudioFocusLostForAWhilePausesAndItsReturnResumes()
     {
-        // In process: another app taking the focus is the stand-in's part.
-        var session = new Babel.Host.HostSession(Library("Exo", ("Moby Dick", "Herman Melville", 40)).Data);
-        session.Start();
-        foreach (var command in Scan.Append("tap mediaButton").Append("wait 1000"))
-            session.Execute(command);
+        var s = AfterScan(Library("Exo", ("Moby Dick", "Herman Melville", 40)),
+            "tap mediaButton", "wait 1000", "focus losstransient", "wait 1000", "wait 1000", "focus gain", "wait 1000");
 
-        Assert.True(global::Android.Media.AudioManager.SimulateFocusChange(global::Android.Media.AudioFocus.LossTransient));
-        var lost = session.Execute("wait 1000");
-        var still = session.Execute("wait 1000");
-        global::Android.Media.AudioManager.SimulateFocusChange(global::Android.Media.AudioFocus.Gain);
-        var back = session.Execute("wait 1000");
-        session.Stop();
-
-        Assert.Contains("[Replay, Play, Forward, Stop]", lost);
-        Assert.Equal(Position(lost), Position(still));
-        Assert.Contains("[Replay, Pause, Forward, Stop]", back);
+        Assert.Contains("[Replay, Play, Forward, Stop]", s[3]);
+        Assert.Equal(Position(s[3]), Position(s[4]));
+        Assert.Contains("[Replay, Pause, Forward, Stop]", s[6]);
     }
 }
