@@ -5,18 +5,13 @@ namespace Babel.Android.Tests;
 /// <summary>The details screen of a scanned book and the actions of its sheet (J10).</summary>
 public class DetailsTests
 {
-    private static readonly string[] Scan =
-        { "back", "tap home_empty_scan_button", "tap permission_give", "allow", "back", "tap home_empty_scan_button", "wait 1500" };
-
     private readonly HostRun host = new();
     private readonly string books;
 
     public DetailsTests()
     {
         books = Path.Combine(host.Data, "books");
-        var prefs = Directory.CreateDirectory(Path.Combine(host.Data, "shared_prefs")).FullName;
-        File.WriteAllText(Path.Combine(prefs, "com.babel.android.PreferencesManager.SHARED_PREFERENCES_FILE_KEY.json"),
-            $"{{\"ScanOnStartup\":[\"string\",\"[\\\"{books}\\\"]\"]}}");
+        host.Preferences(books);
     }
 
     /// <summary>A tagged book of two 3 s files from 2015, with a cover.jpg: blue over an orange band.</summary>
@@ -39,7 +34,7 @@ public class DetailsTests
         return folder;
     }
 
-    private List<string> Run(params string[] commands) => host.Run(Scan.Concat(commands).ToArray());
+    private List<string> Run(params string[] commands) => host.Run(HostRun.Scan.Concat(commands).ToArray());
 
     private static string Size(string folder)
     {

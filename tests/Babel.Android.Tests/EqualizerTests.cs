@@ -44,7 +44,7 @@ public class EqualizerTests
                 session.Start();
                 // In this process the app starts slower than in the host's: wait for the rows, then the player.
                 string Until(string shown) => Enumerable.Range(0, 40).Select(_ => session.Execute("wait 250")).First(screen => screen.Contains(shown));
-                foreach (var command in PlayerLibrary.Scan)
+                foreach (var command in HostRun.Scan)
                     session.Execute(command);
                 Until("| mediaButton");
                 session.Execute("tap mediaButton");

@@ -14,8 +14,20 @@ public sealed class HostRun
 {
     public string Data { get; } = Directory.CreateTempSubdirectory("babel-test-").FullName;
 
+    /// <summary>The storage permission, then the scan of the folders to scan, from the empty home list.</summary>
+    public static readonly string[] Scan =
+        { "back", "tap home_empty_scan_button", "tap permission_give", "allow", "back", "tap home_empty_scan_button", "wait 1500" };
+
     /// <summary>The app log (standard error) of the last run.</summary>
     public string Log { get; private set; } = "";
+
+    /// <summary>Before the start: the app's preferences hold the folder to scan and these entries (",\"Name\":[\"type\",value]...").</summary>
+    public void Preferences(string scanFolder, string entries = "")
+    {
+        var prefs = Directory.CreateDirectory(Path.Combine(Data, "shared_prefs")).FullName;
+        File.WriteAllText(Path.Combine(prefs, "com.babel.android.PreferencesManager.SHARED_PREFERENCES_FILE_KEY.json"),
+            $"{{\"ScanOnStartup\":[\"string\",\"[\\\"{scanFolder}\\\"]\"]{entries}}}");
+    }
 
     public List<string> Run(params string[] commands)
     {

@@ -21,9 +21,7 @@ public class LibraryTests
         foreach (var (folder, title, author) in new[] { ("b-alpha", "Alpha Dawn", "Anna Smith"), ("a-beta", "Beta Night", "Anna Smith"), ("c-gamma", "Gamma Sea", "Bob Jones") })
             for (uint i = 1; i <= 2; i++)
                 Books.Wav(Path.Combine(books, folder, $"{i:00}.wav"), 2, $"{title} {i}", title, author, i);
-        var prefs = Directory.CreateDirectory(Path.Combine(host.Data, "shared_prefs")).FullName;
-        File.WriteAllText(Path.Combine(prefs, "com.babel.android.PreferencesManager.SHARED_PREFERENCES_FILE_KEY.json"),
-            $"{{\"ScanOnStartup\":[\"string\",\"[\\\"{books}\\\"]\"]}}");
+        host.Preferences(books);
     }
 
     private List<string> Run(params string[] commands) => host.Run(Scan.Concat(commands).ToArray()).Skip(Scan.Length).ToList();

@@ -7,9 +7,6 @@ namespace Babel.Android.Tests;
 /// <summary>The metadata tool (J11), merge and split (J12), on scanned books listed by title.</summary>
 public class MetadataTests
 {
-    private static readonly string[] Scan =
-        { "back", "tap home_empty_scan_button", "tap permission_give", "allow", "back", "tap home_empty_scan_button", "wait 1500" };
-
     private readonly HostRun host = new();
     private readonly string books, web;
     private readonly int port;
@@ -22,10 +19,8 @@ public class MetadataTests
         listener.Start();
         port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        var prefs = Directory.CreateDirectory(Path.Combine(host.Data, "shared_prefs")).FullName;
-        File.WriteAllText(Path.Combine(prefs, "com.babel.android.PreferencesManager.SHARED_PREFERENCES_FILE_KEY.json"),
-            $"{{\"ScanOnStartup\":[\"string\",\"[\\\"{books}\\\"]\"],\"HomeListSorting\":[\"string\",\"Title\"]," +
-            $"\"HomeListShowHeaders\":[\"boolean\",false],\"SearchServiceUrl\":[\"string\",\"http://localhost:{port}/\"]}}");
+        host.Preferences(books, ",\"HomeListSorting\":[\"string\",\"Title\"],\"HomeListShowHeaders\":[\"boolean\",false]," +
+            $"\"SearchServiceUrl\":[\"string\",\"http://localhost:{port}/\"]");
     }
 
     private static string Png(string path, int width, int height)
@@ -36,7 +31,7 @@ public class MetadataTests
         return path;
     }
 
-    private List<string> Run(params string[] commands) => host.Run(Scan.Concat(commands).ToArray());
+    private List<string> Run(params string[] commands) => host.Run(HostRun.Scan.Concat(commands).ToArray());
 
     [Fact]
     public void EditsMetadataCoverAndTracks()
@@ -57,7 +52,7 @@ public class MetadataTests
             "swipe pager left", "drag viewHandle#0 1", "tap txtTitle#0", "type title#1 Second First", "tap button1",
             "menu metadata_save", "tap mediaButton", "wait 500");
 
-        var n = Scan.Length;
+        var n = HostRun.Scan.Length;
         Assert.Contains("date:  04 May 1999", screens[n + 7]);
         Assert.Contains("art [image 20x20] | title: New Title | author: New Author | info: 1999", screens[n + 10]);
         Assert.Contains("title: New Title", screens[n + 11]);
@@ -85,7 +80,7 @@ public class MetadataTests
             "tap moreButton#0", "tap merge", "tap checkbox#0", "tap confirm",
             "tap moreButton#0", "tap split", "tap checkbox#2", "tap confirm");
 
-        var n = Scan.Length;
+        var n = HostRun.Scan.Length;
         Assert.Contains("#0 checkbox: Beta [off]", screens[n + 2]);
         Assert.Contains("library_RecyclerView [1 rows]", screens[n + 4]);
         Assert.Contains("title: Alpha", screens[n + 4]);

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Babel.Android.Tests;
@@ -19,13 +18,7 @@ public class PlaybackTests
         var folder = Path.Combine(host.Data, "books");
         foreach (var book in books)
             Books.Book(folder, book.Album, book.Artist, 2, book.Seconds);
-        var prefs = new Dictionary<string, string[]>
-        {
-            ["ScanOnStartup"] = new[] { "string", JsonSerializer.Serialize(new[] { folder }) },
-            ["DefaultPLayer"] = new[] { "string", player }
-        };
-        Directory.CreateDirectory(Path.Combine(host.Data, "shared_prefs"));
-        File.WriteAllText(Path.Combine(host.Data, "shared_prefs", "com.babel.android.PreferencesManager.SHARED_PREFERENCES_FILE_KEY.json"), JsonSerializer.Serialize(prefs));
+        host.Preferences(folder, $",\"DefaultPLayer\":[\"string\",\"{player}\"]");
         return host;
     }
 

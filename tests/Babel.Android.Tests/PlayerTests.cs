@@ -5,9 +5,6 @@ namespace Babel.Android.Tests;
 /// <summary>Books of three chapters (one a file) in the scan list; the first is played from the home list.</summary>
 internal static class PlayerLibrary
 {
-    internal static readonly string[] Scan =
-        { "back", "tap home_empty_scan_button", "tap permission_give", "allow", "back", "tap home_empty_scan_button", "wait 1500" };
-
     private static readonly string[] Open = { "tap mediaButton", "wait 1500", "swipe player_container up" };
 
     internal static HostRun Host(double seconds, params string[] albums)
@@ -16,14 +13,12 @@ internal static class PlayerLibrary
         var books = Path.Combine(host.Data, "books");
         foreach (var album in albums)
             Books.Book(books, album, "Jules Verne", 3, seconds);
-        var prefs = Directory.CreateDirectory(Path.Combine(host.Data, "shared_prefs")).FullName;
-        File.WriteAllText(Path.Combine(prefs, "com.babel.android.PreferencesManager.SHARED_PREFERENCES_FILE_KEY.json"),
-            $"{{\"ScanOnStartup\":[\"string\",\"[\\\"{books}\\\"]\"]}}");
+        host.Preferences(books);
         return host;
     }
 
     /// <summary>The commands that scan, play the first book and open the player.</summary>
-    internal static readonly string[] ScanAndPlay = Scan.Concat(Open).ToArray();
+    internal static readonly string[] ScanAndPlay = HostRun.Scan.Concat(Open).ToArray();
 
     /// <summary>Scans, plays, opens the player, then runs the commands; screen i is the one after command i.</summary>
     internal static List<string> Play(HostRun host, params string[] commands) =>

@@ -6,25 +6,20 @@ namespace Babel.Android.Tests;
 /// <summary>Settings and the storage move (J21), help (J23), permissions (J24), rate app (J25).</summary>
 public class SettingsTests
 {
-    private static readonly string[] Scan =
-        { "back", "tap home_empty_scan_button", "tap permission_give", "allow", "back", "tap home_empty_scan_button", "wait 1500" };
-
     private readonly HostRun host = new();
     private readonly string books;
 
     public SettingsTests()
     {
         books = Path.Combine(host.Data, "books");
-        var prefs = Directory.CreateDirectory(Path.Combine(host.Data, "shared_prefs")).FullName;
-        File.WriteAllText(Path.Combine(prefs, "com.babel.android.PreferencesManager.SHARED_PREFERENCES_FILE_KEY.json"),
-            $"{{\"ScanOnStartup\":[\"string\",\"[\\\"{books}\\\"]\"]}}");
+        host.Preferences(books);
     }
 
     [Fact]
     public void SettingsAreKeptAfterARestartAndChangeSkipPlayerAndLogging()
     {
         Books.Book(books, "Long", "Author", 1, 90);
-        host.Run(Scan.Concat(new[] { "tap home", "menu nav_settings", "tap skip_forward_container", "tap text1#6",
+        host.Run(HostRun.Scan.Concat(new[] { "tap home", "menu nav_settings", "tap skip_forward_container", "tap text1#6",
             "tap default_player_container", "tap text1#1", "tap file_logging" }).ToArray());
 
         var s = host.Run("back", "tap home", "menu nav_settings", "back", "tap title", "tap action_play", "wait 500",
@@ -100,7 +95,7 @@ public class SettingsTests
         File.WriteAllText(Path.Combine(host.Data, "shared_prefs", "com.babel.android.RateAppManager.SHARED_PREFERENCES_FILE_KEY.json"),
             "{\"STARTUP_COUNT_KEY\":[\"int\",19]}");
 
-        host.Run(Scan.Concat(new[] { "tap title", "tap action_play", "wait 4000" }).ToArray());
+        host.Run(HostRun.Scan.Concat(new[] { "tap title", "tap action_play", "wait 4000" }).ToArray());
         var unfinished = host.Log;
         host.Run("wait 300");
         var shown = host.Log;
