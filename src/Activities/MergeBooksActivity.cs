@@ -4,14 +4,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
 using Android.OS;
-using AndroidX.RecyclerView.Widget;
 using Babel.Android.Services.Receivers;
 using Babel.Android.Utils;
-using Babel.Android.Views.Adapters;
 using NLog;
-using Button = Android.Widget.Button;
-using TextView = Android.Widget.TextView;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Babel.Android.Activities
 {
@@ -20,27 +15,16 @@ namespace Babel.Android.Activities
     /// own, and the emptied books are removed.
     /// </summary>
     [Activity(Theme = "@style/BabelAppTheme")]
-    public class MergeBooksActivity : BaseAppCompatActivity
+    public class MergeBooksActivity : ChooseItemsActivity
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private readonly AudiobooksDatabase database = AudiobooksDatabase.GetInstance();
-        private readonly CheckItemAdapter adapter = new CheckItemAdapter();
         private List<AudiobookView> others = new List<AudiobookView>();
         private Guid audiobookId;
 
         protected override async void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            SetContentView(Resource.Layout.activity_choose_books);
-            SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.toolbar));
-            SupportActionBar.SetTitle(Resource.String.merge);
-            FindViewById<TextView>(Resource.Id.message).SetText(Resource.String.merge_message);
-            var confirm = FindViewById<Button>(Resource.Id.confirm);
-            confirm.SetText(Resource.String.merge);
-            confirm.Click += ConfirmOnClick;
-            var recyclerView = FindViewById<RecyclerView>(Resource.Id.items);
-            recyclerView.SetLayoutManager(new LinearLayoutManager(this));
-            recyclerView.SetAdapter(adapter);
+            ShowChooser(Resource.String.merge, Resource.String.merge_message);
 
             try
             {
@@ -59,7 +43,7 @@ namespace Babel.Android.Activities
             }
         }
 
-        private async void ConfirmOnClick(object sender, EventArgs e)
+        protected override async void ConfirmOnClick(object sender, EventArgs e)
         {
             var chosen = adapter.Checked.OrderBy(p => p).Select(p => others[p].ID).ToList();
             if (chosen.Count == 0) return;

@@ -5,15 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
 using Android.OS;
-using AndroidX.RecyclerView.Widget;
 using Babel.Android.Models;
 using Babel.Android.Services.Receivers;
 using Babel.Android.Utils;
-using Babel.Android.Views.Adapters;
 using NLog;
-using Button = Android.Widget.Button;
-using TextView = Android.Widget.TextView;
-using Toolbar = AndroidX.AppCompat.Widget.Toolbar;
 
 namespace Babel.Android.Activities
 {
@@ -22,27 +17,16 @@ namespace Babel.Android.Activities
     /// takes it and the tracks after it up to the next checked one.
     /// </summary>
     [Activity(Theme = "@style/BabelAppTheme")]
-    public class SplitBookActivity : BaseAppCompatActivity
+    public class SplitBookActivity : ChooseItemsActivity
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private readonly AudiobooksDatabase database = AudiobooksDatabase.GetInstance();
-        private readonly CheckItemAdapter adapter = new CheckItemAdapter();
         private Audiobook audiobook;
         private List<AudiobookFile> files = new List<AudiobookFile>();
 
         protected override async void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            SetContentView(Resource.Layout.activity_choose_books);
-            SetSupportActionBar(FindViewById<Toolbar>(Resource.Id.toolbar));
-            SupportActionBar.SetTitle(Resource.String.split);
-            FindViewById<TextView>(Resource.Id.message).SetText(Resource.String.split_message);
-            var confirm = FindViewById<Button>(Resource.Id.confirm);
-            confirm.SetText(Resource.String.split);
-            confirm.Click += ConfirmOnClick;
-            var recyclerView = FindViewById<RecyclerView>(Resource.Id.items);
-            recyclerView.SetLayoutManager(new LinearLayoutManager(this));
-            recyclerView.SetAdapter(adapter);
+            ShowChooser(Resource.String.split, Resource.String.split_message);
 
             try
             {
@@ -61,7 +45,7 @@ namespace Babel.Android.Activities
         private static string Name(AudiobookFile file) =>
             string.IsNullOrEmpty(file.Title) ? Path.GetFileNameWithoutExtension(file.Uri) : file.Title;
 
-        private async void ConfirmOnClick(object sender, EventArgs e)
+        protected override async void ConfirmOnClick(object sender, EventArgs e)
         {
             // The first track always stays with this book.
             if (audiobook == null || !adapter.Checked.Any(p => p > 0)) return;
