@@ -53,7 +53,6 @@ namespace Babel.Android.Activities
             Check(Resource.Id.keep_service_active, prefs.KeepPlaybackServiceActiveOnPause, v => prefs.KeepPlaybackServiceActiveOnPause = v);
             Check(Resource.Id.stop_playback_on_close, prefs.StopPlaybackOnClose, v => prefs.StopPlaybackOnClose = v);
             Check(Resource.Id.cover_on_lock_screen, prefs.ShowCoverOnLockScreen, v => prefs.ShowCoverOnLockScreen = v);
-            Check(Resource.Id.personalized_ads, prefs.PersonalizedAds, v => prefs.PersonalizedAds = v);
             Check(Resource.Id.file_logging, prefs.EnableFiLeLogging, v =>
             {
                 prefs.EnableFiLeLogging = v;

@@ -231,12 +231,6 @@ namespace Babel.Android.Utils
             set => Edit(e => e.PutBoolean(nameof(EnableFiLeLogging), value));
         }
 
-        public bool PersonalizedAds
-        {
-            get => Preferences.GetBoolean(nameof(PersonalizedAds), false);
-            set => Edit(e => e.PutBoolean(nameof(PersonalizedAds), value));
-        }
-
         public bool UserAgreedTos
         {
             get => Preferences.GetBoolean(nameof(UserAgreedTos), false);

@@ -25,6 +25,7 @@ namespace Babel.Host
     {
         private readonly string dataDirectory;
         private Babel.Android.App app;
+        private Intent rootIntent;
 
         public HostSession(string dataDirectory)
         {
@@ -52,7 +53,8 @@ namespace Babel.Host
 
             var launcher = typeof(Babel.Android.App).Assembly.GetTypes()
                 .First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
-            ActivityStack.Start(app, new Intent(app, launcher), -1);
+            rootIntent = new Intent(app, launcher);
+            ActivityStack.Start(app, rootIntent, -1);
             Pump(300);
             return Screen();
         }
@@ -62,6 +64,11 @@ namespace Babel.Host
         public void Stop()
         {
             File.WriteAllLines(PermissionsFile, global::Android.Content.PM.PackageManager.GrantedPermissions);
+            FinishActivities();
+        }
+
+        private void FinishActivities()
+        {
             while (ActivityStack.Current != null)
             {
                 ActivityStack.Current.Finish();
@@ -96,7 +103,7 @@ namespace Babel.Host
             {
                 switch (command)
                 {
-                    case "tap": Find(rest).PerformClick(); break;
+                    case "tap": if (!TapWidget(rest)) Find(rest).PerformClick(); break;
                     case "longtap": Find(rest).PerformLongClick(); break;
                     case "type": Type(rest); break;
                     case "seek": Seek(rest); break;
@@ -116,6 +123,8 @@ namespace Babel.Host
                     case "browse": Browse(rest); break;
                     case "media": Media(rest); break;
                     case "widget": AddWidget(); break;
+                    case "close": Close(); break;
+                    case "sleep": SleepEvent(rest); break;
                     case "wait": Wait(int.Parse(rest)); break;
                     case "screen": break;
                     default: return $"unknown command: {command}";
@@ -286,6 +295,22 @@ namespace Babel.Host
                 global::Android.Hardware.SensorManager.Feed(type, At(i), At(i + 1), At(i + 2));
         }
 
+        /// <summary>The user swipes the app away from the recent apps: its activities finish, then its started services hear OnTaskRemoved.</summary>
+        private void Close()
+        {
+            FinishActivities();
+            Service.RemoveTask(rootIntent);
+        }
+
+        /// <summary>Play Services classifies the user's sleep now: "CONFIDENCE [MOTION LIGHT]", each 0-100 (motion and light 1 when not given).</summary>
+        private static void SleepEvent(string rest)
+        {
+            var values = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+            var sent = global::Android.Gms.Location.ActivityRecognition.SendSleepClassifyEvents(new global::Android.Gms.Location.SleepClassifyEvent(
+                DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), values[0], values.Length > 1 ? values[1] : 1, values.Length > 2 ? values[2] : 1));
+            if (sent == 0) throw new InvalidOperationException("the app asked for no sleep events");
+        }
+
         private void Open(string path)
         {
             var intent = new Intent(Intent.ActionView);
@@ -352,6 +377,15 @@ namespace Babel.Host
             method.Invoke(controls, parameters.Length == 0 ? null
                 : parameters[0].ParameterType == typeof(long) ? new object[] { long.Parse(arg) }
                 : new object[] { arg, null });
+        }
+
+        /// <summary>A tap on a widget's view that sends something; false when no widget shows that id.</summary>
+        private static bool TapWidget(string id)
+        {
+            var click = global::Android.Appwidget.AppWidgetManager.Shown().SelectMany(w => w.Value.Clicks)
+                .FirstOrDefault(c => string.Equals(ResourceTable.NameOf(c.Key), id, StringComparison.OrdinalIgnoreCase)).Value;
+            click?.Send();
+            return click != null;
         }
 
         /// <summary>The user puts the app's widget on the home screen.</summary>

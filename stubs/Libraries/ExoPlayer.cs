@@ -121,6 +121,7 @@ namespace Com.Google.Android.Exoplayer2
 
         private static readonly Lazy<LibVLC> Vlc = new(() => new LibVLC("--no-video"));
         private const int TickMs = 50;
+        private static readonly HashSet<string> OggExtensions = new() { ".ogg", ".oga", ".opus" };
 
         private readonly Handler handler;
         private readonly MediaPlayer vlc;
@@ -262,6 +263,10 @@ namespace Com.Google.Android.Exoplayer2
                 ? new Media(Vlc.Value, uri.Path, FromType.FromPath)
                 : new Media(Vlc.Value, uri.ToString(), FromType.FromLocation);
             media.AddOption(":no-video");
+            // LibVLC's own Ogg demuxer lands seeks and start times far from where asked (or at the
+            // end); libavformat's seeks where asked, as ExoPlayer does.
+            if (OggExtensions.Contains(System.IO.Path.GetExtension(uri.Path ?? "").ToLowerInvariant()))
+                media.AddOption(":demux=avformat");
             media.AddOption(":start-paused");
             if (position > 0)
                 media.AddOption($":start-time={(position / 1000.0).ToString(CultureInfo.InvariantCulture)}");

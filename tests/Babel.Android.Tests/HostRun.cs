@@ -16,7 +16,7 @@ public sealed class HostRun
 
     /// <summary>The storage permission, then the scan of the folders to scan, from the empty home list.</summary>
     public static readonly string[] Scan =
-        { "back", "tap home_empty_scan_button", "tap permission_give", "allow", "back", "tap home_empty_scan_button", "wait 1500" };
+        { "back", "tap home_empty_scan_button", "tap permission_give", "allow", "back", "tap home_empty_scan_button", "wait 2000" };
 
     /// <summary>The app log (standard error) of the last run.</summary>
     public string Log { get; private set; } = "";

@@ -8,9 +8,6 @@ namespace Babel.Android.Tests;
 /// </summary>
 public class LibraryTests
 {
-    private static readonly string[] Scan =
-        { "back", "tap home_empty_scan_button", "tap permission_give", "allow", "back", "tap home_empty_scan_button", "wait 2000" };
-
     private readonly HostRun host = new();
     private readonly string books;
 
@@ -20,11 +17,11 @@ public class LibraryTests
         books = Path.Combine(host.Data, "external", "Audiobooks");
         foreach (var (folder, title, author) in new[] { ("b-alpha", "Alpha Dawn", "Anna Smith"), ("a-beta", "Beta Night", "Anna Smith"), ("c-gamma", "Gamma Sea", "Bob Jones") })
             for (uint i = 1; i <= 2; i++)
-                Books.Wav(Path.Combine(books, folder, $"{i:00}.wav"), 2, $"{title} {i}", title, author, i);
+                Books.Audio(Path.Combine(books, folder, $"{i:00}.wav"), 2, $"{title} {i}", title, author, i);
         host.Preferences(books);
     }
 
-    private List<string> Run(params string[] commands) => host.Run(Scan.Concat(commands).ToArray()).Skip(Scan.Length).ToList();
+    private List<string> Run(params string[] commands) => host.Run(HostRun.Scan.Concat(commands).ToArray()).Skip(HostRun.Scan.Length).ToList();
 
     /// <summary>The rows of the library list: "header: X", a book or series title, or a folder name.</summary>
     private static List<string> Rows(string screen)

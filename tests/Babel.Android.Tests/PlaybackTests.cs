@@ -5,19 +5,20 @@ namespace Babel.Android.Tests;
 /// <summary>Playback (J13-J15): the service, both players, the player sheet and outside control.</summary>
 public class PlaybackTests
 {
-    private static readonly string[] Scan =
-    {
-        "tap permission_give", "allow", "tap home_empty_scan_button", "tap permission_give", "allow", "back",
-        "tap home_empty_scan_button", "wait 1500"
-    };
+    /// <summary>HostRun's scan, with the notifications permission given instead of put off.</summary>
+    private static readonly string[] Scan = new[] { "tap permission_give", "allow" }.Concat(HostRun.Scan.Skip(1)).ToArray();
 
-    /// <summary>A host whose scan list holds the given books of two chapters each; player is Exo or Vlc.</summary>
+    /// <summary>
+    /// A host whose scan list holds the given books of two chapters each; player is Exo or Vlc.
+    /// Exo's books are Ogg files, which it must seek where asked; VLC's are WAVs, as LibVLC's own
+    /// Ogg demuxer can't (README).
+    /// </summary>
     private static HostRun Library(string player, params (string Album, string Artist, int Seconds)[] books)
     {
         var host = new HostRun();
         var folder = Path.Combine(host.Data, "books");
         foreach (var book in books)
-            Books.Book(folder, book.Album, book.Artist, 2, book.Seconds);
+            Books.Book(folder, book.Album, book.Artist, 2, book.Seconds, player == "Exo" ? ".ogg" : ".wav");
         host.Preferences(folder, $",\"DefaultPLayer\":[\"string\",\"{player}\"]");
         return host;
     }
@@ -111,6 +112,39 @@ public class PlaybackTests
         Assert.Contains("speedButton: 1×", s[12]);
         Assert.Contains($"notification 1: {book} |", s[15]);
         Assert.Contains("speedButton: 1.5×", s[15]);
+    }
+
+    [Fact]
+    public void TheWidgetsButtonPausesAndPlays()
+    {
+        var s = AfterScan(Library("Exo", ("Moby Dick", "Herman Melville", 40)), "widget", "tap mediaButton", "wait 1000", "tap widget_play", "tap widget_play");
+
+        Assert.Matches(@"widget 1: .* \| ic_pause", s[2]);
+        Assert.Contains("[Replay, Play, Forward, Stop]", s[3]);
+        Assert.Matches(@"widget 1: .* \| ic_play_arrow", s[3]);
+        Assert.Contains("[Replay, Pause, Forward, Stop]", s[4]);
+        Assert.Matches(@"widget 1: .* \| ic_pause", s[4]);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void ClosingTheAppStopsPlaybackOnlyWhenSetAndTheWidgetThenPlaysTheBookOnFromThere(bool stopOnClose)
+    {
+        var host = Library("Exo", ("Moby Dick", "Herman Melville", 40));
+        host.Preferences(Path.Combine(host.Data, "books"), $",\"StopPlaybackOnClose\":[\"boolean\",{(stopOnClose ? "true" : "false")}]");
+        var s = AfterScan(host, "widget", "tap mediaButton", "wait 2000", "close", "wait 1000", "tap widget_play", "wait 2000", "tap widget_play");
+
+        Assert.Contains("[no activity]", s[3]);
+        if (stopOnClose)
+        {
+            Assert.DoesNotContain("notification 1:", s[4]);
+            Assert.Contains("[Replay, Pause, Forward, Stop]", s[5]);
+        }
+        else
+            Assert.Contains("[Replay, Pause, Forward, Stop]", s[4]);
+        // Paused at about 4 s (2 s, stopped, 2 s more) or 3 s (2 s, 1 s more after the close).
+        Assert.InRange(Position(host.Run()[0]), 3, 5);
     }
 
     [Fact]

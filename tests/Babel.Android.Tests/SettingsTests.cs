@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
-
 namespace Babel.Android.Tests;
 
 /// <summary>Settings and the storage move (J21), help (J23), permissions (J24), rate app (J25).</summary>
@@ -36,7 +33,7 @@ public class SettingsTests
     [Fact]
     public void SwitchingToTheSdCardMovesTheDownloadAndTheDatabase()
     {
-        var torrent = Torrent("Moved");
+        var torrent = TorrentTests.Torrent(host, "Moved", inSaveFolder: true);
 
         var s = host.Run("back", $"open {torrent}", "wait 1500", "back", "tap home", "menu nav_settings",
             "tap download_to_sd_card", "wait 1000", "back", "tap title");
@@ -45,10 +42,11 @@ public class SettingsTests
         Assert.Contains("title: Moved", s[9]);
         Assert.Contains("action_play", s[10]);
         var sd = Path.Combine(host.Data, "sdcard/Android/data/com.ixroza.android/files/data");
-        var moved = Directory.GetFiles(sd, "Moved.wav", SearchOption.AllDirectories).Single();
+        var moved = Directory.GetFiles(sd, "*.wav", SearchOption.AllDirectories).Order();
+        Assert.Equal(["01.wav", "02.wav"], moved.Select(Path.GetFileName));
         Assert.Empty(Directory.GetFiles(Path.Combine(host.Data, "files/data"), "*", SearchOption.AllDirectories));
         using var db = new SQLite.SQLiteConnection(Path.Combine(host.Data, "databases", "audiobooks.db3"));
-        Assert.Equal(moved, db.ExecuteScalar<string>("SELECT Uri FROM AudiobookFile"));
+        Assert.Equal(moved, db.QueryScalars<string>("SELECT Uri FROM AudiobookFile ORDER BY Uri"));
     }
 
     [Fact]
@@ -104,19 +102,5 @@ public class SettingsTests
         Assert.DoesNotContain("review flow launched", unfinished);
         Assert.Contains("review flow launched from MainActivity", shown);
         Assert.DoesNotContain("review flow launched", host.Log);
-    }
-
-    /// <summary>A one-file torrent whose file already lies in its save folder, so the download finishes at once.</summary>
-    private string Torrent(string name)
-    {
-        var wav = Books.Wav(Path.Combine(host.Data, "in", name + ".wav"), 3, name, name, "Author");
-        var data = File.ReadAllBytes(wav);
-        var pieces = data.Chunk(16384).SelectMany(SHA1.HashData).ToArray();
-        byte[] info = [.. Encoding.ASCII.GetBytes($"d6:lengthi{data.Length}e4:name{name.Length + 4}:{name}.wav12:piece lengthi16384e6:pieces{pieces.Length}:"), .. pieces, (byte)'e'];
-        var save = Directory.CreateDirectory(Path.Combine(host.Data, "files", "data", Convert.ToHexStringLower(SHA1.HashData(info)))).FullName;
-        File.Copy(wav, Path.Combine(save, name + ".wav"));
-        var torrent = Path.Combine(host.Data, "in", name + ".torrent");
-        File.WriteAllBytes(torrent, [.. "d4:info"u8, .. info, (byte)'e']);
-        return torrent;
     }
 }

@@ -23,12 +23,13 @@ public class SleepTimerTests
     }
 
     [Fact]
-    public void SettingsKeepTheModeAndAShakeResumesAfterTheEndOfChapterPause()
+    public void SettingsKeepTheModeAShakeResumesAfterTheEndOfChapterPauseAndOnlyASureSleepLetsTheTimerRun()
     {
         var s = PlayerLibrary.Play(PlayerLibrary.Host(8, "Alpha"),
             "tap mediaButtonPrime", "tap snoozeButton", "tap timerSettings", "tap timer_mode_container", "tap text1#2", "allow",
             "tap shake_to_continue", "back", "tap snoozeButton", "tap timerSettings", "back",
-            "tap mediaButtonPrime", "tap snoozeButton", "tap timerEndChapter", "wait 7000", Shake, "wait 1000");
+            "tap mediaButtonPrime", "tap snoozeButton", "tap timerEndChapter", "wait 7000", Shake, "wait 1000",
+            "tap endOfChapterButton", "tap timerButton0", "sleep 50", "sleep 95");
 
         Assert.Contains("text1: On play [on]", s[3]);
         Assert.Contains("permission request: android.permission.ACTIVITY_RECOGNITION", s[4]);
@@ -43,5 +44,9 @@ public class SleepTimerTests
         Assert.DoesNotContain("mediaButtonPrime [selected]", s[14]);
         Assert.Contains("mediaButtonPrime [selected]", s[15]);
         Assert.InRange(PlayerLibrary.Position(s[16]), 1, 2);
+        // In sleep tracking, an unsure sleep stops the 5-minute timer as motion does, a sure one lets it run.
+        Assert.Contains("sleepTimerIndicatorContainer [selected]", s[18]);
+        Assert.Matches(@"sleepTimerIndicatorContainer\n", s[19]);
+        Assert.Contains("sleepTimerIndicatorContainer [selected]", s[20]);
     }
 }

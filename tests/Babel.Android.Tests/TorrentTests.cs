@@ -52,7 +52,7 @@ public class TorrentTests
     /// Writes a .torrent for a two-file book; with inSaveFolder its files are put where the
     /// download saves them (files/data/&lt;info hash&gt;/).
     /// </summary>
-    private static string Torrent(HostRun run, string name, bool inSaveFolder)
+    internal static string Torrent(HostRun run, string name, bool inSaveFolder)
     {
         var root = Directory.CreateTempSubdirectory("babel-torrent-").FullName;
         var folder = Books.Book(root, name, "Torrent Author");

@@ -33,9 +33,10 @@ namespace Babel.Android.Utils.Tracking
             sleepReceiver = new SleepReceiver();
             intentFilter = new IntentFilter(SleepReceiver.SLEEP_RECEIVER_ACTION);
             arClient = ActivityRecognition.GetClient(Application.Context);
+            // Play Services fills the sleep events into this intent, so it has to be mutable.
             sleepPendingIntent = PendingIntent.GetBroadcast(Application.Context, 0,
                 new Intent(SleepReceiver.SLEEP_RECEIVER_ACTION),
-                PendingIntentFlags.Immutable |
+                PendingIntentFlags.Mutable |
                 PendingIntentFlags.UpdateCurrent);
         }
 

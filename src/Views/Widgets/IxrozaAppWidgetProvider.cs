@@ -73,6 +73,12 @@ namespace Babel.Android.Views.Widgets
             views.SetTextViewText(Resource.Id.widget_subtitle, Subtitle);
             views.SetTextViewText(Resource.Id.widget_chapter, NumTracks > 0 ? $"{TrackNumber}∕{NumTracks}" : null);
             views.SetImageViewResource(Resource.Id.widget_play, IsPlaying ? Resource.Drawable.ic_pause : Resource.Drawable.ic_play_arrow);
+            // Play starts the service, which loads the last played book when nothing is loaded;
+            // pause is sent as the notification's button sends it.
+            var flags = PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent;
+            views.SetOnClickPendingIntent(Resource.Id.widget_play, IsPlaying
+                ? PendingIntent.GetBroadcast(context, 0, new Intent(PlayerReceiver.PAUSE), flags)
+                : PendingIntentCompat.GetForegroundService(context, 0, new Intent(context, typeof(BackgroundAudioService)).SetAction(PlayerReceiver.PLAY), flags));
             manager.UpdateAppWidget(manager.GetAppWidgetIds(Component(context)), views);
         }
 

@@ -56,6 +56,9 @@ namespace Android.App
         /// <summary>The running instance of a service class, or null (for in-process clients such as media browsers).</summary>
         public static Service GetRunning(Type type) => ServiceRecord.Find(type);
 
+        /// <summary>Host side: the user swipes the app's task away; each started service hears OnTaskRemoved.</summary>
+        public static void RemoveTask(Intent rootIntent) => ServiceRecord.RemoveTask(rootIntent);
+
         public virtual void OnCreate() { }
         public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId) => StartCommandResult.Sticky;
         public abstract IBinder OnBind(Intent intent);

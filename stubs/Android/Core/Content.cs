@@ -294,6 +294,14 @@ namespace Android.Content
             return intent.Component;
         }
 
+        public static void RemoveTask(Intent rootIntent)
+        {
+            List<ServiceRecord> started;
+            lock (running) started = running.Values.Where(r => r.started).ToList();
+            foreach (var record in started)
+                record.service.OnTaskRemoved(rootIntent);
+        }
+
         public static bool Stop(Intent intent)
         {
             var type = Resolve(intent);

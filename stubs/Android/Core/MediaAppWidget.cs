@@ -96,6 +96,11 @@ namespace Android.Widget
         public void SetTextViewText(int viewId, string text) => Set(viewId, text);
         public void SetImageViewResource(int viewId, int srcId) => Set(viewId, srcId);
 
+        /// <summary>Host side: what a tap on each view sends.</summary>
+        public Dictionary<int, PendingIntent> Clicks { get; } = new Dictionary<int, PendingIntent>();
+
+        public void SetOnClickPendingIntent(int viewId, PendingIntent pendingIntent) => Clicks[viewId] = pendingIntent;
+
         private void Set(int viewId, object value)
         {
             Values.RemoveAll(v => v.Key == viewId);
