@@ -133,6 +133,8 @@ namespace Babel.Android.Activities
 		protected override void OnStop()
 		{
 			base.OnStop();
+			// Binding again in OnStart restarts the indicators once connected.
+			indicatorsTimeframeJob.Stop();
 			downloadServiceReceiver.Started -= DownloadServiceReceiverOnStarted;
 			UnregisterReceiver(downloadServiceReceiver);
 			UnbindService(downloadServiceConnection);

@@ -50,6 +50,8 @@ namespace Babel.Android.Activities
         public const int AUDIOBOOK_SPLIT_REQUEST_CODE = 1003;
         public const int REQUEST_CODE_DIRECTORY_PICKER = 1001;
         public const int REQUEST_CODE_PERMISSIONS = 4;
+        public const int REQUEST_CODE_PERMISSIONS_MATCH_FILES = 5;
+        public const int REQUEST_CODE_PERMISSIONS_DELETE = 6;
         public const string AUDIOBOOK_ID = "AUDIOBOOK_ID";
 
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
@@ -731,7 +733,7 @@ namespace Babel.Android.Activities
                 .SetCancelable(false)
                 .SetPositiveButton(Resource.String.yes, (s, args) =>
                 {
-                    if (this.CheckStoragePermissions(REQUEST_CODE_PERMISSIONS))
+                    if (this.CheckStoragePermissions(REQUEST_CODE_PERMISSIONS_MATCH_FILES))
                     {
                         var intent = new Intent(this, typeof(DirectoryPickerActivity));
                         intent.PutExtra("TOOLBAR_SUBTITLE", GetString(Resource.String.directory_picker_audiobook_tooltip));
@@ -923,7 +925,7 @@ namespace Babel.Android.Activities
             {
                 var isFromTorrent = audiobook.IsFromTorrent();
                 if (removeFilesCheckBox.Checked && !isFromTorrent &&
-                    !this.CheckStoragePermissions(LibraryDetailsActivity.REQUEST_CODE_PERMISSIONS))
+                    !this.CheckStoragePermissions(LibraryDetailsActivity.REQUEST_CODE_PERMISSIONS_DELETE))
                 {
                     return;
                 }
@@ -1091,6 +1093,17 @@ namespace Babel.Android.Activities
                 {
                     await Task.Run(() => AudiobookPlayerFragment.Play(audiobook.ID));
                 }
+            }
+            // Each action asks under its own code, so a grant goes on with the action that asked.
+            else if (requestCode == REQUEST_CODE_PERMISSIONS_MATCH_FILES && grantResults.All(p => p == Permission.Granted))
+            {
+                var intent = new Intent(this, typeof(DirectoryPickerActivity));
+                intent.PutExtra("TOOLBAR_SUBTITLE", GetString(Resource.String.directory_picker_audiobook_tooltip));
+                StartActivityForResult(intent, REQUEST_CODE_DIRECTORY_PICKER);
+            }
+            else if (requestCode == REQUEST_CODE_PERMISSIONS_DELETE && grantResults.All(p => p == Permission.Granted))
+            {
+                await DeleteAudiobook();
             }
         }
     }

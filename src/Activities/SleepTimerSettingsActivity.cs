@@ -79,7 +79,8 @@ namespace Babel.Android.Activities
         {
             if (requestCode == 4001)
             {
-                if (grantResults.All(p => p == Permission.Granted))
+                // An interrupted request delivers no results, which grants nothing.
+                if (grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted))
                 {
                     OnTimerModeSelected(SleepTimerMode.SleepTracking);
                 }

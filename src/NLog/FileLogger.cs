@@ -16,6 +16,7 @@ namespace NLog
         public string LogDirectory { get; }
 
         private readonly BlockingCollection<string> queue = new BlockingCollection<string>();
+        private readonly Task consumer;
 
         public FileLogger(string logDirectory)
         {
@@ -23,7 +24,7 @@ namespace NLog
 
             LogDirectory = logDirectory;
 
-            Task.Factory.StartNew(() =>
+            consumer = Task.Factory.StartNew(() =>
             {
                 foreach (var item in queue.GetConsumingEnumerable())
                 {
@@ -50,6 +51,8 @@ namespace NLog
         public void Dispose()
         {
             queue?.CompleteAdding();
+            // The queued lines are written before the queue goes.
+            consumer?.Wait();
             queue?.Dispose();
         }
 

@@ -20,6 +20,7 @@ namespace NLog
         public string LogDirectory { get; }
 
         private readonly BlockingCollection<string> queue = new BlockingCollection<string>();
+        private readonly Task consumer;
         private readonly Runtime runtime = Runtime.GetRuntime();
 
         public string Delimiter { get; set; } = ";";
@@ -36,7 +37,7 @@ namespace NLog
 
             LogDirectory = logDirectory;
 
-            Task.Factory.StartNew(() =>
+            consumer = Task.Factory.StartNew(() =>
             {
                 foreach (var item in queue.GetConsumingEnumerable())
                 {
@@ -75,6 +76,8 @@ namespace NLog
         public void Dispose()
         {
             queue?.CompleteAdding();
+            // The queued lines are written before the queue goes.
+            consumer?.Wait();
             queue?.Dispose();
         }
     }

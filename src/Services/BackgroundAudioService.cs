@@ -299,7 +299,8 @@ namespace Babel.Android.Services
                         // The service becomes foreground before the asynchronous load so the start
                         // is satisfied right away.
                         SetNotificationForeground(false, true);
-                        HandleOnPrepareFromMediaId(preferencesManager.LastPlayedBookID, false, null);
+                        if (preferencesManager.LastPlayedBookID != null)
+                            HandleOnPrepareFromMediaId(preferencesManager.LastPlayedBookID, false, null);
                     }
                     else if (intent.Action != ACTION_NONE)
                     {
@@ -424,6 +425,8 @@ namespace Babel.Android.Services
                 catch (Exception ex)
                 {
                     Logger.Error(ex);
+                    // Null tells the client that loading failed, so it does not wait on.
+                    result.SendResult(null);
                 }
             });
         }
@@ -825,6 +828,11 @@ namespace Babel.Android.Services
                         UpdateMediaSessionMetadata();
                         MediaSessionCallbackOnPlay(false);
                     }
+                    else if (queueManager == null)
+                    {
+                        // Nothing is left to play, so the notification and the foreground go.
+                        RemoveNotification();
+                    }
                 }
                 catch (ForegroundServiceStartNotAllowedException ex)
                 {
@@ -1159,6 +1167,8 @@ namespace Babel.Android.Services
             catch (IllegalStateException ex)
             {
                 Logger.Error(ex);
+                Cleanup();
+                return false;
             }
             
             // We're creating a lot of Uri instances in QueueManager, Chapters etc.

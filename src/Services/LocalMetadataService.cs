@@ -327,9 +327,9 @@ public class LocalMetadataService : Service
 
     private async Task<List<Audiobook>> LoadFromResourcePath(CancellationToken cancellationToken)
     {
+        List<Audiobook> result = new();
         try
         {
-            List<Audiobook> result = new();
 
             var folders = AudiobookStorageManager.Instance.GetFoldersToScan();
 
@@ -355,7 +355,8 @@ public class LocalMetadataService : Service
         catch (Exception e)
         {
             Logger.Error(e);
-            return [];
+            // The books of the folders read before the failure are still saved.
+            return result;
         }
     }
 

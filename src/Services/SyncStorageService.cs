@@ -209,6 +209,8 @@ namespace Babel.Android.Services
             {
                 Logger.Error(e, $"{LogTag}\n{e}");
                 UpdateNotification(e);
+                // The error stays shown with its retry, which takes the wake lock again.
+                wakeLockManager.StayAwake(false);
 
                 Analytics.TrackEvent(LogTag, new Dictionary<string, string> { { "MoveStorage", $"Error (downloadToSdCard={downloadToSdCard})" } });
             }

@@ -72,8 +72,9 @@ namespace Babel.Android.Utils
                 palette.LightMutedSwatch
             };
 
+            // The swatch that stands out most from the background reads best.
             return swatches.Where(HasEnoughPopulation)
-                            .OrderBy(s => ColorUtils.CalculateContrast(s.Rgb, backgroundColor))
+                            .OrderByDescending(s => ColorUtils.CalculateContrast(s.Rgb, backgroundColor))
                             .FirstOrDefault()?.Rgb ?? fallbackColor;
         }
 

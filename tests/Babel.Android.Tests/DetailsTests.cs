@@ -128,8 +128,10 @@ public class DetailsTests
         using (var db = new SQLite.SQLiteConnection(Path.Combine(host.Data, "databases", "audiobooks.db3")))
             db.Execute("UPDATE Audiobook SET InfoHash = ?", "0123456789abcdef0123456789abcdef01234567");
 
-        var screens = host.Run("back", "tap title", "menu menu_more", "tap share");
+        var screens = host.Run("back", "tap moreButton", "tap share", "tap title", "menu menu_more", "tap share");
 
+        // The list's share leaves out the files that the media store hasn't indexed (here none is).
+        Assert.Contains("android.intent.action.CHOOSER android.intent.extra.INTENT=(android.intent.action.SEND_MULTIPLE type=audio/* android.intent.extra.STREAM=[])", screens[3]);
         Assert.Contains("share: Share files", screens[^2]);
         Assert.Contains($"android.intent.action.CHOOSER android.intent.extra.INTENT=(android.intent.action.SEND_MULTIPLE type=audio/* android.intent.extra.STREAM=[content://com.ixroza.android.fileprovider{folder}/01.wav, content://com.ixroza.android.fileprovider{folder}/02.wav])", screens[^1]);
     }

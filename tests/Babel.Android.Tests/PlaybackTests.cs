@@ -72,7 +72,7 @@ public class PlaybackTests
     [Fact]
     public void NotificationButtonsUnpluggingSearchBrowseAndTheWidgetFollowThePlayer()
     {
-        var host = Library("Exo", ("Moby Dick", "Herman Melville", 40), ("Emma", "Jane Austen", 40));
+        var host = Library("Exo", ("Moby Dick", "Herman Melville", 40), ("Emma", "Jane & Cassandra Austen", 40));
         var s = AfterScan(host, "widget", "tap mediaButton", "wait 1000", "notification 1 pause", "wait 1000", "notification 1 forward",
             "notification 1 replay", "notification 1 play", "wait 1500", "broadcast android.media.AUDIO_BECOMING_NOISY", "wait 1000",
             "media play-from-search austen", "wait 1000", "browse", "notification 1 stop");
@@ -92,6 +92,10 @@ public class PlaybackTests
         Assert.Contains("widget 1: Emma | Emma 1 | 1∕2 | ic_pause", s[12]);
         Assert.Contains("browse //__ROOT__:\n  //__ROOT__/recent | Recent |  [browsable]\n  //__ROOT__/authors | Authors |  [browsable]\n  //__ROOT__/storage | Storage |  [browsable]", s[13]);
         Assert.DoesNotContain("notification 1:", s[14]);
+
+        // An author node keeps a name that holds a URI's reserved characters.
+        var author = Regex.Match(host.Run("browse //__ROOT__/authors")[1], @"\n  (.+) \| Jane & Cassandra Austen \|").Groups[1].Value;
+        Assert.Contains("| Emma |", host.Run($"browse {author}")[1]);
     }
 
     [Fact]

@@ -323,6 +323,8 @@ namespace Babel.Android.Activities.Fragments
 		public override void OnDestroyView()
 		{
             base.OnDestroyView();
+            // The ticker updates this view; the next view restarts it on its first Playing state.
+            StopSeekbarUpdate();
             playerMenuDialog.ItemSelected -= PlayerMenuDialogOnItemSelected;
             playerMenu.Click -= PlayerMenuOnClick;
             if (chaptersButton != null)
@@ -460,8 +462,9 @@ namespace Babel.Android.Activities.Fragments
             Analytics.TrackEvent(TAG, new Dictionary<string, string>() { { ACTION, "Speed" } });
             if (!readingSpeedDialog.IsAdded && IsAdded) // avoid crash with transactions at the same time (caused by double-click)
             {
-                // The dialog opens at the speed last reported by the service.
-                readingSpeedDialog.PlaybackSpeed = lastPlaybackState.PlaybackSpeed;
+                // The dialog opens at the speed last reported by the service, 1× before the first
+                // report.
+                readingSpeedDialog.PlaybackSpeed = lastPlaybackState?.PlaybackSpeed ?? 1f;
                 readingSpeedDialog.Show(ParentFragmentManager, readingSpeedDialog.Tag);
             }
 		}
@@ -593,7 +596,14 @@ namespace Babel.Android.Activities.Fragments
             }
             else if (id == Resource.Id.menu_add_bookmark)
             {
-                await AddBookmark();
+                try
+                {
+                    await AddBookmark();
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(e);
+                }
             }
 		}
 

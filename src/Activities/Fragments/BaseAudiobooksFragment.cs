@@ -387,14 +387,21 @@ namespace Babel.Android.Activities.Fragments
                         var contentResolver = global::Android.App.Application.Context.ContentResolver;
 
                         var cursor = contentResolver.Query(contentUri, null, selection, new[] { file.Name }, null);
-                        cursor.MoveToFirst();
+                        try
+                        {
+                            // A file the media store has not indexed (a cover image) is left out.
+                            if (!cursor.MoveToFirst())
+                                return null;
 
-                        var contentUriString = cursor.GetString(cursor.GetColumnIndex(MediaStore.MediaColumns.DocumentId));
-                        cursor.Close();
-                        
-                        return global::Android.Net.Uri.Parse($"content://{contentUriString}");
+                            var contentUriString = cursor.GetString(cursor.GetColumnIndex(MediaStore.MediaColumns.DocumentId));
+                            return global::Android.Net.Uri.Parse($"content://{contentUriString}");
+                        }
+                        finally
+                        {
+                            cursor.Close();
+                        }
                     });
-                    return contentUris.Cast<IParcelable>().ToList();
+                    return contentUris.Where(uri => uri != null).Cast<IParcelable>().ToList();
                 });
                 
                 var shareIntent = new Intent(Intent.ActionSendMultiple);
@@ -434,11 +441,13 @@ namespace Babel.Android.Activities.Fragments
             try
             {
                 // Deletion runs in the background. The Activity is checked again after the await
-                // because the fragment may have been detached meanwhile.
-                await Task.Run(() => AudiobookStorageManager.Instance.Delete(selectedAudiobook));
+                // because the fragment may have been detached meanwhile, and the book is kept
+                // because another one may have been selected meanwhile.
+                var audiobook = selectedAudiobook;
+                await Task.Run(() => AudiobookStorageManager.Instance.Delete(audiobook));
                 if (Activity == null) return;
                 Toast.MakeText(Activity, Resource.String.file_delete_done_prompt, ToastLength.Short)?.Show();
-                Activity.NotifyFilesDeleted(new[] { selectedAudiobook.ID.ToString() });
+                Activity.NotifyFilesDeleted(new[] { audiobook.ID.ToString() });
             }
             catch (System.Exception e)
             {

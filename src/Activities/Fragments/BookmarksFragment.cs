@@ -104,6 +104,9 @@ namespace Babel.Android.Activities.Fragments
 
             adapter.ItemClick -= AdapterOnItemClick;
             adapter.MoreClick -= AdapterOnMoreClick;
+
+            // The next view's adapter starts empty, so its first refresh must load the book again.
+            audiobookId = Guid.Empty;
         }
 
         public async override void OnActivityResult(int requestCode, int resultCode, Intent data)

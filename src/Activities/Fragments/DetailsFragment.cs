@@ -334,16 +334,18 @@ namespace Babel.Android.Activities.Fragments
         {
             try
             {
+                // Kept, as the field is cleared when the view is destroyed meanwhile.
+                var deleted = audiobook;
                 await Task.Run(() =>
                 {
-                    AudiobookStorageManager.Instance.Delete(audiobook);
+                    AudiobookStorageManager.Instance.Delete(deleted);
                 });
 
                 if (Activity == null)
                     return;
 
                 Toast.MakeText(Activity, Resource.String.delete_saved_files_completed, ToastLength.Short).Show();
-                Activity.NotifyFilesDeleted(new[] { audiobook.ID.ToString() });
+                Activity.NotifyFilesDeleted(new[] { deleted.ID.ToString() });
             }
             catch (Exception e)
             {
@@ -543,7 +545,12 @@ namespace Babel.Android.Activities.Fragments
                 // back by the query.
                 UpdateCover(audiobookId);
 
-                audiobook = await AudiobooksDatabase.GetInstance().GetAudiobookDetails(audiobookId);
+                var details = await AudiobooksDatabase.GetInstance().GetAudiobookDetails(audiobookId);
+                // A load that a newer one cancelled meanwhile leaves the newer book in place.
+                if (cancellationToken.IsCancellationRequested)
+                    return;
+
+                audiobook = details;
                 if (audiobook == null)
                 {
                     // The book no longer exists in the database, so leave this screen through the

@@ -132,6 +132,7 @@ public class MetadataToolCoverFragment : AndroidX.Fragment.App.Fragment, IReques
         catch (Exception e)
         {
             Logger.Error(e);
+            return false;
         }
         return true;
     }
@@ -325,10 +326,17 @@ public class MetadataToolCoverFragment : AndroidX.Fragment.App.Fragment, IReques
         if (coverUri != null)
         {
             IFutureTarget target = Glide.With(Context.ApplicationContext).Download(coverUri).Submit();
-            // Get blocks until the download finishes, so Save must not run on the main thread.
-            if (target.Get() is File file) CoverStorageManager.Instance.Save(Holder.Audiobook.ID, file.Path);
-            // The target is released once the file has been handed to CoverStorageManager.
-            Glide.With(Context.ApplicationContext).Clear(target);
+            try
+            {
+                // Get blocks until the download finishes, so Save must not run on the main thread.
+                if (target.Get() is File file) CoverStorageManager.Instance.Save(Holder.Audiobook.ID, file.Path);
+            }
+            finally
+            {
+                // The target is released once the file has been handed to CoverStorageManager,
+                // or the download has failed.
+                Glide.With(Context.ApplicationContext).Clear(target);
+            }
         }
         else if (!CoverStorageManager.Instance.Exists(Holder.Audiobook.ID))
         {

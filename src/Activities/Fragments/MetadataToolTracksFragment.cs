@@ -93,6 +93,7 @@ namespace Babel.Android.Activities.Fragments
             catch (Exception e)
             {
                 Logger.Error(e);
+                return false;
             }
             return true;
         }
@@ -171,9 +172,9 @@ namespace Babel.Android.Activities.Fragments
         {
             try
             {
-                // A single-choice list does not close itself, so it is hidden as soon as an option
-                // is picked.
-                sortDialog?.Hide();
+                // A single-choice list does not close itself, so it is dismissed as soon as an
+                // option is picked.
+                sortDialog?.Dismiss();
                 sortDialog = null;
                 currentTrackSort = args.Which;
                 // The indices must follow the order of metadata_track_sort_options: 0 default

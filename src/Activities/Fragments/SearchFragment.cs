@@ -134,13 +134,14 @@ public class SearchFragment : BaseAudiobooksFragment
                 .Select(m => m.Value.ToLower()).ToArray();
 
             var result = new List<object>();
+            // Text without letters or digits gives no words, and then nothing matches.
             var series = library.Series
-                .Where(a => query.All(w => a.Author?.ToLower().Contains(w) == true ||
+                .Where(a => query.Length > 0 && query.All(w => a.Author?.ToLower().Contains(w) == true ||
                                            a.Title?.ToLower().Contains(w) == true))
                 .NaturalOrderBy(a => a.Title);
 
             var audiobooks = library.Audiobooks
-                .Where(a => query.All(w => a.Author?.ToLower().Contains(w) == true ||
+                .Where(a => query.Length > 0 && query.All(w => a.Author?.ToLower().Contains(w) == true ||
                                            a.Title?.ToLower().Contains(w) == true))
                 .NaturalOrderBy(a => a.Title);
 

@@ -86,8 +86,9 @@ namespace Babel.Android.Utils.Playback
 				// browse request rebuilds it. Only books whose storage exists are kept.
 				if (LibraryResult == null || reloadLibrary)
 				{
-					LibraryResult = await LibraryViewModel.LoadLibrary(view => AudiobookStorageManager.Instance.Exists(view));
+					// Cleared before the load, so a change during it is kept for the next request.
 					reloadLibrary = false;
+					LibraryResult = await LibraryViewModel.LoadLibrary(view => AudiobookStorageManager.Instance.Exists(view));
 				}
 
 				switch (id)
@@ -216,7 +217,7 @@ namespace Babel.Android.Utils.Playback
 			foreach (var author in result.ByAuthor.Keys.OrderBy(k => k))
 			{
 				using (MediaBrowserCompat.MediaItem item = CreateMediaItem(
-						AUTHOR_ID + "?author=" + author,
+						AUTHOR_ID + "?author=" + Uri.Encode(author),
 						string.IsNullOrEmpty(author) ? Context.GetString(Resource.String.library_no_author) : author)
 					)
 				{
@@ -313,7 +314,7 @@ namespace Babel.Android.Utils.Playback
 				foreach (StorageInfo info in storages)
 				{
 					string name = info.IsSdCard ? Context.GetString(Resource.String.library_storage_sd_card) : Build.Manufacturer + " " + Build.Model;
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + info.RootPath, name))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(info.RootPath), name))
 					{
 						audiobooks.Add(item);
 					}
@@ -322,7 +323,7 @@ namespace Babel.Android.Utils.Playback
 				string internalStoragePath = TorrentStorageManager.Instance.Storage.AbsolutePath;
 				if (result.ByDirectory.ContainsKey(internalStoragePath))
 				{
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + internalStoragePath, Context.GetString(Resource.String.library_application)))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(internalStoragePath), Context.GetString(Resource.String.library_application)))
 					{
 						audiobooks.Add(item);
 					}
@@ -349,7 +350,7 @@ namespace Babel.Android.Utils.Playback
 				favorites = favorites.Where(f => result.ByDirectory.ContainsKey(f)).NaturalOrderBy(f => f).ToList();
 				foreach (string favorite in favorites)
 				{
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + favorite, GetFileName(favorite)))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(favorite), GetFileName(favorite)))
 					{
 						audiobooks.Add(item);
 					}
@@ -366,7 +367,7 @@ namespace Babel.Android.Utils.Playback
 				paths = paths.NaturalOrderBy(GetFileName).ToList();
 				foreach (string path in paths)
 				{
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + path, GetFileName(path)))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(path), GetFileName(path)))
 					{
 						audiobooks.Add(item);
 					}
@@ -392,7 +393,7 @@ namespace Babel.Android.Utils.Playback
 				List<string> childDirectories = GetAudiobookDirectories(param, result);
 				foreach (string directory in childDirectories)
 				{
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + directory, GetFileName(directory)))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(directory), GetFileName(directory)))
 					{
 						audiobooks.Add(item);
 					}

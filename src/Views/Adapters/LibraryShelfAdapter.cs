@@ -115,8 +115,9 @@ namespace Babel.Android.Views.Adapters
 			}
 			else
 			{
-				viewHolder.Art.SetImageResource(GetDefaultCoverResource());
+				// Cleared first, as clearing an earlier request empties the view.
 				Glide.With(viewHolder.Art.Context.ApplicationContext).Clear(viewHolder.Art);
+				viewHolder.Art.SetImageResource(GetDefaultCoverResource());
 			}
 
 			// Observers are added only when actions are shown and an owner is set. OnViewRecycled

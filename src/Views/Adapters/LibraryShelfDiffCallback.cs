@@ -32,7 +32,7 @@ namespace Babel.Android.Views.Adapters
         {
             OldItems = oldItems;
             NewItems = newItems;
-            UpdatedItemIds = updatedItemIds;
+            UpdatedItemIds = updatedItemIds ?? new List<Guid>();
         }
 
         public override bool AreItemsTheSame(int oldItemPosition, int newItemPosition)

@@ -37,12 +37,13 @@ public abstract class BaseBottomSheetDialogFragment : BottomSheetDialogFragment
 
     public override void OnDestroyView()
     {
-        base.OnDestroyView();
-
+        // Before base, which dismisses the dialog and lets it go.
         if (Dialog != null)
         {
             Dialog.ShowEvent -= DialogOnShowEvent;
         }
+
+        base.OnDestroyView();
     }
 
     public override void OnStart()

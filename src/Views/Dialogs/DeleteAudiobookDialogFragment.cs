@@ -55,7 +55,8 @@ namespace Babel.Android.Views.Dialogs {
             }
             catch (Exception e) {
                 Logger.Error(e);
-                Context?.ShowDefaultErrorToast();
+                // The tap has dismissed the dialog, so the toast goes through the application.
+                global::Android.App.Application.Context.ShowDefaultErrorToast();
             }
         }
 

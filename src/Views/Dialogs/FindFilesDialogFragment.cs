@@ -28,6 +28,7 @@ public class FindFilesDialogFragment : BaseDialogFragment
     protected string Path { get; set; }
     protected List<AudiobookView> Audiobooks { get; set; }
     private ProgressBar progress;
+    private bool started;
 
     public FindFilesDialogFragment()
     {
@@ -59,10 +60,12 @@ public class FindFilesDialogFragment : BaseDialogFragment
 
         try
         {
-            if (Audiobooks == null)
+            // OnStart runs again when the user comes back; the matching runs once.
+            if (Audiobooks == null || started)
             {
                 return;
             }
+            started = true;
 
             progress.Indeterminate = true;
             

@@ -203,6 +203,8 @@ namespace Babel.Android.Views.Dialogs
 
             // Create media player object.
             mediaPlayer = new CustomMediaPlayer(media);
+            // The player holds its own reference to the media.
+            media.Dispose();
             mediaPlayer.Playing += MediaPlayerOnPlaying;
             mediaPlayer.Paused += MediaPlayerOnPaused;
             mediaPlayer.PositionChanged += MediaPlayerOnPositionChanged;

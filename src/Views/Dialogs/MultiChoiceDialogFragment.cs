@@ -21,6 +21,31 @@ namespace Babel.Android.Views.Dialogs
         protected EventHandler<bool[]> PositiveHandler;
         protected EventHandler<DialogClickEventArgs> NegativeHandler;
 
+        public override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            if (savedInstanceState == null)
+                return;
+
+            // A rebuilt fragment (after a rotation) gets back its texts and choices. The handlers
+            // belong to the screen that made it and are not kept.
+            Title = savedInstanceState.GetInt(nameof(Title));
+            PositiveButtonText = savedInstanceState.GetInt(nameof(PositiveButtonText));
+            NegativeButtonText = savedInstanceState.GetInt(nameof(NegativeButtonText));
+            ChoiceItems = savedInstanceState.GetStringArray(nameof(ChoiceItems));
+            CheckedItems = savedInstanceState.GetBooleanArray(nameof(CheckedItems));
+        }
+
+        public override void OnSaveInstanceState(Bundle outState)
+        {
+            base.OnSaveInstanceState(outState);
+            outState.PutInt(nameof(Title), Title);
+            outState.PutInt(nameof(PositiveButtonText), PositiveButtonText);
+            outState.PutInt(nameof(NegativeButtonText), NegativeButtonText);
+            outState.PutStringArray(nameof(ChoiceItems), ChoiceItems);
+            outState.PutBooleanArray(nameof(CheckedItems), CheckedItems);
+        }
+
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
             return new AlertDialog.Builder(Activity)

@@ -117,6 +117,8 @@ namespace Babel.Android.Utils.Playback.Controller
                 mediaPlayer.HasError = false;
                 mediaPlayer.Media = media;
             }
+            // The player holds its own reference to the media.
+            media.Dispose();
         }
 
         public void UnbindMediaPlayer()
