@@ -1089,19 +1089,19 @@ namespace Babel.Android.Activities
         {
             if (requestCode == REQUEST_CODE_PERMISSIONS)
             {
-                if (grantResults.All(p => p == Permission.Granted))
+                if (grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted))
                 {
                     await Task.Run(() => AudiobookPlayerFragment.Play(audiobook.ID));
                 }
             }
             // Each action asks under its own code, so a grant goes on with the action that asked.
-            else if (requestCode == REQUEST_CODE_PERMISSIONS_MATCH_FILES && grantResults.All(p => p == Permission.Granted))
+            else if (requestCode == REQUEST_CODE_PERMISSIONS_MATCH_FILES && grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted))
             {
                 var intent = new Intent(this, typeof(DirectoryPickerActivity));
                 intent.PutExtra("TOOLBAR_SUBTITLE", GetString(Resource.String.directory_picker_audiobook_tooltip));
                 StartActivityForResult(intent, REQUEST_CODE_DIRECTORY_PICKER);
             }
-            else if (requestCode == REQUEST_CODE_PERMISSIONS_DELETE && grantResults.All(p => p == Permission.Granted))
+            else if (requestCode == REQUEST_CODE_PERMISSIONS_DELETE && grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted))
             {
                 await DeleteAudiobook();
             }
