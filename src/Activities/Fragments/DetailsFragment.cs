@@ -546,12 +546,7 @@ namespace Babel.Android.Activities.Fragments
                 UpdateCover(audiobookId);
 
                 var details = await AudiobooksDatabase.GetInstance().GetAudiobookDetails(audiobookId);
-                // A load that a newer one cancelled meanwhile leaves the newer book in place.
-                if (cancellationToken.IsCancellationRequested)
-                    return;
-
-                audiobook = details;
-                if (audiobook == null)
+                if (details == null)
                 {
                     // The book no longer exists in the database, so leave this screen through the
                     // back stack entry named after the book id.
@@ -560,9 +555,11 @@ namespace Babel.Android.Activities.Fragments
                 }
 
                 // A newer library result may have started another load while the database query
-                // ran. In that case this one stops here.
-                if (audiobook == null || cancellationToken.IsCancellationRequested)
+                // ran. In that case this one stops here, before it replaces the newer book.
+                if (details == null || cancellationToken.IsCancellationRequested)
                     return;
+
+                audiobook = details;
 
                 UpdateInfo(audiobook);
                 UpdateIndicators(audiobook);

@@ -135,13 +135,16 @@ public class SearchFragment : BaseAudiobooksFragment
 
             var result = new List<object>();
             // Text without letters or digits gives no words, and then nothing matches.
+            if (query.Length == 0)
+                return result;
+
             var series = library.Series
-                .Where(a => query.Length > 0 && query.All(w => a.Author?.ToLower().Contains(w) == true ||
+                .Where(a => query.All(w => a.Author?.ToLower().Contains(w) == true ||
                                            a.Title?.ToLower().Contains(w) == true))
                 .NaturalOrderBy(a => a.Title);
 
             var audiobooks = library.Audiobooks
-                .Where(a => query.Length > 0 && query.All(w => a.Author?.ToLower().Contains(w) == true ||
+                .Where(a => query.All(w => a.Author?.ToLower().Contains(w) == true ||
                                            a.Title?.ToLower().Contains(w) == true))
                 .NaturalOrderBy(a => a.Title);
 
