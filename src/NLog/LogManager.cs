@@ -1,30 +1,5 @@
-using Android.OS;
-using Android.Runtime;
-using System;
 using System.IO;
 using System.Linq;
-
-namespace JetBrains.Annotations
-{
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field |
-                    AttributeTargets.Event | AttributeTargets.Interface | AttributeTargets.Parameter |
-                    AttributeTargets.Delegate | AttributeTargets.GenericParameter)]
-    internal sealed class NotNullAttribute : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Delegate)]
-    internal sealed class StringFormatMethodAttribute : Attribute
-    {
-        public StringFormatMethodAttribute([NotNull] string formatParameterName)
-        {
-            FormatParameterName = formatParameterName;
-        }
-        
-        [NotNull]
-        public string FormatParameterName { get; }
-    }
-}
 
 namespace NLog
 {
