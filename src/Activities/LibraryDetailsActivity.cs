@@ -498,15 +498,15 @@ namespace Babel.Android.Activities
         {
             if (downloadingFiles != null && downloadingFiles.Any())
             {
-                var isNotDownloaded = downloadingFiles.Any(s => s.ProgrressPercent < 100);
+                var isNotDownloaded = downloadingFiles.Any(s => s.ProgressPercent < 100);
                 if (isNotDownloaded)
                 {
                     var totalSize = downloadingFiles.Sum(s => s.Size);
-                    var totalProgrress = downloadingFiles.Sum(s => s.Progrress);
+                    var totalProgress = downloadingFiles.Sum(s => s.Progress);
 
-                    var totalProgrressPercent = totalProgrress / (double) totalSize * 100;
+                    var totalProgressPercent = totalProgress / (double) totalSize * 100;
 
-                    Logger.Debug($"[UpdateActionButtons] Downloading {torrentModel.Status?.State} {(int) totalProgrressPercent}");
+                    Logger.Debug($"[UpdateActionButtons] Downloading {torrentModel.Status?.State} {(int) totalProgressPercent}");
 
                     RunOnUiThread(() =>
                     {
@@ -520,9 +520,9 @@ namespace Babel.Android.Activities
                         {
                             Hide(progressBarContainer);
                         }
-                        progressBar.Progress = (int)totalProgrressPercent;
+                        progressBar.Progress = (int)totalProgressPercent;
                         progressBar.Indeterminate = torrentModel.Status?.State != TorrentStateModel.Downloading;
-                        progressValue.Text = $"{(int) totalProgrressPercent}%";
+                        progressValue.Text = $"{(int) totalProgressPercent}%";
                     });
                 }
                 else

@@ -210,7 +210,7 @@ namespace Babel.Android.Activities
             }
 
             SupportActionBar.Title = selected.Name;
-            SupportActionBar.Subtitle = $"{selected.Status?.State.ToString(this)} • {(int)selected.TotalProgrressPercent}%";
+            SupportActionBar.Subtitle = $"{selected.Status?.State.ToString(this)} • {(int)selected.TotalProgressPercent}%";
             empty.Visibility = ViewStates.Gone;
 
             var members = fileManager.Directories.Select(d => ToMemberView(d, true, fileManager.GetAllFilePaths(d)))
@@ -236,7 +236,7 @@ namespace Babel.Android.Activities
         {
             var files = selected.FileStates.Where(f => paths.Contains(f.OrigPath)).ToList();
             var size = files.Sum(f => f.Size);
-            var progress = files.Sum(f => f.Progrress);
+            var progress = files.Sum(f => f.Progress);
 
             return new TorrentMemberView
             {
@@ -245,7 +245,7 @@ namespace Babel.Android.Activities
                 Name = name,
                 TotalSizeFormatted = this.FormatBytes(size),
                 TotalProgressFormatted = this.FormatBytes(progress),
-                ProgrressPercent = (int)(progress * 100 / Math.Max(1, size)),
+                ProgressPercent = (int)(progress * 100 / Math.Max(1, size)),
                 Priority = files.Select(f => f.Priority).DefaultIfEmpty().Max()
             };
         }

@@ -224,7 +224,7 @@ namespace Babel.Android.Services
 
             var active = torrents.Where(t => t.Status?.State != TorrentStateModel.Finished).ToList();
             builder.SetContentText(string.Join(", ", active.Select(t => t.Name)))
-                .SetProgress(100, (int)(active.Sum(t => t.TotalProgrress) * 100 / Math.Max(1, active.Sum(t => t.TotalSize))), false);
+                .SetProgress(100, (int)(active.Sum(t => t.TotalProgress) * 100 / Math.Max(1, active.Sum(t => t.TotalSize))), false);
             NotificationManagerCompat.From(this).Notify(NOTIFICATION_ID, builder.Build());
         }
 
@@ -241,8 +241,8 @@ namespace Babel.Android.Services
                 Name = handle.Name(),
                 HasMetadata = status.HasMetadata,
                 TotalSize = status.TotalWanted(),
-                TotalProgrress = status.TotalWantedDone(),
-                TotalProgrressPercent = status.Progress() * 100,
+                TotalProgress = status.TotalWantedDone(),
+                TotalProgressPercent = status.Progress() * 100,
                 Status = new TorrentStatusModel { State = status.GetTorrentState(), DownloadRate = status.DownloadRate() },
                 FileStates = Enumerable.Range(0, files.NumFiles()).Select(i => new TorrentFileModel
                 {
@@ -250,8 +250,8 @@ namespace Babel.Android.Services
                     OrigPath = files.FilePath(i),
                     Priority = priorities[i].Swig(),
                     Size = files.FileSize(i),
-                    Progrress = progress[i],
-                    ProgrressPercent = (int)(progress[i] * 100 / Math.Max(1, files.FileSize(i)))
+                    Progress = progress[i],
+                    ProgressPercent = (int)(progress[i] * 100 / Math.Max(1, files.FileSize(i)))
                 }).ToList()
             };
         }

@@ -9,7 +9,7 @@ namespace Babel.Android.Services
         public string OrigPath { get; set; }
         public int Priority { get; set; }
         public long Size { get; set; }
-        public long Progrress { get; set; }
-        public int ProgrressPercent { get; set; }
+        public long Progress { get; set; }
+        public int ProgressPercent { get; set; }
     }
 }

@@ -11,8 +11,8 @@ namespace Babel.Android.Services
         public string Name { get; set; }
         public bool HasMetadata { get; set; }
         public long TotalSize { get; set; }
-        public long TotalProgrress { get; set; }
-        public double TotalProgrressPercent { get; set; }
+        public long TotalProgress { get; set; }
+        public double TotalProgressPercent { get; set; }
         public TorrentStatusModel Status { get; set; }
         public List<TorrentFileModel> FileStates { get; set; }
     }

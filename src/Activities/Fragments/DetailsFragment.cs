@@ -727,9 +727,9 @@ namespace Babel.Android.Activities.Fragments
 
                 // The percentage is truncated to an int. The bar is indeterminate unless the
                 // torrent state is Downloading.
-                progressBar.Progress = (int)model.TotalProgrressPercent;
+                progressBar.Progress = (int)model.TotalProgressPercent;
                 progressBar.Indeterminate = model.Status?.State != TorrentStateModel.Downloading;
-                progressValue.Text = $"{(int)model.TotalProgrressPercent}%";
+                progressValue.Text = $"{(int)model.TotalProgressPercent}%";
 
                 return true;
             }

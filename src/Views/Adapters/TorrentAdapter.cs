@@ -43,9 +43,9 @@ public class TorrentAdapter : RecyclerView.Adapter {
         if (holder is TorrentViewHolder viewHolder) {
             var torrent = (TorrentModel) obj;
             // The cast truncates, so 99.7 shows 99%.
-            int progressPercent = (int) torrent.TotalProgrressPercent;
+            int progressPercent = (int) torrent.TotalProgressPercent;
             string totalSize = DataUtils.FormatBytes(Context, torrent.TotalSize);
-            string totalProgress = DataUtils.FormatBytes(Context, torrent.TotalProgrress);
+            string totalProgress = DataUtils.FormatBytes(Context, torrent.TotalProgress);
             // With no status yet, the rate shows as zero.
             string downloadRate = DataUtils.FormatBytes(Context, torrent.Status?.DownloadRate ?? 0, " ");
             string perSecondsLabel = Context.GetString(Resource.String.list_unit_seconds);

@@ -47,11 +47,11 @@ public class TorrentFilesAdapter : RecyclerView.Adapter, ITorrentFilesViewHolder
     }
 
     private void BindProgressInfo(TorrentFilesViewHolder viewHolder, TorrentMemberView item) {
-        viewHolder.Info.Text = $"{item.ProgrressPercent}% • {item.TotalProgressFormatted} / {item.TotalSizeFormatted}";
+        viewHolder.Info.Text = $"{item.ProgressPercent}% • {item.TotalProgressFormatted} / {item.TotalSizeFormatted}";
         // Setting Checked here fires CheckedChange. The holder forwards it only while the box is
         // pressed, so binding never reports a priority change.
         viewHolder.Priority.Checked = item.Priority > 0;
-        viewHolder.Progress.Progress = item.ProgrressPercent;
+        viewHolder.Progress.Progress = item.ProgressPercent;
         // Progress is shown only for members with priority above zero.
         viewHolder.Progress.Visibility = item.Priority > 0 ? ViewStates.Visible : ViewStates.Gone;
     }

@@ -17,7 +17,7 @@ namespace Babel.Android.Views.Adapters
 
 		public string TotalSizeFormatted { get; set; }
 
-		public int ProgrressPercent { get; set; }
+		public int ProgressPercent { get; set; }
 
 		public int Priority { get; set; }
 	}
@@ -45,7 +45,7 @@ namespace Babel.Android.Views.Adapters
 			return OldItems[oldItemPosition].Level == NewItems[newItemPosition].Level
 			       && OldItems[oldItemPosition].IsDirectory == NewItems[newItemPosition].IsDirectory
 			       && OldItems[oldItemPosition].Name == NewItems[newItemPosition].Name
-			       && OldItems[oldItemPosition].ProgrressPercent == NewItems[newItemPosition].ProgrressPercent
+			       && OldItems[oldItemPosition].ProgressPercent == NewItems[newItemPosition].ProgressPercent
 			       && OldItems[oldItemPosition].TotalSizeFormatted == NewItems[newItemPosition].TotalSizeFormatted
 			       && OldItems[oldItemPosition].TotalProgressFormatted == NewItems[newItemPosition].TotalProgressFormatted
 			       && OldItems[oldItemPosition].Priority == NewItems[newItemPosition].Priority;
