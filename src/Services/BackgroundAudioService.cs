@@ -176,7 +176,7 @@ namespace Babel.Android.Services
 
             // Library change broadcasts from the app arrive on this action. Events that touch the
             // loaded book are handled on the worker.
-            ContextCompat.RegisterReceiver(this, libraryReceiver, new IntentFilter("com.android.babel.01D78C3F015742BFA40CEC608EF15454"), ContextCompat.ReceiverNotExported);
+            ContextCompat.RegisterReceiver(this, libraryReceiver, new IntentFilter(LibraryReceiver.Action), ContextCompat.ReceiverNotExported);
 
             isWidgetEnabled = IxrozaAppWidgetProvider.IsWidgetEnabled(this);
 
@@ -1053,7 +1053,7 @@ namespace Babel.Android.Services
             audiobookRepo.UpdateLastPlayedTime(audiobook.ID, audiobook.LastModified, () =>
             {
                 if (bookChanged)
-                    SendBroadcast(new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454")
+                    SendBroadcast(new Intent(LibraryReceiver.Action)
                         .PutExtra(LibraryReceiver.PlayedAction, bookID));
             });
             

@@ -153,7 +153,7 @@ namespace Babel.Android.Services
 
             try
             {
-                var moveStorageIntent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+                var moveStorageIntent = new Intent(LibraryReceiver.Action);
                 moveStorageIntent.PutExtra(LibraryReceiver.MoveStorageAction, true);
                 SendBroadcast(moveStorageIntent);
 
@@ -192,7 +192,7 @@ namespace Babel.Android.Services
                     StopForeground(true);
                     StopSelf();
 
-                    var refreshIntent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+                    var refreshIntent = new Intent(LibraryReceiver.Action);
                     refreshIntent.PutExtra(LibraryReceiver.RefreshAction, true);
                     SendBroadcast(refreshIntent);
 

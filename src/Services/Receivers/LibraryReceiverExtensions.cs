@@ -8,77 +8,77 @@ namespace Babel.Android.Services.Receivers
     {
         public static void NotifyNewBooks(this Context context, int count)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.NewAction, count);
             context.SendBroadcast(intent);
         }
 
         public static void NotifyBooksDeleted(this Context context, string[] ids)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.DeletedAction, ids);
             context.SendBroadcast(intent);
         }
 
         public static void NotifyFilesDeleted(this Context context, string[] ids)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.FileDeletedAction, ids);
             context.SendBroadcast(intent);
         }
 
         public static void NotifyBookChanged(this Context context, Guid id)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.ChangedAction, $"{id}");
             context.SendBroadcast(intent);
         }
 
         public static void NotifySeriesChanged(this Context context, Guid id)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.ChangedAction, $"{id}");
             context.SendBroadcast(intent);
         }
 
         public static void NotifyBookMerged(this Context context, Guid id)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.MergedAction, $"{id}");
             context.SendBroadcast(intent);
         }
 
         public static void NotifyBookSplit(this Context context, Guid id)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.SplitAction, $"{id}");
             context.SendBroadcast(intent);
         }
 
         public static void NotifyRefresh(this Context context)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.RefreshAction, true);
             context.SendBroadcast(intent);
         }
 
         public static void NotifyMovedToNotStarted(this Context context, System.Collections.Generic.IEnumerable<Guid> ids)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.MovedToNotStartedAction, ids.Select(g => $"{g}").ToArray());
             context.SendBroadcast(intent);
         }
 
         public static void NotifyMovedToInProgress(this Context context, System.Collections.Generic.IEnumerable<Guid> ids)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.MovedToInProgressAction, ids.Select(g => $"{g}").ToArray());
             context.SendBroadcast(intent);
         }
 
         public static void NotifyMovedToFinished(this Context context, System.Collections.Generic.IEnumerable<Guid> ids)
         {
-            var intent = new Intent("com.android.babel.01D78C3F015742BFA40CEC608EF15454");
+            var intent = new Intent(LibraryReceiver.Action);
             intent.PutExtra(LibraryReceiver.MovedToFinishedAction, ids.Select(g => $"{g}").ToArray());
             context.SendBroadcast(intent);
         }
