@@ -237,13 +237,13 @@ namespace Babel.Android.Services
             }, nameof(OnCreate));
             
             var filter = new IntentFilter();
-            filter.AddAction("Babel.Android.Services.Receivers.PlayerReceiver.PAUSE");
-            filter.AddAction("Babel.Android.Services.Receivers.PlayerReceiver.PLAY");
-            filter.AddAction("Babel.Android.Services.Receivers.PlayerReceiver.REPLAY");
-            filter.AddAction("Babel.Android.Services.Receivers.PlayerReceiver.FORWARD");
-            filter.AddAction("Babel.Android.Services.Receivers.PlayerReceiver.STOP");
-            filter.AddAction("Babel.Android.Services.Receivers.PlayerReceiver.RESTART");
-            filter.AddAction("Babel.Android.Services.Receivers.PlayerReceiver.UPDATE_WIDGET");
+            filter.AddAction(PlayerReceiver.PAUSE);
+            filter.AddAction(PlayerReceiver.PLAY);
+            filter.AddAction(PlayerReceiver.REPLAY);
+            filter.AddAction(PlayerReceiver.FORWARD);
+            filter.AddAction(PlayerReceiver.STOP);
+            filter.AddAction(PlayerReceiver.RESTART);
+            filter.AddAction(PlayerReceiver.UPDATE_WIDGET);
             ContextCompat.RegisterReceiver(this, playerReceiver, filter, ContextCompat.ReceiverNotExported);
 
             Analytics.TrackEvent(nameof(BackgroundAudioService), new Dictionary<string, string>
@@ -277,7 +277,7 @@ namespace Babel.Android.Services
                             {"IntentAction", intentAction},
                         });
                     }
-                    else if (intent.Action == "Babel.Android.Services.Receivers.PlayerReceiver.PLAY")
+                    else if (intent.Action == PlayerReceiver.PLAY)
                     {
                         // When nothing is loaded, the service goes foreground with a paused
                         // notification first, then loads the last played book and starts it.

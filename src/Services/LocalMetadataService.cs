@@ -105,7 +105,7 @@ public class LocalMetadataService : Service
             .SetProgress(1, 0, true)
             .SetOngoing(true);
 
-        Intent cancelIntent = new Intent("MetadataServiceReceiver.Cancel");
+        Intent cancelIntent = new Intent(MetadataServiceReceiver.CANCEL_ACTION);
         var cancelPendingIntent = PendingIntent.GetBroadcast(this,
             0,
             cancelIntent,
@@ -117,8 +117,8 @@ public class LocalMetadataService : Service
         metadataServiceReceiver.Restart += MetadataServiceReceiverOnRestart;
 
         var filter = new IntentFilter();
-        filter.AddAction("MetadataServiceReceiver.Cancel");
-        filter.AddAction("MetadataServiceReceiver.Restart");
+        filter.AddAction(MetadataServiceReceiver.CANCEL_ACTION);
+        filter.AddAction(MetadataServiceReceiver.RESTART_ACTION);
         RegisterReceiver(metadataServiceReceiver, filter);
     }
 

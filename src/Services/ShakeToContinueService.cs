@@ -141,7 +141,7 @@ namespace Babel.Android.Services
           return;
         }
 
-        SendBroadcast(new Intent("Babel.Android.Services.Receivers.PlayerReceiver.PLAY"));
+        SendBroadcast(new Intent(PlayerReceiver.PLAY));
         Vibrate();
 
         CancelAndStop();
