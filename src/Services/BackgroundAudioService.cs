@@ -399,12 +399,12 @@ namespace Babel.Android.Services
                 AudiobookProvider.PackageWhitelist.Any(p => p == clientPackageName))
             {
                 var extras = new Bundle();
-                extras.PutBoolean("android.media.browse.CONTENT_STYLE_SUPPORTED", true);
-                extras.PutInt("android.media.browse.CONTENT_STYLE_BROWSABLE_HINT", 2);
-                extras.PutInt("android.media.browse.CONTENT_STYLE_PLAYABLE_HINT", 1);
+                extras.PutBoolean(AudiobookProvider.CONTENT_STYLE_SUPPORTED, true);
+                extras.PutInt(AudiobookProvider.CONTENT_STYLE_BROWSABLE_HINT, AudiobookProvider.CONTENT_STYLE_GRID_ITEM_HINT_VALUE);
+                extras.PutInt(AudiobookProvider.CONTENT_STYLE_PLAYABLE_HINT, AudiobookProvider.CONTENT_STYLE_LIST_ITEM_HINT_VALUE);
                 // The children ids sent through NotifyChildrenChanged are built under this root
                 // id, so the prefixes must stay in step.
-                return new BrowserRoot("//__ROOT__", extras);
+                return new BrowserRoot(AudiobookProvider.MEDIA_ID_ROOT, extras);
             }
 
             return null;
@@ -2009,7 +2009,7 @@ namespace Babel.Android.Services
             {
                 audiobookProvider.OnPlayed(id);
                 // Only the recent list depends on play order.
-                NotifyChildrenChanged("//__ROOT__/recent");
+                NotifyChildrenChanged(AudiobookProvider.RECENT_ID);
             });
         }
 
@@ -2111,9 +2111,9 @@ namespace Babel.Android.Services
             asyncWorker.Enqueue(() =>
             {
                 audiobookProvider.OnChanged();
-                NotifyChildrenChanged("//__ROOT__/recent");
-                NotifyChildrenChanged("//__ROOT__/authors");
-                NotifyChildrenChanged("//__ROOT__/storage");
+                NotifyChildrenChanged(AudiobookProvider.RECENT_ID);
+                NotifyChildrenChanged(AudiobookProvider.AUTHORS_ID);
+                NotifyChildrenChanged(AudiobookProvider.STORAGE_ID);
             });
         }
 
