@@ -1476,12 +1476,12 @@ namespace Babel.Android.Services
                 // the widget.
                 if (keepBookInfo)
                 {
-                    intent = new Intent("ACTION_WIDGET_UPDATE_STATE");
+                    intent = new Intent(IxrozaAppWidgetProvider.ACTION_WIDGET_UPDATE_STATE);
                     intent.PutExtra(METADATA_PLAYBACK_STATE_INTERNAL, false);
                 }
                 else
                 {
-                    intent = new Intent("ACTION_WIDGET_CLEAR");
+                    intent = new Intent(IxrozaAppWidgetProvider.ACTION_WIDGET_CLEAR);
                 }
                 
                 SendWidgetBroadcast(intent);
@@ -1499,7 +1499,7 @@ namespace Babel.Android.Services
                 if (!isWidgetEnabled)
                     return;
                 
-                var intent = new Intent("ACTION_WIDGET_UPDATE_STATE");
+                var intent = new Intent(IxrozaAppWidgetProvider.ACTION_WIDGET_UPDATE_STATE);
                 intent.PutExtra(METADATA_PLAYBACK_STATE_INTERNAL, playerController.IsPlaying);
                 SendWidgetBroadcast(intent);
             }
@@ -1527,7 +1527,7 @@ namespace Babel.Android.Services
                 long totalNumberOfChapters = audiobook.Files.SelectMany(f => f.Chapters).Count();
                 long currentChapterNumber = queueManager.GetCurrentChapterNumber();
 
-                var intent = new Intent("ACTION_WIDGET_UPDATE_METADATA");
+                var intent = new Intent(IxrozaAppWidgetProvider.ACTION_WIDGET_UPDATE_METADATA);
                 intent.PutExtra(METADATA_ALBUM_ART_URI_INTERNAL, CoverStorageManager.Instance.GetPathIfExists(audiobook.ID));
                 intent.PutExtra(MediaMetadata.MetadataKeyDisplayTitle, albumTitle);
                 intent.PutExtra(MediaMetadata.MetadataKeyDisplaySubtitle, queueManager.CurrentChapter.Title);
