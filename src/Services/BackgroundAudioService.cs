@@ -395,7 +395,7 @@ namespace Babel.Android.Services
             
             // Returning null refuses the browser connection. Only this app's uid, uid 1000 and
             // whitelisted packages receive a root.
-            if (clientUid == Process.MyUid() || clientUid == 1000 ||
+            if (clientUid == Process.MyUid() || clientUid == Process.SystemUid ||
                 AudiobookProvider.PackageWhitelist.Any(p => p == clientPackageName))
             {
                 var extras = new Bundle();
