@@ -203,10 +203,10 @@ namespace Babel.Android.Services
             mediaSessionCompat.SetCallback(mediaSessionCallback);
             mediaSessionCompat.SetFlags(MediaSessionCompat.FlagHandlesMediaButtons |
                                         MediaSessionCompat.FlagHandlesTransportControls);
-            var context = PackageManager?.GetLaunchIntentForPackage(PackageName);
+            var launchIntent = PackageManager?.GetLaunchIntentForPackage(PackageName);
             // Immutable pending intents are required on newer Android versions. The intent opens
             // the app's launcher activity from the session.
-            var pi = PendingIntent.GetActivity(this, 0, context,
+            var pi = PendingIntent.GetActivity(this, 0, launchIntent,
                 PendingIntentFlags.Immutable);
             mediaSessionCompat.SetSessionActivity(pi);
 
@@ -984,10 +984,10 @@ namespace Babel.Android.Services
                 var extrasStr = "";
                 if (extras?.KeySet() != null && extras.KeySet().Any())
                 {
-                    var pairsAsStric = extras.KeySet()
+                    var pairsAsStrings = extras.KeySet()
                         .Select(k => $"[{k} : {extras.Get(k)}]")
                         .ToArray();
-                    extrasStr = string.Join(" ", pairsAsStric);
+                    extrasStr = string.Join(" ", pairsAsStrings);
                 }
                 
                 Logger.Info("[PlayFromSearch] query={0} extras={1} mediaId={2}", query, extrasStr, $"{mediaId} ({source})");

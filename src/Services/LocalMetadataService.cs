@@ -340,8 +340,8 @@ public class LocalMetadataService : Service
                 if (cancellationToken.IsCancellationRequested) return null;
 
                 var files = AudiobookStorageManager.Instance.FindAudioFiles(folder);
-                var files1 = await HandleDirectoryPath(files, folder.Path, cancellationToken);
-                if (files1 != null) result.AddRange(files1);
+                var audiobooks = await HandleDirectoryPath(files, folder.Path, cancellationToken);
+                if (audiobooks != null) result.AddRange(audiobooks);
             }
 
             return cancellationToken.IsCancellationRequested ? null : result;
@@ -442,7 +442,7 @@ public class LocalMetadataService : Service
 
     private async Task<List<Audiobook>> HandleDirectoryPath(IReadOnlyList<MediaWrapper> files, CancellationToken cancellationToken)
     {
-        var metadataService = new MetadataManager();
+        var metadataManager = new MetadataManager();
 
         List<AudiobookFile> audiobookFiles = new();
 
@@ -466,7 +466,7 @@ public class LocalMetadataService : Service
                 AudiobookFile audiobookFile = null;
                 if (wrapper.Path.HasExtension(MetadataManager.AudioExtensions))
                 {
-                    audiobookFile = await metadataService.ParseFile(wrapper);
+                    audiobookFile = await metadataManager.ParseFile(wrapper);
                     Logger.Debug("[HandleDirectoryPath] processed path={0}", wrapper.Path);
                 }
                 if (audiobookFile != null) audiobookFiles.Add(audiobookFile);
@@ -474,7 +474,7 @@ public class LocalMetadataService : Service
             UpdateNotification(i + 1, files.Count);
         }
 
-        return metadataService.Group(audiobookFiles);
+        return metadataManager.Group(audiobookFiles);
     }
 
     #region Receiver
