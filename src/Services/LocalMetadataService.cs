@@ -209,8 +209,7 @@ public class LocalMetadataService : Service
             // is refused, the intent is skipped but still finishes normally.
             if (intent.HasExtra(INFO_HASH))
             {
-                var result = await SyncStorageContext.Instance.RequestLock(this);
-                requestLockResult = result;
+                requestLockResult = await SyncStorageContext.Instance.RequestLock(this);
 
                 Logger.Debug($"requestLockResult={requestLockResult}");
             }
