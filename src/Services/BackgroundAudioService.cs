@@ -1870,7 +1870,7 @@ namespace Babel.Android.Services
             try
             {
                 var am = (AudioManager) GetSystemService(AudioService);
-                if ((int) Build.VERSION.SdkInt < 26)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.O)
                 {
                     am.AbandonAudioFocus(this);
                 }
@@ -1895,7 +1895,7 @@ namespace Babel.Android.Services
             var am = (AudioManager) GetSystemService(AudioService);
 
             AudioFocusRequest result;
-            if ((int) Build.VERSION.SdkInt < 26)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.O)
             {
                 result = am.RequestAudioFocus(
                     this,

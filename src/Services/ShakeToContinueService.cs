@@ -41,7 +41,7 @@ namespace Babel.Android.Services
 
       var notificationManager = (NotificationManager)GetSystemService(NotificationService);
 
-      if ((int)Build.VERSION.SdkInt >= 26 && notificationManager.GetNotificationChannel(NOTIFICATION_CHANNEL_ID) == null)
+      if (Build.VERSION.SdkInt >= BuildVersionCodes.O && notificationManager.GetNotificationChannel(NOTIFICATION_CHANNEL_ID) == null)
       {
         var notificationChannel = new NotificationChannel(NOTIFICATION_CHANNEL_ID, GetString(Resource.String.title_feature_shake_to_continue), NotificationImportance.Min)
         {
@@ -185,7 +185,7 @@ namespace Babel.Android.Services
 #pragma warning disable CA1416
         // CA1416 This call site is reachable on all platforms.
         // 'Vibrator.Vibrate(long)' is unsupported on: 'android' 26.0 and later
-        if ((int)Build.VERSION.SdkInt >= 26)
+        if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
         {
           vibrator.Vibrate(VibrationEffect.CreateOneShot(100, VibrationEffect.DefaultAmplitude));
         }
