@@ -57,7 +57,7 @@ namespace Babel.Android.Services
     /// to it; OnGetRoot decides which clients get a root.
     /// </summary>
     [Service(Exported = true, ForegroundServiceType = ForegroundService.TypeMediaPlayback)]
-    [IntentFilter(new[] {"android.intent.action.MEDIA_BUTTON", "android.media.AUDIO_BECOMING_NOISY", "android.media.browse.MediaBrowserService"})]
+    [IntentFilter(new[] {Intent.ActionMediaButton, AudioManager.ActionAudioBecomingNoisy, MediaBrowserServiceCompat.ServiceInterface})]
     public class BackgroundAudioService : MediaBrowserServiceCompat, AudioManager.IOnAudioFocusChangeListener, IPlayerControllerListener
     {
         public const int NOTIFICATION_ID = 1;
