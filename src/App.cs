@@ -29,8 +29,8 @@ namespace Babel.Android
         /// <summary>
         /// The runtime needs this constructor to wrap an existing Java instance.
         /// </summary>
-        public App(IntPtr handle, global::Android.Runtime.JniHandleOwnership ownerShip)
-            : base(handle, ownerShip)
+        public App(IntPtr handle, global::Android.Runtime.JniHandleOwnership transfer)
+            : base(handle, transfer)
         {
 
         }
