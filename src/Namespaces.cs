@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import although none of the types they use live there.
+// Namespaces that some files import although none of the types they use live there.
 namespace Babel.Android.Events { }
 
 namespace Babel.Android.Exceptions { }
