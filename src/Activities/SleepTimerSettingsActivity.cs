@@ -77,7 +77,7 @@ namespace Babel.Android.Activities
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
         {
-            if (requestCode == 4001)
+            if (requestCode == ActivityRecognitionManager.REQUEST_CODE_PERMISSIONS)
             {
                 // An interrupted request delivers no results, which grants nothing.
                 if (grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted))
@@ -145,7 +145,7 @@ namespace Babel.Android.Activities
                     }
                     else
                     {
-                        ActivityRecognitionManager.RequestPermissions(this, 4001);
+                        ActivityRecognitionManager.RequestPermissions(this, ActivityRecognitionManager.REQUEST_CODE_PERMISSIONS);
                     }
                 }
                 else
