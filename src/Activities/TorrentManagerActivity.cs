@@ -110,7 +110,7 @@ namespace Babel.Android.Activities
             }
 
             // A single top folder was entered on opening, so leaving it closes the files too.
-            if (fileManager.CurrentLevel > (fileManager.IsForstFolderRoot ? 1 : 0))
+            if (fileManager.CurrentLevel > (fileManager.IsFirstFolderRoot ? 1 : 0))
                 fileManager.Back();
             else
                 selected = null;
@@ -172,7 +172,7 @@ namespace Babel.Android.Activities
         {
             selected = torrent;
             fileManager = new TorrentFileManager(torrent.FileStates.Select(f => f.OrigPath).ToArray());
-            if (fileManager.IsForstFolderRoot)
+            if (fileManager.IsFirstFolderRoot)
                 fileManager.Navigate(fileManager.Directories[0]);
 
             Refresh();

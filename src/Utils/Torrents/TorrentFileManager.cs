@@ -9,7 +9,7 @@ namespace Babel.Android.Utils.Torrents
     {
         public int CurrentLevel { get { return stack.Count - 1; } }
 
-        public bool IsForstFolderRoot { get; }
+        public bool IsFirstFolderRoot { get; }
 
         public List<string>? Directories { get; private set; }
         public List<string>? Files { get; private set; }
@@ -73,7 +73,7 @@ namespace Babel.Android.Utils.Torrents
 
             Refresh();
 
-            IsForstFolderRoot = Directories.Count == 1 && Files.Count == 0;
+            IsFirstFolderRoot = Directories.Count == 1 && Files.Count == 0;
         }
 
         public void Navigate(string directoryName)
