@@ -188,7 +188,7 @@ public class MainActivity : AppCompatActivity, IHolderActivity, IPlayerContextHo
 
     public void ShowHomeFragment()
     {
-        SupportFragmentManager.PopBackStackImmediate(null, (int)AndroidX.Fragment.App.FragmentManager.PopBackStackInclusive);
+        SupportFragmentManager.PopBackStackImmediate(null, AndroidX.Fragment.App.FragmentManager.PopBackStackInclusive);
         SupportFragmentManager.BeginTransaction()
             .Replace(Resource.Id.fragment_container, App.PreferencesManager.HomeViewMode == HomeViewMode.List ? new HomeListFragment() : new LibraryFragment())
             .Commit();
