@@ -9,7 +9,7 @@ using Babel.Android.Exceptions;
 using Babel.Android.Views.Adapters;
 using Babel.Android.Views.Dialogs;
 using NLog;
-using AuthorsViewModel = Babel.Android.ViewModels.LibraryResult;
+using LibraryResult = Babel.Android.ViewModels.LibraryResult;
 
 #endregion
 
@@ -116,7 +116,7 @@ namespace Babel.Android.Activities.Fragments
             }
         }
 
-        protected override void HandleData(AuthorsViewModel result, CancellationToken cancellationToken)
+        protected override void HandleData(LibraryResult result, CancellationToken cancellationToken)
         {
             try
             {

@@ -7,7 +7,7 @@ using System.Threading;
 using Babel.Android.Utils;
 using Babel.Android.Views.Adapters;
 using NLog;
-using AuthorsViewModel = Babel.Android.ViewModels.LibraryResult;
+using LibraryResult = Babel.Android.ViewModels.LibraryResult;
 
 #endregion
 
@@ -24,7 +24,7 @@ namespace Babel.Android.Activities.Fragments
             Toolbar.Menu.FindItem(Resource.Id.actionSort).SetVisible(false);
         }
 
-        protected override void HandleData(AuthorsViewModel result, CancellationToken cancellationToken)
+        protected override void HandleData(LibraryResult result, CancellationToken cancellationToken)
         {
             try
             {
