@@ -210,8 +210,8 @@ public class MetadataToolCoverFragment : AndroidX.Fragment.App.Fragment, IReques
     public override void OnActivityResult(int requestCode, int resultCode, Intent data)
     {
         base.OnActivityResult(requestCode, resultCode, data);
-        // -1 is RESULT_OK. Cancelled results or results without data change nothing.
-        if (resultCode != -1 || data == null) return;
+        // Cancelled results or results without data change nothing.
+        if (resultCode != (int)Result.Ok || data == null) return;
         if (requestCode == REQUEST_CODE_OPEN_DOCUMENTS)
         {
             // Nothing is stored here. OnResourceReady records the Uri, and Save downloads it.
