@@ -126,7 +126,7 @@ public class HomeListFragment : BaseAudiobooksFragment
         StartActivity(new global::Android.Content.Intent(global::Android.App.Application.Context, typeof(FoldersToScanActivity)));
     }
     
-    private void DownloadTorrentOnClick(object sender1, System.EventArgs eventArgs)
+    private void DownloadTorrentOnClick(object sender, System.EventArgs eventArgs)
     {
         this.StartActivity(new global::Android.Content.Intent(global::Android.App.Application.Context, typeof(TorrentManagerActivity)));
     }
