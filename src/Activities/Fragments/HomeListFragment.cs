@@ -282,7 +282,6 @@ public class HomeListFragment : BaseAudiobooksFragment
 
 	private List<object> GetByPath(LibraryResult result)
 	{
-		IOrderedEnumerable<AudiobookView> source = result.Audiobooks.Order(LibrarySorting.Path);
-		return source.Cast<object>().ToList();
+		return result.Audiobooks.Order(LibrarySorting.Path).Cast<object>().ToList();
 	}
 }
