@@ -252,7 +252,7 @@ namespace Babel.Android.Activities.Fragments
 
         private void ToolbarOnNavigationClick(object sender, Toolbar.NavigationClickEventArgs e)
         {
-            ((Activity)Activity)?.OnBackPressed();
+            Activity?.OnBackPressed();
         }
 
         /// <summary>
