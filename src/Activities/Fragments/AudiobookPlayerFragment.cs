@@ -546,7 +546,7 @@ namespace Babel.Android.Activities.Fragments
             // An idle ScrollState means the page was set in code, as OnMetadataChanged does.
             // Skipping then keeps a chapter change from the service from being sent back as a new
             // SkipToQueueItem.
-            if (Activity is null || chapterPager.ScrollState == 0)
+            if (Activity is null || chapterPager.ScrollState == ViewPager2.ScrollStateIdle)
                 return;
 			MediaControllerCompat.GetMediaController(Activity)?.GetTransportControls()?.SkipToQueueItem(position);
             Analytics.TrackEvent(TAG, new Dictionary<string, string>(){{ ACTION, "ChapterPager" }});
@@ -970,7 +970,7 @@ namespace Babel.Android.Activities.Fragments
                 // without animation, while idle, so a swipe in progress is not interrupted.
                 CurrentChapterIndex = (int)trackNumber - 1;
                 Logger.Debug($"ChapterPager: {CurrentChapterIndex} position={chapterPager.CurrentItem}/{chapterPager.Adapter!.ItemCount} state={chapterPager.ScrollState};");
-                if (chapterPager.CurrentItem != CurrentChapterIndex && chapterPager.ScrollState == 0)
+                if (chapterPager.CurrentItem != CurrentChapterIndex && chapterPager.ScrollState == ViewPager2.ScrollStateIdle)
                     chapterPager.SetCurrentItem(CurrentChapterIndex, false);
 
                 title.Text = metadata.Description.Title;
