@@ -809,8 +809,8 @@ namespace Babel.Android.Activities.Fragments
                 // SnoozeState 0 means no timer, so the snooze button shows. -1 means stop at end
                 // of chapter, so the end-of-chapter button shows. Any other value means a running
                 // timer, so the countdown indicator shows instead.
-                var inSnoozeMode = (playerSnoozeState == 0);
-                var inEoCMode = (playerSnoozeState == -1);
+                var inSnoozeMode = (playerSnoozeState == SnoozeManager.STATE_NONE);
+                var inEoCMode = (playerSnoozeState == SnoozeManager.STATE_CHAPTER_END);
 
                 // While playing, interpolate the position (and the running sleep timer) from the time
                 // elapsed since the last playback state update, for a smoother tracking experience
