@@ -987,8 +987,8 @@ namespace Babel.Android.Activities.Fragments
                 {
                     ((ConstraintLayout.LayoutParams)art.LayoutParameters).DimensionRatio = "1:1";
                     art.SetImageBitmap(null);
-                    artThumbnail.LayoutParameters.Width = -1;
-                    artThumbnail.LayoutParameters.Height = -1;
+                    artThumbnail.LayoutParameters.Width = ViewGroup.LayoutParams.MatchParent;
+                    artThumbnail.LayoutParameters.Height = ViewGroup.LayoutParams.MatchParent;
                     artThumbnail.SetImageResource(Resource.Drawable.ic_book_grey_38dp);
                 }
                 else
@@ -1082,10 +1082,10 @@ namespace Babel.Android.Activities.Fragments
 				((ConstraintLayout.LayoutParams)art.LayoutParameters).DimensionRatio =
 					$"{bitmapDrawable.Bitmap.Width}:{bitmapDrawable.Bitmap.Height}";
 				art.RequestLayout();
-				// -1 is MATCH_PARENT and -2 is WRAP_CONTENT. A landscape image fills the thumbnail
-				// width and wraps its height, and a portrait or square image does the opposite.
-				artThumbnail.LayoutParameters.Width = aspect > 1 ? -1 : -2;
-				artThumbnail.LayoutParameters.Height = aspect > 1 ? -2 : -1;
+				// A landscape image fills the thumbnail width and wraps its height, and a portrait or
+				// square image does the opposite.
+				artThumbnail.LayoutParameters.Width = aspect > 1 ? ViewGroup.LayoutParams.MatchParent : ViewGroup.LayoutParams.WrapContent;
+				artThumbnail.LayoutParameters.Height = aspect > 1 ? ViewGroup.LayoutParams.WrapContent : ViewGroup.LayoutParams.MatchParent;
 				artThumbnail.RequestLayout();
 			}
 			// Returning false lets Glide still deliver the image into the target. This listener
@@ -1211,8 +1211,8 @@ namespace Babel.Android.Activities.Fragments
 
                 if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
                 {
-                    // -1 is VibrationEffect.DEFAULT_AMPLITUDE, for a 100 ms pulse.
-                    VibrationEffect vibe = VibrationEffect.CreateOneShot(100, -1);
+                    // A 100 ms pulse at the default amplitude.
+                    VibrationEffect vibe = VibrationEffect.CreateOneShot(100, VibrationEffect.DefaultAmplitude);
                     
                     vibrator.Vibrate(vibe);
                 }
