@@ -1209,7 +1209,7 @@ namespace Babel.Android.Activities.Fragments
                 if (!vibrator.HasVibrator)
                     return;
 
-                if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     // A 100 ms pulse at the default amplitude.
                     VibrationEffect vibe = VibrationEffect.CreateOneShot(100, VibrationEffect.DefaultAmplitude);
