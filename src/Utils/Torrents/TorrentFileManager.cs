@@ -24,27 +24,27 @@ namespace Babel.Android.Utils.Torrents
 
         public TorrentFileManager(string[] paths)
         {
-            var separotator = Path.DirectorySeparatorChar;
+            var separator = Path.DirectorySeparatorChar;
             stack.Push(string.Empty);
 
             foreach (var path in paths)
             {
                 filesAll.Add(path);
 
-                var paths2 = path.Trim(separotator).Split(separotator, StringSplitOptions.None);
+                var segments = path.Trim(separator).Split(separator, StringSplitOptions.None);
                 var cPath = string.Empty;
 
-                for (int i = 0; i < paths2.Length; i++)
+                for (int i = 0; i < segments.Length; i++)
                 {
-                    var k = paths2[i];
+                    var segment = segments[i];
 
-                    if (i == paths2.Length - 1)
+                    if (i == segments.Length - 1)
                     {
                         if (!fileTree.ContainsKey(cPath))
                         {
                             fileTree.Add(cPath, new List<string>());
                         }
-                        fileTree[cPath].Add(paths2[i]);
+                        fileTree[cPath].Add(segments[i]);
                         break;
                     }
 
@@ -53,11 +53,11 @@ namespace Babel.Android.Utils.Torrents
                         directoryTree.Add(cPath, new List<string>());
                     }
 
-                    if (!directoryTree[cPath].Contains(paths2[i]))
+                    if (!directoryTree[cPath].Contains(segments[i]))
                     {
-                        directoryTree[cPath].Add(paths2[i]);
+                        directoryTree[cPath].Add(segments[i]);
                     }
-                    cPath = Path.Combine(cPath, k);
+                    cPath = Path.Combine(cPath, segment);
                 }
             }
 
