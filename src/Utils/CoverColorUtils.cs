@@ -110,9 +110,9 @@ namespace Babel.Android.Utils
 
         public static bool IsLightColor(int rgb)
         {
-            var foregroundContrast = ColorUtils.CalculateContrast(rgb, (int)Color.White);
-            var backgroundOpacity = ColorUtils.CalculateContrast(rgb, (int)Color.Black);
-            return backgroundOpacity > foregroundContrast;
+            var contrastWhite = ColorUtils.CalculateContrast(rgb, (int)Color.White);
+            var contrastBlack = ColorUtils.CalculateContrast(rgb, (int)Color.Black);
+            return contrastBlack > contrastWhite;
         }
 
         public static bool IsWhiteOrBlack(float[] hsl)
