@@ -581,9 +581,9 @@ namespace Babel.Android.Utils.Playback
 				// Read access is granted to each whitelisted package on every call, because those
 				// players open the cover URI themselves. Any failure falls back to the default
 				// cover.
-				foreach (string packageWhitelist in PackageWhitelist)
+				foreach (string packageName in PackageWhitelist)
 				{
-					Context.GrantUriPermission(packageWhitelist, uri, ActivityFlags.GrantReadUriPermission);
+					Context.GrantUriPermission(packageName, uri, ActivityFlags.GrantReadUriPermission);
 				}
 				return uri;
 			}
