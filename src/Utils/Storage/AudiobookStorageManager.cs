@@ -136,10 +136,10 @@ namespace Babel.Android.Utils.Storage
             public static void AddFolderToScan(string path)
             {
                 // Close descendants
-                List<string> ancestorsParents = GetFoldersToScan().Select(w => w.Path).ToList();
+                List<string> folders = GetFoldersToScan().Select(w => w.Path).ToList();
                 // Iterates over a copy because descendants are removed from the list inside the
                 // loop.
-                foreach (string ancestorPath in ancestorsParents.ToList())
+                foreach (string ancestorPath in folders.ToList())
                 {
                     if (path == ancestorPath) // There is an ancestor
                         return;
@@ -148,13 +148,13 @@ namespace Babel.Android.Utils.Storage
                         return;
 
                     if (ancestorPath.StartsWith(path + Path.DirectorySeparatorChar)) // There is a descendant
-                        ancestorsParents.Remove(ancestorPath);
+                        folders.Remove(ancestorPath);
                 }
 
-                ancestorsParents.Add(path);
+                folders.Add(path);
                 // The list comes from GetFoldersToScan, so saving also drops any folders that no
                 // longer exist.
-                App.PreferencesManager.ScanOnStartup = ancestorsParents.Distinct().ToList();
+                App.PreferencesManager.ScanOnStartup = folders.Distinct().ToList();
             }
             public static void RemoveFolderToScan(string path)
             {
