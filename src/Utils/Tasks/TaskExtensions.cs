@@ -26,7 +26,7 @@ namespace Babel.Android.Utils.Tasks
             }
             else
             {
-                taskCompletionSource.SetException((System.Exception)task.Exception);
+                taskCompletionSource.SetException(task.Exception);
             }
         }
     }
