@@ -57,7 +57,7 @@ namespace Babel.Android.Utils.Playback
 
                 // Android 12 (API 31+)
                 // When an app (service) is launched, the notification must be displayed within 10 seconds.
-                if ((int)Build.VERSION.SdkInt >= 31)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.S)
                 {
                     builder.SetForegroundServiceBehavior(NotificationCompat.ForegroundServiceImmediate);
                 }
