@@ -51,7 +51,7 @@ namespace Babel.Android.Views.Adapters
 		public override RecyclerView.ViewHolder OnCreateViewHolder(global::Android.Views.ViewGroup parent, int viewType)
 		{
 			// Create a new view.
-			var itemView = global::Android.Views.LayoutInflater.From(parent.Context).Inflate(2131558445, parent, false);
+			var itemView = global::Android.Views.LayoutInflater.From(parent.Context).Inflate(Resource.Layout.chapter_list_item, parent, false);
 			return new ChapterViewHolder(itemView, OnClick);
 		}
 
@@ -91,8 +91,8 @@ namespace Babel.Android.Views.Adapters
 
 		public ChapterViewHolder(global::Android.Views.View itemView, Action<int> listener) : base(itemView)
 		{
-			Title = itemView.FindViewById<global::Android.Widget.TextView>(2131362482);
-			Duration = itemView.FindViewById<global::Android.Widget.TextView>(2131362027);
+			Title = itemView.FindViewById<global::Android.Widget.TextView>(Resource.Id.title);
+			Duration = itemView.FindViewById<global::Android.Widget.TextView>(Resource.Id.duration);
 
 			// Tap
 			itemView.Click += (sender, e) => listener(BindingAdapterPosition);

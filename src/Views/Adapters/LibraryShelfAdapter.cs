@@ -205,8 +205,8 @@ namespace Babel.Android.Views.Adapters
 				// cannot replace the fallback set next.
 				Glide.With(art.Context.ApplicationContext).Clear(art);
 				art.SetImageResource(audiobook == null
-					? 2131230814
-					: 2131230905);
+					? Resource.Drawable.cover_empty
+					: Resource.Drawable.default_cover);
 			}
 		}
 
@@ -228,7 +228,7 @@ namespace Babel.Android.Views.Adapters
 				return new ShortcutViewHolder(itemView, this);
 
 			// Must match the value GetItemViewType returns for HeaderView.
-			if (viewType == 2131558492)
+			if (viewType == Resource.Layout.list_item_header)
 				return new HeaderViewHolder(itemView, this);
 
 			throw new NotImplementedException($"No holder for {viewType}");
@@ -260,7 +260,7 @@ namespace Babel.Android.Views.Adapters
 			if (item is DirectoryView)
 				return ShortcutItemLayout;
 			if (item is HeaderView)
-				return 2131558492;
+				return Resource.Layout.list_item_header;
 			// Any other item type, or a null item, throws rather than binding to a wrong layout.
 			throw new NotImplementedException($"No layout for {item.GetType()}");
 		}
@@ -272,9 +272,9 @@ namespace Babel.Android.Views.Adapters
 		/// </summary>
 		private int GetDefaultCoverResource()
 		{
-			return  ItemLayout == 2131558431
-				? 2131230903
-				: 2131230905;
+			return  ItemLayout == Resource.Layout.item_audiobook_list
+				? Resource.Drawable.default_cover_list
+				: Resource.Drawable.default_cover;
 		}
 
 		public void OnClick(object sender, Guid audiobookID) =>
@@ -379,13 +379,13 @@ namespace Babel.Android.Views.Adapters
 
 		public ShelfViewHolder(View itemView, IShelfViewHolderActionListener listener) : base(itemView)
 		{
-			Title  = itemView.FindViewById<TextView>(2131362482);
-			Author = itemView.FindViewById<TextView>(2131361904);
-			Info   = itemView.FindViewById<TextView>(2131362149);
-			Art    = itemView.FindViewById<ImageView>(2131361889);
-			MoreButton  = itemView.FindViewById<ImageButton>(2131362191);
-			MediaButton = itemView.FindViewById<View>(2131362172);
-			ProgressBar = itemView.FindViewById<ProgressBar>(2131362271);
+			Title  = itemView.FindViewById<TextView>(Resource.Id.title);
+			Author = itemView.FindViewById<TextView>(Resource.Id.author);
+			Info   = itemView.FindViewById<TextView>(Resource.Id.info);
+			Art    = itemView.FindViewById<ImageView>(Resource.Id.art);
+			MoreButton  = itemView.FindViewById<ImageButton>(Resource.Id.moreButton);
+			MediaButton = itemView.FindViewById<View>(Resource.Id.mediaButton);
+			ProgressBar = itemView.FindViewById<ProgressBar>(Resource.Id.progressBar);
 			if (ProgressBar != null)
 				ProgressBar.Max = PROGRESS_MAX;
 
@@ -477,15 +477,15 @@ namespace Babel.Android.Views.Adapters
 		}
 		public ShelfSeriesViewHolder(View itemView, IShelfViewHolderActionListener listener) : base(itemView)
 		{
-			Title  = itemView.FindViewById<TextView>(2131362482);
-			Author = itemView.FindViewById<TextView>(2131361904);
-			Art0   = itemView.FindViewById<ImageView>(2131361890);
-			Art1   = itemView.FindViewById<ImageView>(2131361891);
-			Art2   = itemView.FindViewById<ImageView>(2131361892);
-			Art3   = itemView.FindViewById<ImageView>(2131361893);
-			MoreButton = itemView.FindViewById<ImageButton>(2131362191);
+			Title  = itemView.FindViewById<TextView>(Resource.Id.title);
+			Author = itemView.FindViewById<TextView>(Resource.Id.author);
+			Art0   = itemView.FindViewById<ImageView>(Resource.Id.art0);
+			Art1   = itemView.FindViewById<ImageView>(Resource.Id.art1);
+			Art2   = itemView.FindViewById<ImageView>(Resource.Id.art2);
+			Art3   = itemView.FindViewById<ImageView>(Resource.Id.art3);
+			MoreButton = itemView.FindViewById<ImageButton>(Resource.Id.moreButton);
 
-			var coverRoot = itemView.FindViewById<View>(2131361894);
+			var coverRoot = itemView.FindViewById<View>(Resource.Id.artContainer);
 			if (coverRoot != null)
 				coverRoot.ClipToOutline = true;
 			Art0.ClipToOutline = true;
