@@ -106,7 +106,7 @@ namespace Babel.Android.Views.Dialogs
                 if (uri != null)
                 {
                     DisposePlayer();
-                    CreatePLayer(uri);
+                    CreatePlayer(uri);
                 }
 
                 playbackControlsView.Visibility = uri != null ? ViewStates.Visible : ViewStates.Gone;
@@ -196,7 +196,7 @@ namespace Babel.Android.Views.Dialogs
             }
         }
 
-        private void CreatePLayer(global::Android.Net.Uri uri)
+        private void CreatePlayer(global::Android.Net.Uri uri)
         {
             // The URI's path is opened as a local file path.
             var media = new Media(VLCManager.LibVLC, uri.Path, FromType.FromPath);
