@@ -26,7 +26,7 @@ namespace Babel.Android.Views.Adapters
 		private readonly Dictionary<LibraryViewMode, int> shortcutLayouts;
 
 		private int  ItemLayout => audiobookLayouts[ViewMode];
-		private int  ItemGridLayout => seriesLayouts[ViewMode];
+		private int  SeriesItemLayout => seriesLayouts[ViewMode];
 		private int  ShortcutItemLayout => shortcutLayouts[ViewMode];
 		public LibraryViewMode ViewMode { get; set; }
 		public int GridThumbSize { get; set; }
@@ -221,7 +221,7 @@ namespace Babel.Android.Views.Adapters
 			if (viewType == ItemLayout)
 				return new ShelfViewHolder(itemView, this);
 
-			if (viewType == ItemGridLayout)
+			if (viewType == SeriesItemLayout)
 				return new ShelfSeriesViewHolder(itemView, this);
 
 			if (viewType == ShortcutItemLayout)
@@ -256,7 +256,7 @@ namespace Babel.Android.Views.Adapters
 			if (item is AudiobookView)
 				return ItemLayout;
 			if (item is AudiobookSeriesView)
-				return ItemGridLayout;
+				return SeriesItemLayout;
 			if (item is DirectoryView)
 				return ShortcutItemLayout;
 			if (item is HeaderView)
