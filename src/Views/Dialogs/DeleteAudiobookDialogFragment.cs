@@ -26,7 +26,7 @@ namespace Babel.Android.Views.Dialogs {
         private AppCompatCheckBox removeFilesCheckBox;
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState) {
-            var layout = ((Activity)Activity!).LayoutInflater.Inflate(Resource.Layout.fragment_dialog_delete_audiobook, null);
+            var layout = Activity!.LayoutInflater.Inflate(Resource.Layout.fragment_dialog_delete_audiobook, null);
             removeFilesCheckBox = layout.FindViewById<AppCompatCheckBox>(Resource.Id.removeFilesCheckBox);
             removeFilesCheckBox.Checked = DeleteFilesChecked;
             removeFilesCheckBox.Enabled = DeleteFilesEnabled;
