@@ -39,8 +39,7 @@ public class TorrentFilesAdapter : RecyclerView.Adapter, ITorrentFilesViewHolder
                 return;
             }
 
-            TorrentMemberView value = item.Obj;
-            BindProgressInfo(viewHolder, value);
+            BindProgressInfo(viewHolder, item.Obj);
             return;
         }
         base.OnBindViewHolder(holder, position, payloads);

@@ -83,8 +83,7 @@ public class FindFilesDialogFragment : BaseDialogFragment
                 var audiobook = Audiobooks[i];
                 var matches = await Task.Run(async () =>
                 {
-                    var matches = await matcher.Match(audiobook, cancellationToken);
-                    return matches;
+                    return await matcher.Match(audiobook, cancellationToken);
                 }, cancellationToken);
 
                 if (cancellationToken.IsCancellationRequested)

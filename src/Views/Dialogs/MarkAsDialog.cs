@@ -45,11 +45,9 @@ public class MarkAsDialog : BaseDialogFragment
             .Distinct()
             .ToList();
         
-        var status = distinctAudiobooksByStatus?.Count == 1
+        checkedItem = distinctAudiobooksByStatus?.Count == 1
             ? Array.IndexOf(filters, distinctAudiobooksByStatus[0]) 
             : -1;
-
-        checkedItem = status;
 
         return new AlertDialog.Builder(Activity)
             .SetTitle(Resource.String.audiobook_details_contextual_option_mark_as)

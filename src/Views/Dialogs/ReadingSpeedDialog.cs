@@ -196,9 +196,7 @@ namespace Babel.Android.Views.Dialogs
         public float ProgressToSpeed(int progress)
         {
             var speedStep = SPEED_STEP * progress;
-            var speed = (float)Math.Round(speedStep + SPEED_MIN, 2);
-
-            return speed;
+            return (float)Math.Round(speedStep + SPEED_MIN, 2);
         }
 
         public int SpeedToProgress(float speed)
