@@ -74,13 +74,13 @@ public abstract class BaseBottomSheetDialogFragment : BottomSheetDialogFragment
     {
         try
         {
-            var d = Dialog?.FindViewById<global::Android.Widget.FrameLayout>(Resource.Id.design_bottom_sheet);
-            if (d == null)
+            var bottomSheet = Dialog?.FindViewById<global::Android.Widget.FrameLayout>(Resource.Id.design_bottom_sheet);
+            if (bottomSheet == null)
             {
                 return;
             }
             
-            var behavior = BottomSheetBehavior.From(d);
+            var behavior = BottomSheetBehavior.From(bottomSheet);
             if (behavior != null && behavior.State == BottomSheetBehavior.StateCollapsed)
             {
                 behavior.State = BottomSheetBehavior.StateExpanded;
