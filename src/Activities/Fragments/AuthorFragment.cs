@@ -9,7 +9,7 @@ using Babel.Android.Exceptions;
 using Babel.Android.Views.Adapters;
 using Babel.Android.Views.Dialogs;
 using NLog;
-using LibraryResult = Babel.Android.ViewModels.LibraryResult;
+using Babel.Android.ViewModels;
 
 #endregion
 

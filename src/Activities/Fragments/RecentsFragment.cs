@@ -7,7 +7,7 @@ using System.Threading;
 using Babel.Android.Utils;
 using Babel.Android.Views.Adapters;
 using NLog;
-using LibraryResult = Babel.Android.ViewModels.LibraryResult;
+using Babel.Android.ViewModels;
 
 #endregion
 
