@@ -14,6 +14,7 @@ using AndroidX.AppCompat.Widget;
 using Babel.Android.Utils;
 using Babel.Android.Utils.Playback;
 using Babel.Android.Utils.Tracking;
+using Babel.Android.Services.Receivers;
 using Microsoft.AppCenter.Analytics;
 using NLog;
 
@@ -165,7 +166,7 @@ namespace Babel.Android.Activities
             {
                 App.PreferencesManager.SleepTimerMode = mode;
                 UpdateTimerModeViews();
-                SendBroadcast(new Intent("Babel.Android.Services.Receivers.PlayerReceiver.RESTART"));
+                SendBroadcast(new Intent(PlayerReceiver.RESTART));
 
                 Analytics.TrackEvent(nameof(SleepTimerSettingsActivity), new Dictionary<string, string> {
                     { "TimerMode", $"{App.PreferencesManager.SleepTimerMode}" }

@@ -446,7 +446,7 @@ namespace Babel.Android.Activities.Fragments
                 var extras = new Bundle();
                 // The timer value travels under the same key the playback state extras are read
                 // with in UpdatePlayerUI.
-                extras.PutInt("SnoozeState", timer);
+                extras.PutInt(BackgroundAudioService.SNOOZE_STATE, timer);
                 MediaControllerCompat.GetMediaController(Activity)?
                     .GetTransportControls()
                     .SendCustomAction("ActionSnooze", extras);
@@ -804,7 +804,7 @@ namespace Babel.Android.Activities.Fragments
                 
                 // Snooze/sleep time accounting
                 var snoozeTime = lastPlaybackState.Extras.GetLong("SnoozeTime");
-                var playerSnoozeState = lastPlaybackState.Extras.GetInt("SnoozeState");
+                var playerSnoozeState = lastPlaybackState.Extras.GetInt(BackgroundAudioService.SNOOZE_STATE);
                 var sleepTimerActive = lastPlaybackState.Extras.GetBoolean("SleepTimerActive");
                 // SnoozeState 0 means no timer, so the snooze button shows. -1 means stop at end
                 // of chapter, so the end-of-chapter button shows. Any other value means a running
@@ -1159,8 +1159,8 @@ namespace Babel.Android.Activities.Fragments
                 // The extra keys must match, by name, those read by the handler of
                 // ActionPlayTrack.
                 var extras = new Bundle();
-                extras.PutString("AufiobookFileId", $"{bookmark.AudiobookFileID}");
-                extras.PutLong("AufiobookFilePosition", (long)bookmark.StartTime.TotalMilliseconds);
+                extras.PutString(BackgroundAudioService.AUDIOBOOK_FILE_ID, $"{bookmark.AudiobookFileID}");
+                extras.PutLong(BackgroundAudioService.AUDIOBOOK_FILE_POSITION, (long)bookmark.StartTime.TotalMilliseconds);
                 MediaControllerCompat.GetMediaController(Activity)
                     .GetTransportControls()
                     .SendCustomAction("ActionPlayTrack", extras);
@@ -1177,7 +1177,7 @@ namespace Babel.Android.Activities.Fragments
             if (controller?.Metadata is null)
                 return;
 
-            var fileId = controller.Metadata.GetString("AufiobookFileId");
+            var fileId = controller.Metadata.GetString(BackgroundAudioService.AUDIOBOOK_FILE_ID);
 			// A bookmark time is the chapter offset plus the position in milliseconds,
 			// interpolated while playing as in UpdatePlayerUI. For example, 600,000 + 30,000 gives
 			// 630 s. PrevTracksDuration is not part of it.

@@ -532,8 +532,8 @@ namespace Babel.Android.Activities.Fragments
             if (ActionMode == null)
             {
                 var bundle = new Bundle();
-                bundle.PutBoolean("APPLY_FILTER", true);
-                bundle.PutString("SERIES_ID_KEY", $"{id}");
+                bundle.PutBoolean(SeriesFragment.APPLY_FILTER, true);
+                bundle.PutString(SeriesFragment.SERIES_ID_KEY, $"{id}");
             
                 (Activity as IHolderActivity)?.ShowFragment(new SeriesFragment { Arguments = bundle });   
             }

@@ -410,7 +410,7 @@ namespace Babel.Android.Activities.Fragments
 
                         var intent = new Intent(Application.Context, typeof(DirectoryPickerActivity));
                         intent.SetFlags(ActivityFlags.ClearTop | ActivityFlags.SingleTop);
-                        intent.PutExtra("TOOLBAR_SUBTITLE", GetString(Resource.String.import_info_select_path));
+                        intent.PutExtra(DirectoryPickerActivity.TOOLBAR_SUBTITLE, GetString(Resource.String.import_info_select_path));
                         StartActivityForResult(intent, REQUEST_CODE_DIRECTORY_PICKER);
                     }).Create().Show();
 
@@ -470,8 +470,8 @@ namespace Babel.Android.Activities.Fragments
         private void AdapterOnSeriesClick(object sender, Guid id)
         {
             var arguments = new Bundle();
-            arguments.PutBoolean("APPLY_FILTER", false);
-            arguments.PutString("SERIES_ID_KEY", $"{id}");
+            arguments.PutBoolean(SeriesFragment.APPLY_FILTER, false);
+            arguments.PutString(SeriesFragment.SERIES_ID_KEY, $"{id}");
 
             (Activity as IHolderActivity)?.ShowFragment(new SeriesFragment
             {

@@ -139,7 +139,7 @@ public class NotFoundFragment : BaseAudiobooksFragment
                     Intent intent = new Intent(global::Android.App.Application.Context, typeof(DirectoryPickerActivity));
                     intent.SetFlags(ActivityFlags.SingleTop |
                                     ActivityFlags.ClearTop);
-                    intent.PutExtra("TOOLBAR_SUBTITLE", GetString(Resource.String.ui_search));
+                    intent.PutExtra(DirectoryPickerActivity.TOOLBAR_SUBTITLE, GetString(Resource.String.ui_search));
                     
                     StartActivityForResult(intent, REQUEST_CODE_DIRECTORY_PICKER);
                 })

@@ -9,6 +9,7 @@ using NLog;
 using System;
 using Android.Support.V4.Media;
 using Babel.Android.Utils.Notifications;
+using Babel.Android.Services.Receivers;
 
 namespace Babel.Android.Utils.Playback
 {
@@ -94,24 +95,24 @@ namespace Babel.Android.Utils.Playback
             builder
                 .AddAction(new NotificationCompat.Action(Resource.Drawable.ic_replay, "Replay",
                     PendingIntent.GetBroadcast(context, 0,
-                        new Intent("Babel.Android.Services.Receivers.PlayerReceiver.REPLAY"), PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent)));
+                        new Intent(PlayerReceiver.REPLAY), PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent)));
             // Only one of play and pause is added, so the three compact slots stay fixed.
             builder
                 .AddAction(isPlaying
                     ? new NotificationCompat.Action(Resource.Drawable.ic_pause, "Pause",
                         PendingIntent.GetBroadcast(context, 0,
-                            new Intent("Babel.Android.Services.Receivers.PlayerReceiver.PAUSE"),
+                            new Intent(PlayerReceiver.PAUSE),
                             PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent))
                     : new NotificationCompat.Action(Resource.Drawable.ic_play_arrow, "Play",
                         PendingIntent.GetBroadcast(context, 0,
-                            new Intent("Babel.Android.Services.Receivers.PlayerReceiver.PLAY"),
+                            new Intent(PlayerReceiver.PLAY),
                             PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent)));
             builder.AddAction(new NotificationCompat.Action(Resource.Drawable.ic_forward, "Forward",
                 PendingIntent.GetBroadcast(context, 0,
-                    new Intent("Babel.Android.Services.Receivers.PlayerReceiver.FORWARD"), PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent)));
+                    new Intent(PlayerReceiver.FORWARD), PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent)));
             builder.AddAction(new NotificationCompat.Action(Resource.Drawable.ic_stop, "Stop",
                 PendingIntent.GetBroadcast(context, 0,
-                    new Intent("Babel.Android.Services.Receivers.PlayerReceiver.STOP"), PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent)));
+                    new Intent(PlayerReceiver.STOP), PendingIntentFlags.Immutable | PendingIntentFlags.UpdateCurrent)));
 
             builder.SetStyle(mediaStyle);
             return builder;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Android.OS;
 using Babel.Android.Models;
+using Babel.Android.Services;
 using Newtonsoft.Json;
 using NLog;
 
@@ -108,7 +109,7 @@ namespace Babel.Android.Utils.Playback
                 {
                     // Bundle.GetLong returns 0 for an absent key, so the track then starts at its
                     // beginning.
-                    var position = extras.GetLong("AufiobookFilePosition");
+                    var position = extras.GetLong(BackgroundAudioService.AUDIOBOOK_FILE_POSITION);
                     return SetTrack(id, TimeSpan.FromMilliseconds(position));
                 }
 
