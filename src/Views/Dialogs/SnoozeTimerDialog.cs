@@ -4,6 +4,7 @@ using Android.Hardware;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
+using Babel.Android.Utils.Playback;
 using NLog;
 
 namespace Babel.Android.Views.Dialogs
@@ -101,11 +102,11 @@ namespace Babel.Android.Views.Dialogs
                 }
                 else if (id == Resource.Id.timerEndChapter)
                 {
-                    Changed?.Invoke(this, -1);
+                    Changed?.Invoke(this, SnoozeManager.STATE_CHAPTER_END);
                 }
                 else if (id == Resource.Id.timerNone)
                 {
-                    Changed?.Invoke(this, 0);
+                    Changed?.Invoke(this, SnoozeManager.STATE_NONE);
                 }
             }
             catch (Exception e)
@@ -122,8 +123,8 @@ namespace Babel.Android.Views.Dialogs
         {
             var snooze = App.PreferencesManager.LastSnoozeState;
 
-            timerNone.Selected = (snooze == 0);
-            timerChapterEnd.Selected = (snooze == -1);
+            timerNone.Selected = (snooze == SnoozeManager.STATE_NONE);
+            timerChapterEnd.Selected = (snooze == SnoozeManager.STATE_CHAPTER_END);
 
             for (var i = 0; i < values.Length; i++)
             {
