@@ -735,14 +735,19 @@ namespace Babel.Android.Activities
                 {
                     if (this.CheckStoragePermissions(REQUEST_CODE_PERMISSIONS_MATCH_FILES))
                     {
-                        var intent = new Intent(this, typeof(DirectoryPickerActivity));
-                        intent.PutExtra("TOOLBAR_SUBTITLE", GetString(Resource.String.directory_picker_audiobook_tooltip));
-                        StartActivityForResult(intent, REQUEST_CODE_DIRECTORY_PICKER);
+                        OpenDirectoryPicker();
                     }
                 })
                 .SetNegativeButton(Resource.String.no, (s, args) => { })
                 .Create()
                 .Show();
+        }
+
+        private void OpenDirectoryPicker()
+        {
+            var intent = new Intent(this, typeof(DirectoryPickerActivity));
+            intent.PutExtra("TOOLBAR_SUBTITLE", GetString(Resource.String.directory_picker_audiobook_tooltip));
+            StartActivityForResult(intent, REQUEST_CODE_DIRECTORY_PICKER);
         }
 
         private async Task MatchFilesNewLocation(string path)
@@ -1087,21 +1092,20 @@ namespace Babel.Android.Activities
 
         public override async void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
+            // Each action asks under its own code, so a grant goes on with the action that asked.
+            var granted = grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted);
             if (requestCode == REQUEST_CODE_PERMISSIONS)
             {
-                if (grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted))
+                if (granted)
                 {
                     await Task.Run(() => AudiobookPlayerFragment.Play(audiobook.ID));
                 }
             }
-            // Each action asks under its own code, so a grant goes on with the action that asked.
-            else if (requestCode == REQUEST_CODE_PERMISSIONS_MATCH_FILES && grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted))
+            else if (requestCode == REQUEST_CODE_PERMISSIONS_MATCH_FILES && granted)
             {
-                var intent = new Intent(this, typeof(DirectoryPickerActivity));
-                intent.PutExtra("TOOLBAR_SUBTITLE", GetString(Resource.String.directory_picker_audiobook_tooltip));
-                StartActivityForResult(intent, REQUEST_CODE_DIRECTORY_PICKER);
+                OpenDirectoryPicker();
             }
-            else if (requestCode == REQUEST_CODE_PERMISSIONS_DELETE && grantResults.Length > 0 && grantResults.All(p => p == Permission.Granted))
+            else if (requestCode == REQUEST_CODE_PERMISSIONS_DELETE && granted)
             {
                 await DeleteAudiobook();
             }
