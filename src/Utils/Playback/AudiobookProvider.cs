@@ -314,7 +314,7 @@ namespace Babel.Android.Utils.Playback
 				foreach (StorageInfo info in storages)
 				{
 					string name = info.IsSdCard ? Context.GetString(Resource.String.library_storage_sd_card) : Build.Manufacturer + " " + Build.Model;
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(info.RootPath), name))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(StoragePathId(info.RootPath), name))
 					{
 						audiobooks.Add(item);
 					}
@@ -323,7 +323,7 @@ namespace Babel.Android.Utils.Playback
 				string internalStoragePath = TorrentStorageManager.Instance.Storage.AbsolutePath;
 				if (result.ByDirectory.ContainsKey(internalStoragePath))
 				{
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(internalStoragePath), Context.GetString(Resource.String.library_application)))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(StoragePathId(internalStoragePath), Context.GetString(Resource.String.library_application)))
 					{
 						audiobooks.Add(item);
 					}
@@ -350,7 +350,7 @@ namespace Babel.Android.Utils.Playback
 				favorites = favorites.Where(f => result.ByDirectory.ContainsKey(f)).NaturalOrderBy(f => f).ToList();
 				foreach (string favorite in favorites)
 				{
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(favorite), GetFileName(favorite)))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(StoragePathId(favorite), GetFileName(favorite)))
 					{
 						audiobooks.Add(item);
 					}
@@ -367,7 +367,7 @@ namespace Babel.Android.Utils.Playback
 				paths = paths.NaturalOrderBy(GetFileName).ToList();
 				foreach (string path in paths)
 				{
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(path), GetFileName(path)))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(StoragePathId(path), GetFileName(path)))
 					{
 						audiobooks.Add(item);
 					}
@@ -393,7 +393,7 @@ namespace Babel.Android.Utils.Playback
 				List<string> childDirectories = GetAudiobookDirectories(param, result);
 				foreach (string directory in childDirectories)
 				{
-					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(STORAGE_ID + "?path=" + Uri.Encode(directory), GetFileName(directory)))
+					using (MediaBrowserCompat.MediaItem item = CreateMediaItem(StoragePathId(directory), GetFileName(directory)))
 					{
 						audiobooks.Add(item);
 					}
@@ -414,6 +414,12 @@ namespace Babel.Android.Utils.Playback
 
 			return audiobooks;
 		}
+
+		/// <summary>
+		/// The id of a storage node: the path is URI-encoded, so a name holding "&amp;" or "#"
+		/// reads back whole from the query.
+		/// </summary>
+		private static string StoragePathId(string path) => STORAGE_ID + "?path=" + Uri.Encode(path);
 
 		/// <summary>
 		/// Returns library directory keys exactly one level below path. For "/s", the prefix is
